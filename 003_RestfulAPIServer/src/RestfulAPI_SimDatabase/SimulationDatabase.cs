@@ -48,7 +48,7 @@ namespace RestfulAPI_SimDatabase
         public static GetSiteIDEvent? GetSiteIDEvent1;
         public static string SiteID_Word;
         public static string MQTTTopicRoot = "DockNavi-prod";
-        public static Timer? Scanning_Timer;
+        public static System.Timers.Timer? Scanning_Timer;
         public static int Scanning_Progres = 0;
         public static string Scanning_Wording = "";
         public static int ScanningDeviceCount = 0;

@@ -47,14 +47,18 @@ public class WebAppHostProgram
                 // Configure HTTPS with the signed certificate
                 listenOptions.UseHttps(certificate);
             });
-            serverOptions.Listen(RestfulAPI_ServerIP.ServerIP, httpsPort, listenOptions =>
+            // ListenLocalhost already holds 127.0.0.1 and ::1 on this port.
+            if (!RestfulAPI_ServerIP.ServerIP.Equals(IPAddress.Loopback) && !RestfulAPI_ServerIP.ServerIP.Equals(IPAddress.IPv6Loopback))
             {
-                // Configure endpoint defaults
-                listenOptions.Protocols = HttpProtocols.Http1AndHttp2;
+                serverOptions.Listen(RestfulAPI_ServerIP.ServerIP, httpsPort, listenOptions =>
+                {
+                    // Configure endpoint defaults
+                    listenOptions.Protocols = HttpProtocols.Http1AndHttp2;
 
-                // Configure HTTPS with the signed certificate
-                listenOptions.UseHttps(certificate);
-            });
+                    // Configure HTTPS with the signed certificate
+                    listenOptions.UseHttps(certificate);
+                });
+            }
         });
         builder.Services.AddMvc().AddApplicationPart(typeof(WebAppHostProgram).GetTypeInfo().Assembly);
 

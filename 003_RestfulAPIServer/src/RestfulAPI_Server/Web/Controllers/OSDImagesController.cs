@@ -1,10 +1,8 @@
 using ZallaTia.Models;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
-using RestfulAPI_ServerIP;
 using RestfulAPI_SimDatabase;
 using static RestfulAPI_SimDatabase.SimulationDatabase;
-using static RestfulAPI_ServerIP.ServerIP;
 
 namespace RestfulAPI_Server.Web.Controllers
 {
@@ -40,7 +38,7 @@ namespace RestfulAPI_Server.Web.Controllers
                 return NotFound("No matching image found.(Null)");
             }
 
-            fileName = fileName.Replace("____", "\\");
+            fileName = fileName.Replace("____", Path.DirectorySeparatorChar.ToString());
 
             // Get the Range header
             var rangeHeader = Request.Headers["Range"].ToString();

@@ -1,9 +1,7 @@
 using ZallaTia.Models;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
-using RestfulAPI_ServerIP;
 using RestfulAPI_SimDatabase;
-using static RestfulAPI_ServerIP.ServerIP;
 using static RestfulAPI_SimDatabase.SimulationDatabase;
 
 namespace RestfulAPI_Server.Web.Controllers
@@ -46,7 +44,7 @@ namespace RestfulAPI_Server.Web.Controllers
                 return NotFound("No matching fss found. Site:" + siteId + ", File:" + fileName);
             }
 
-            fileName = fileName.Replace("____", "\\");
+            fileName = fileName.Replace("____", Path.DirectorySeparatorChar.ToString());
 
             if (fileName == null || fileName == "")
             {

@@ -59,7 +59,7 @@ public static class DocksService
                         }
                     },
                     href = "/gdocks",
-                    id = SimulationDatabase.Server_Data_DockNavi1?.DocksID?[0],
+                    id = SimulationDatabase.Server_Data_DockNavi1?.DocksID?.FirstOrDefault(),
 
                     lastDockStatusDate = 1730281158,
                     lastDockStatusID = "d564b50c-9458-4078-bb8f-55bf221ff15e",

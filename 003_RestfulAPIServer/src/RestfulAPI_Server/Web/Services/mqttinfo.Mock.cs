@@ -1,5 +1,4 @@
 using ZallaTia.Models;
-using RestfulAPI_ServerIP;
 using RestfulAPI_SimDatabase;
 using System.Collections.Generic;
 namespace RestfulAPI_Server.Web.Services
