@@ -47,7 +47,6 @@ public partial class App : Microsoft.Maui.Controls.Application
         Utils.NetworkDiagnosticHelper.Initial();
         var appDir = System.IO.Path.Combine(FileSystem.Current.AppDataDirectory, AppInfo.Current.Name);
         LocManager.ReadLanguageFromDatabase(appDir);
-        LocManager.CurrentCulture = "en-US";
         LocManager.LoadCulture(LocManager.CurrentCulture);
         SmartDockShared.Utils.LanguageManagerShared.Initialize(LocManager.CurrentCulture);
 

@@ -1,10 +1,14 @@
 using System;
+#if WINDOWS
 using Camera.MAUI;
+#endif
 using CommunityToolkit.Maui;
 using DockNaviApp.Utils;
+#if WINDOWS
 using FFImageLoading.Maui;
 using Maui.FixesAndWorkarounds;
 using InputKit.Handlers;
+#endif
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Hosting;
@@ -34,16 +38,20 @@ public static class MauiProgram
         builder
             .UseMauiApp<App>()
             .UseMauiCommunityToolkit()
+            .UseSkiaSharp()
+#if WINDOWS
             .UseUraniumUI()
             .UseUraniumUIMaterial()
-            .UseSkiaSharp()
             .UseMauiCameraView()
             .UseFFImageLoading()
             .ConfigureMauiWorkarounds()
+#endif
             .RegisterAppViewsAndViewModels()
             .ConfigureMauiHandlers(handlers =>
             {
+#if WINDOWS
                 handlers.AddInputKitHandlers();
+#endif
             })
             .ConfigureFonts(fonts =>
             {

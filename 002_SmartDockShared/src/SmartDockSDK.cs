@@ -370,7 +370,7 @@ namespace SmartDockShared
                     }
                     localRealm.RemoveAll<Site>();
                     localRealm.RemoveAll<Location>();
-                    localRealm.RemoveAll<Group>();
+                    localRealm.RemoveAll<Models.Group>();
                     localRealm.RemoveAll<Uplink>();
                     localRealm.RemoveAll<Dock>();
                     localRealm.RemoveAll<Firmware>();

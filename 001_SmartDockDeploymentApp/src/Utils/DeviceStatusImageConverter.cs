@@ -30,10 +30,10 @@ namespace SmartDockDeploymentApp.Utils
                 {
                     switch (dockStatus.State)
                     {
-                        case StatusState.Idle: return ImageofUIHandler.GetImagePath("img_enable_actived.png");
-                        case StatusState.Updating: return ImageofUIHandler.GetImagePath("img_enable_actived.png");
+                        case StatusState.NotInUse: return ImageofUIHandler.GetImagePath("img_enable_actived.png");
+                        case StatusState.Upgrading: return ImageofUIHandler.GetImagePath("img_enable_actived.png");
                         case StatusState.Offline: return DefaultValue;
-                        case StatusState.Failed: return ErrorValue;
+                        case StatusState.Abnormal: return ErrorValue;
                         case StatusState.Cancelling: return DefaultValue;
                         case StatusState.AbortError: return ErrorValue;
                         default: return DefaultValue;

@@ -39,10 +39,10 @@ namespace SmartDockDeploymentApp.Utils
 
                     switch (state)
                     {
-                        case StatusState.Idle: return ImageofUIHandler.GetImagePath("img_connection_actived.png");
-                        case StatusState.Updating: return DefaultValue;
+                        case StatusState.NotInUse: return ImageofUIHandler.GetImagePath("img_connection_actived.png");
+                        case StatusState.Upgrading: return DefaultValue;
                         case StatusState.Offline: return DefaultValue;
-                        case StatusState.Failed: return ErrorValue;
+                        case StatusState.Abnormal: return ErrorValue;
                         case StatusState.Cancelling: return DefaultValue;
                         case StatusState.AbortError: return ErrorValue;
                         default: return DefaultValue;

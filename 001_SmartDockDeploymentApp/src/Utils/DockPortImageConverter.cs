@@ -71,7 +71,7 @@ namespace SmartDockDeploymentApp.Utils
                     var item = (DockStatus)value;
                     // Failed and offline docks always show the default image, whatever their ports
                     // report.
-                    if (item.State == StatusState.Fail)
+                    if (item.State == StatusState.Abnormal)
                     {
                         return DefaultValue;
                     }
@@ -278,7 +278,7 @@ namespace SmartDockDeploymentApp.Utils
             // Enabled ports are written as 4 and disabled ones as 0. pwrSt is 0 only when the dock
             // is Online, otherwise 5.
             _data.dock.pwrButEn = 4;
-            if (dockStatus.State == StatusState.Online)
+            if (dockStatus.State == StatusState.InUse)
             {
                 _data.dock.pwrSt = 0;
             }
@@ -292,7 +292,7 @@ namespace SmartDockDeploymentApp.Utils
             // nothing.
             foreach (var port in dockStatus.Ports)
             {
-                if (port.PortType == PortType.Data)
+                if (port.PortType == PortType.Usb)
                 {
                     if (port.SubType == "A")
                     {
@@ -338,7 +338,7 @@ namespace SmartDockDeploymentApp.Utils
                     _data.audios = [4];
                 }
 
-                if (port.PortType == PortType.Video)
+                if (port.PortType == PortType.Display)
                 {
                     if (port.SubType == "hdmi")
                     {

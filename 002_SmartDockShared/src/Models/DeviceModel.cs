@@ -21,5 +21,6 @@ namespace SmartDockShared.Models
         DS1202_PRO,
         TUC_DS2,
         DUD8385,
+        NotDefine,
     }
 }

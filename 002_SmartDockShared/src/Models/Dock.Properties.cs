@@ -28,13 +28,21 @@ namespace SmartDockShared.Models
             // map reads as DeviceModel.Unknown instead of throwing.
             get
             {
-                if (Enum.TryParse(DeviceModelHelper.Get_DeviceModel_From_String(ModelName).ToString(), out DeviceModel model) == false)
+                try
                 {
-                    return DeviceModel.Unknown;
+                    if (Enum.TryParse(DeviceModelHelper.Get_DeviceModel_From_String(ModelName).ToString(), out DeviceModel model) == false)
+                    {
+                        return DeviceModel.Unknown;
+                    }
+                    else
+                    {
+                        return model;
+                    }
                 }
-                else
+                catch
                 {
-                    return model;
+                    // The helper throws on a null or unknown name.
+                    return DeviceModel.Unknown;
                 }
             }
             // Stores the enum name, e.g. DeviceModel.Unknown is kept as "Unknown". Model itself is
@@ -188,6 +196,10 @@ namespace SmartDockShared.Models
         public string MQTTClientID { get; private set; }
         [DoNotNotify] // Realm的初始化過程中Name會被設一次，讓Fody不用偵測要通知，所以設定DoNotNotify
         public bool? BeSelectedToDelete { get; set; } = false;
+        [DoNotNotify]
+        public bool? BeSelectedToLog { get; set; } = false;
+        [DoNotNotify]
+        public bool? InUse { get; set; }
         // Dock的IP
         [DoNotNotify] // Realm的初始化過程中Name會被設一次，讓Fody不用偵測要通知，所以設定DoNotNotify
         public string IPAddress { get; set; }

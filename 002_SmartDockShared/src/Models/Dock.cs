@@ -310,7 +310,7 @@ namespace SmartDockShared.Models
                 this.HasBeenConnect |= mQTTOffline;
                 if (mQTTOffline == true)
                 {
-                    DockStatusData dockStatusMQTT = null;
+                    DockStatusData dockStatusMQTT = default;
 
                     dockStatusMQTT = new DockStatusData
                     {

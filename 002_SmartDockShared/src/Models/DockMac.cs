@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Realms;
 using Serilog;
 using SmartDockShared.Http.Response;
-using SmartDockShared.Manager.Dock.Port;
 
 namespace SmartDockShared.Models
 {

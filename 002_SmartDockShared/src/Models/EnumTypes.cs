@@ -10,13 +10,23 @@ namespace SmartDockShared.Models
         PowerOff,
         Offline,
         Upgrading,
-        Abnormal
+        Abnormal,
+        Cancelling,
+        AbortError
     }
 
     public enum ServerType
     {
         Default = 0,       // 默认值
         Customize = 1       // 自定义值
+    }
+
+    /// <summary>
+    /// The MQTT connection status a dock reports over SNMP; 1 is connected.
+    /// </summary>
+    public static class Dock_MQTTConnStatus
+    {
+        public const int Unregistered = 0;
     }
 
     public enum PortType

@@ -1,6 +1,5 @@
 namespace SmartDockShared.Models;
 
-using Fervor.Notifier;
 using PropertyChanged;
 using Realms;
 using SmartDockShared.Http;

@@ -63,7 +63,7 @@ public class Server : RealmObject
             throw new InvalidOperationException("The data is invalid.");
             
         // Local entries are refused before the URL or port is checked.
-        if (ServerType == ServerType.Local)
+        if (ServerType == ServerType.Default)
             throw new InvalidOperationException("The default server cannot be modified.");
         
         // Validar la URL con Uri.TryCreate

@@ -13,7 +13,6 @@ using RestfulAPI_SimDatabase;
 
 using Serilog;
 
-using SmartDockShared.Extensions;
 using SmartDockShared.Http;
 using SmartDockShared.Http.Request;
 using SmartDockShared.Http.Response;

@@ -3,7 +3,6 @@ using SmartDockShared.Http.Response;
 using SmartDockShared.Http.Request;
 using SmartDockShared.Http;
 using System.Linq;
-using SmartDockShared.Channels;
 
 namespace SmartDockShared.Models
 {

@@ -1,8 +1,6 @@
 using System.Net.Sockets;
 using System.Security.Authentication;
 using MQTTnet;
-using MQTTnet.Client;
-using MQTTnet.Extensions.ManagedClient;
 using MQTTnet.Protocol;
 using Serilog;
 using SmartDockShared.Mqtt.Payload;
@@ -16,7 +14,7 @@ using MQTTnet.Packets;
 namespace SmartDockShared.Mqtt;
 
 /// <summary>
-/// Wraps a managed MQTTnet client that reconnects after a drop. Topics, certificates and the local
+/// Wraps an MQTTnet client that reconnects every 5 s after a drop. Topics, certificates and the local
 /// bind address are fixed at construction and applied when ConnectAsync runs.
 /// </summary>
 public class MqttClient : IDisposable
@@ -27,7 +25,13 @@ public class MqttClient : IDisposable
     public MessageHandler MessageHandler { get; set; }
     public event RecieveEventHandler RecieveEventHandler1;
 
-    private IManagedMqttClient client { get; init; }
+    private IMqttClient client { get; init; }
+    // MQTTnet 5 has no managed client: while started, KeepConnectedAsync reconnects, subscribes
+    // again and sends the queued messages.
+    private bool started;
+    private List<MqttTopicFilter> topicFilters = [];
+    private System.Collections.Concurrent.ConcurrentQueue<MqttApplicationMessage> queue = new();
+    private SemaphoreSlim queued = new(0);
     private string url { get; init; }
     private int port { get; init; }
     private string clientId { get; init; }
@@ -39,7 +43,7 @@ public class MqttClient : IDisposable
         Tuple<string, string, string> pemCerts,
         IList<string> subscribes, string localIp = "")
     {
-        this.client = new MqttFactory().CreateManagedMqttClient();
+        this.client = new MqttClientFactory().CreateMqttClient();
         // An empty or whitespace url falls back to SmartDockSDK.Server_IP.
         this.url = string.IsNullOrWhiteSpace(url) ? SmartDockSDK.Server_IP.ToString() : url;
         this.port = port;
@@ -53,7 +57,7 @@ public class MqttClient : IDisposable
     {
         try
         {
-            this.client.StopAsync(true);
+            this.Disconnect();
             this.client.Dispose();
             GC.SuppressFinalize(this);
         }
@@ -68,7 +72,7 @@ public class MqttClient : IDisposable
         {
             // Item1 is the client certificate PEM, Item2 its RSA private key PEM and Item3 the CA
             // PEM. Bad PEM throws here and ends up in the catch below.
-            var certs = ConvertPemToCertificates(
+            var certs = RestfulAPI_Server.Utils.Certificate_Manager.ConvertPemToCertificates(
                 pemCerts.Item1,
                 pemCerts.Item2,
                 pemCerts.Item3);
@@ -95,11 +99,6 @@ public class MqttClient : IDisposable
                 .WithCleanSession()
                 .Build();
 
-            var options = new ManagedMqttClientOptionsBuilder()
-                .WithAutoReconnectDelay(TimeSpan.FromSeconds(5))
-                .WithClientOptions(clientOptions)
-                .Build();
-
             //Bind Local IP
             if (!string.IsNullOrEmpty(localIp) &&
                 IPAddress.TryParse(localIp, out var ip))
@@ -124,21 +123,18 @@ public class MqttClient : IDisposable
 
             client.ConnectedAsync += OnConnectedAsync;
             client.DisconnectedAsync += OnDisconnectedAsync;
-            client.ConnectingFailedAsync += OnConnectingFailedAsync;
             client.ApplicationMessageReceivedAsync += OnApplicationMessageReceivedAsync;
 
-            var topicFilters =
+            topicFilters =
                 subscribes
                     .Select(s => new MqttTopicFilter
                     {
                         Topic = s
                     })
                     .ToList();
-            // Subscribing before StartAsync is allowed. The managed client queues the filters and
-            // sends them once connected.
-            await client.SubscribeAsync(topicFilters);
-
-            await client.StartAsync(options);
+            // The filters are subscribed after every connect.
+            started = true;
+            _ = KeepConnectedAsync(clientOptions);
         }
         catch (Exception ex)
         {
@@ -165,7 +161,36 @@ public class MqttClient : IDisposable
 
     public void Disconnect()
     {
-        this.client.StopAsync(true);
+        started = false;
+        this.client.DisconnectAsync();
+    }
+
+    private async Task KeepConnectedAsync(MqttClientOptions options)
+    {
+        while (started)
+        {
+            try
+            {
+                if (!client.IsConnected)
+                {
+                    await client.ConnectAsync(options);
+                    if (topicFilters.Count > 0)
+                        await client.SubscribeAsync(new MqttClientSubscribeOptions { TopicFilters = topicFilters });
+                }
+                // A message leaves the queue only once sent, so one cut off by a drop goes again.
+                while (client.IsConnected && queue.TryPeek(out var message))
+                {
+                    await client.PublishAsync(message);
+                    queue.TryDequeue(out _);
+                }
+                await queued.WaitAsync(TimeSpan.FromSeconds(5));
+            }
+            catch (Exception ex)
+            {
+                await OnConnectingFailedAsync(ex);
+                await Task.Delay(TimeSpan.FromSeconds(5));
+            }
+        }
     }
 
     private Task OnConnectedAsync(MqttClientConnectedEventArgs arg)
@@ -180,22 +205,23 @@ public class MqttClient : IDisposable
         return Task.CompletedTask;
     }
 
-    private Task OnConnectingFailedAsync(ConnectingFailedEventArgs arg)
+    private Task OnConnectingFailedAsync(Exception exception)
     {
-        Log.Error("Mqtt client connecting failed: " + arg.Exception.Message);
+        Log.Error("Mqtt client connecting failed: " + exception.Message);
         return Task.CompletedTask;
     }
 
     private Task OnApplicationMessageReceivedAsync(MqttApplicationMessageReceivedEventArgs arg)
     {
+        RecieveEventHandler1?.Invoke(arg.ApplicationMessage.Topic, arg.ApplicationMessage.ConvertPayloadToString());
         return Task.CompletedTask;
     }
 
     public async Task PublishMessageAsync(string topic, string payload)
     {
-        // Before StartAsync has run, the message is dropped and only logged. After that it is
+        // Before ConnectAsync has run, the message is dropped and only logged. After that it is
         // queued and sent once connected.
-        if (client.IsStarted)
+        if (started)
         {
             var message =
                 new MqttApplicationMessageBuilder()
@@ -205,7 +231,8 @@ public class MqttClient : IDisposable
                     .WithRetainFlag(false)
                     .Build();
 
-            await client.EnqueueAsync(message);
+            queue.Enqueue(message);
+            queued.Release();
         }
         else
         {
@@ -242,33 +269,5 @@ public class MqttClient : IDisposable
 
         // Build needs an X509Certificate2, so the handshake certificate is wrapped.
         return chain.Build(new X509Certificate2(certificate));
-    }
-
-    /// <summary>
-    /// Returns [client certificate with private key, CA certificate]. The key must be an RSA PEM.
-    /// </summary>
-    private static X509Certificate2[] ConvertPemToCertificates(
-        string pemCert,
-        string pemKey,
-        string pemCa)
-    {
-        using var rsa = System.Security.Cryptography.RSA.Create();
-        rsa.ImportFromPem(pemKey.ToCharArray());
-
-        // Exporting to PFX and loading it again gives a certificate that keeps its own copy of the
-        // key. The rsa instance is disposed when this method returns.
-        var certificate = new X509Certificate2(
-            new X509Certificate2(
-                    Encoding.UTF8.GetBytes(pemCert)).
-                CopyWithPrivateKey(rsa).
-                Export(X509ContentType.Pfx));
-
-        X509Certificate2[] certificates =
-        [
-            certificate,
-            new X509Certificate2(Encoding.UTF8.GetBytes(pemCa)),
-        ];
-
-        return certificates;
     }
 }

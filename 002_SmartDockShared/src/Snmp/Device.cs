@@ -92,6 +92,8 @@ namespace SmartDockShared.Snmp
 
         public string PingCode { get; set; }
         public bool Has_PingCode_Endpoint { get; set; }
+        // Users of the dock; null or 0 means free. No OID reports it yet.
+        public int? Users { get; set; }
 
         public override string ToString()
         {

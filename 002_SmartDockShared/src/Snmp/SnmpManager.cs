@@ -15,7 +15,7 @@ namespace SmartDockShared.Snmp
 {
     public class SnmpManager
     {
-        protected static OctetString CommunityString = new OctetString(DeviceModelHelper.BrandName);
+        protected static OctetString CommunityString = new OctetString(DeviceModelHelper.BrandName ?? "");
 
         /// <summary>
         /// Discovery sends one request set per entry in this list.

@@ -157,7 +157,7 @@ namespace SmartDockShared.Snmp
                                             // normally answered with a Report PDU, so both Report
                                             // and GetResponse count as a reply. Every other PDU
                                             // type is ignored.
-                                            if (msg.Pdu().TypeCode == SnmpType.GetResponsePdu || msg.Pdu().TypeCode == SnmpType.ReportPdu)
+                                            if (msg.Pdu().TypeCode == SnmpType.ResponsePdu || msg.Pdu().TypeCode == SnmpType.ReportPdu)
                                             {
                                                 string ipAddress = result.RemoteEndPoint.Address.ToString();
 

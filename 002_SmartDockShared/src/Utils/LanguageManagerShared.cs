@@ -4,7 +4,7 @@ namespace SmartDockShared.Utils;
 
 public static class LanguageManagerShared
 {
-    public static LocalizationManagerSDS LocManager = new LocalizationManagerSDS();
+    public static LocalizationManager LocManager = new LocalizationManager();
     public static string Site_Offline = "";
     public static string Discovered = "";
     public static string _devices = "";

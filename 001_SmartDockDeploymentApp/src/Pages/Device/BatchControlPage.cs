@@ -131,7 +131,7 @@ public partial class BatchControlPage : Popup
                 if (dock.Status != null && dock.Status.Ports != null && dock.Status.Ports.Count > 0)
                 {
                     // Only docks that are not Disconnected count as powered on.
-                    if (dock.Status.State != StatusState.Disconnected)
+                    if (dock.Status.State != StatusState.Offline)
                     {
                         powerOnCount++;
 
@@ -142,7 +142,7 @@ public partial class BatchControlPage : Popup
                         foreach (DockPortStatus item in dock.Status.Ports)
                         {
 
-                            if (item.PortType == PortType.USB)
+                            if (item.PortType == PortType.Usb)
                             {
                                 USB_list.Add(item);
                             }
@@ -226,7 +226,7 @@ public partial class BatchControlPage : Popup
         }
 
         deviceData.dock.pwrButEn = 4;
-        if (dockStatus.State == StatusState.Disconnected)
+        if (dockStatus.State == StatusState.Offline)
         {
             deviceData.dock.pwrSt = 0;
         }
@@ -238,7 +238,7 @@ public partial class BatchControlPage : Popup
 
         foreach (var item in dockStatus.Ports)
         {
-            if (item.PortType == PortType.USB)
+            if (item.PortType == PortType.Usb)
             {
                 // Subtype matching is exact and case-sensitive. USB subtypes other than "A" and
                 // "C" are left out of the message.

@@ -297,12 +297,12 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
                    || item.MACAddresses.Any(a => a.MACAddress.Contains(SearchWord, StringComparison.CurrentCultureIgnoreCase)))
             .Where(item =>// USB
                   (SelectUSB == null || SelectUSB == allString
-                   || (SelectUSB == idleString && item.Status?.Ports.Where(p => p.PortType == PortType.USB).All(p => !p.IsConnected) == true)
-                   || (SelectUSB == inUseString && item.Status?.Ports.Where(p => p.PortType == PortType.USB).Any(p => p.IsConnected) == true)))
+                   || (SelectUSB == idleString && item.Status?.Ports.Where(p => p.PortType == PortType.Usb).All(p => !p.IsConnected) == true)
+                   || (SelectUSB == inUseString && item.Status?.Ports.Where(p => p.PortType == PortType.Usb).Any(p => p.IsConnected) == true)))
             .Where(item => //video
                   (SelectVideo == null || SelectVideo == allString
-                   || (SelectVideo == idleString && item.Status?.Ports.Where(p => p.PortType == PortType.Video).All(p => !p.IsConnected) == true)
-                   || (SelectVideo == inUseString && item.Status?.Ports.Where(p => p.PortType == PortType.Video).Any(p => p.IsConnected) == true)))
+                   || (SelectVideo == idleString && item.Status?.Ports.Where(p => p.PortType == PortType.Display).All(p => !p.IsConnected) == true)
+                   || (SelectVideo == inUseString && item.Status?.Ports.Where(p => p.PortType == PortType.Display).Any(p => p.IsConnected) == true)))
             .Where(item => //audio
                   (SelectAudio == null || SelectAudio == allString
                    || (SelectAudio == idleString && item.Status?.Ports.Where(p => p.PortType == PortType.Audio).All(p => !p.IsConnected) == true)

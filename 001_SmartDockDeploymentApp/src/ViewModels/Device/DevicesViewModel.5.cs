@@ -881,8 +881,8 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                                     }
                                 }
                             }
-                            _tData.USBDisabled = DockPortImageConverter.ConverToCSVFile(_dock, PortType.USB);
-                            _tData.DisplayDisabled = DockPortImageConverter.ConverToCSVFile(_dock, PortType.DP);
+                            _tData.USBDisabled = DockPortImageConverter.ConverToCSVFile(_dock, PortType.Usb);
+                            _tData.DisplayDisabled = DockPortImageConverter.ConverToCSVFile(_dock, PortType.Display);
                             _tData.AudioDisabled = DockPortImageConverter.ConverToCSVFile(_dock, PortType.Audio);
                             _tData.EthernetDisabled = DockPortImageConverter.ConverToCSVFile(_dock, PortType.Ethernet);
 

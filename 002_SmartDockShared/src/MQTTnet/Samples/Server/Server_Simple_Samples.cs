@@ -1,5 +1,4 @@
 using MQTTnet;
-using MQTTnet.Consts;
 using MQTTnet.Server;
 using MQTTnet.Protocol;
 using MQTTnet.Exceptions;
@@ -55,7 +54,7 @@ namespace MQTTnet.Samples.Server
         {
             ServerCertificates = certs;
 
-            var mqttFactory = new MqttFactory();
+            var mqttFactory = new MqttServerFactory();
 
             var mqttServerOptionsBuilder = new MqttServerOptionsBuilder()
                 .WithEncryptedEndpoint()
@@ -109,7 +108,7 @@ namespace MQTTnet.Samples.Server
 
             try
             {
-                var mqttFactory = new MqttFactory();
+                var mqttFactory = new MqttServerFactory();
 
                 var mqttServerOptionsBuilder = new MqttServerOptionsBuilder()
                 .WithEncryptedEndpoint()
@@ -589,7 +588,7 @@ namespace MQTTnet.Samples.Server
                                                     await dock.UpdateData_FWMainVer2Async(newTypeMQTTReport_FWVersion, DeviceModelHelper.Get_DeviceModelRealName(dock.Model), reportVersion_Value.MCU, reportVersion_Value.Display, reportVersion_Value.PD, reportVersion_Value.USB1, reportVersion_Value.USB2, reportVersion_Value.USB3);
                                                 }
 
-                                                if (RecieveEventSDKHandler is not null)
+                                                if (RecieveVersionEventHandler1 is not null)
                                                 {
                                                     DebounceForRecieveVersionEvent(e.ApplicationMessage.Topic, payload, dock.Model.ToString());
                                                 }
