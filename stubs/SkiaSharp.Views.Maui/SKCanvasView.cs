@@ -9,6 +9,12 @@ namespace SkiaSharp.Views.Maui
 
         public SKImageInfo Info { get; } = info;
     }
+
+    public static class Extensions
+    {
+        public static Microsoft.Maui.Graphics.Color ToMauiColor(this SKColor color)
+            => new(color.Red / 255f, color.Green / 255f, color.Blue / 255f, color.Alpha / 255f);
+    }
 }
 
 namespace SkiaSharp.Views.Maui.Controls

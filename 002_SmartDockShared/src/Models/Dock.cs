@@ -18,6 +18,18 @@ namespace SmartDockShared.Models
         #region Property Functions
 
         /// <summary>
+        /// Starts the dock's error-log report again from its first entry, so the next read renders
+        /// the whole log. The dock has no OID for a log level, so debugPlus changes nothing on it.
+        /// Returns false when the dock does not take the write.
+        /// </summary>
+        public async Task<bool> RestartReportToRender(bool debugPlus)
+        {
+            if (!System.Net.IPAddress.TryParse(IPAddress, out var address))
+                return false;
+            return await Snmp.SnmpManager.SetDeviceDataAsync(address, Snmp.DeviceOID.GetLogIndex, new Lextm.SharpSnmpLib.OctetString("0"));
+        }
+
+        /// <summary>
         /// Delete Dock from <see cref="Realm"/> instance.
         /// </summary>
         internal async Task DeleteAsync()
