@@ -44,6 +44,8 @@ public partial class App : Microsoft.Maui.Controls.Application
         // Runs before the Shell is resolved, because AppShell reads brand settings in its
         // constructor.
         RestfulAPI_SimDatabase.SimulationDatabase.BrandInitialSuccess = BrandManagerNS.BrandManager.InitialBrandManager();
+        // Pages and view models read the brand's wording when they are made; WelcomePage fills it again.
+        UserInterfaceFunction.WelcomPageWording1 = Newtonsoft.Json.JsonConvert.DeserializeObject<WelcomPageWording>(BrandManagerNS.BrandManager.Get_WelcomPageWording());
         Utils.NetworkDiagnosticHelper.Initial();
         var appDir = System.IO.Path.Combine(FileSystem.Current.AppDataDirectory, AppInfo.Current.Name);
         LocManager.ReadLanguageFromDatabase(appDir);

@@ -6,7 +6,6 @@ using SmartDockDeploymentApp.Pages.Firmwareupgrade;
 using SmartDockDeploymentApp.Pages.Gen2;
 using SmartDockDeploymentApp.Pages.OSD;
 using SmartDockDeploymentApp.Pages.SettingPage;
-using SmartDockDeploymentApp.Resources.Languages;
 
 
 namespace SmartDockDeploymentApp;
@@ -38,5 +37,6 @@ public partial class AppShell : Microsoft.Maui.Controls.Shell
         Routing.RegisterRoute("SettingPage", typeof(SettingPage));
         Routing.RegisterRoute("DashboardPage", typeof(DashboardPage));
         Routing.RegisterRoute("OSDPage", typeof(OSDPage));
+        Routing.RegisterRoute(nameof(LoadingPage), typeof(LoadingPage));
     }
 }

@@ -62,6 +62,7 @@ public static class MauiProgram
             })
             .ConfigureLifecycleEvents(events =>
             {
+#if WINDOWS
 			        events.AddWindows(windows =>
                     {
                         windows.OnLaunched((app, args) =>
@@ -71,6 +72,7 @@ public static class MauiProgram
                             Microsoft.UI.Xaml.Application.Current.Resources[typeof(Microsoft.UI.Xaml.Controls.TextBlock)] = defaultScalingTextStyle;
                         });
                     });
+#endif
             });
 
 #if WINDOWS
@@ -117,6 +119,8 @@ public static class MauiProgram
 #endif
 
         builder.Services.AddSingleton<AppShell>();
+        // One instance: DevicesViewModel sets its next page before it navigates to the route.
+        builder.Services.AddSingleton<LoadingPage>();
 		builder.Services.AddSingleton<MessageDispatcher>();
 		builder.Services.AddSingleton<CallbackLoggerProvider>();
 		builder.Services.AddSingleton<WebAppHost>();

@@ -25,10 +25,10 @@ public class RestServerTests
     {
         using var client = TestApp.Client();
         string dockId = Guid.NewGuid().ToString();
-        DocksService.Docks1.content.Add(new Dock_Restful_API { id = dockId, bleMeshProfile = new BleMeshProfile { deviceKey = "KEY-" + dockId } });
+        DocksService.Docks1.content.Add(new Dock_Restful_API { id = dockId, uplinkGroupID = dockId, bleMeshProfile = new BleMeshProfile { deviceKey = "KEY-" + dockId } });
         DockconfsService.Dockconfses.content.Add(new Dockconf { dockID = dockId, idleTimeInSec = 5, ethStatus = 2 });
         SitemqttcertsService.Sitemqttcertses.AddCertToContent(new MQTT_Certs { entityID = dockId, certificatePem = "PEM-" + dockId });
-        MqttinfoService.Mqttinfo1.content.Add(new Mqtt_Information { uri = "127.0.0.2", topicRoot = SimulationDatabase.MQTTTopicRoot });
+        MqttinfoService.Mqttinfo1.content.Add(new Mqtt_Information { uri = "127.0.0.2", cmdEndpoint = dockId + "/cmd", topicRoot = SimulationDatabase.MQTTTopicRoot });
         SimulationDatabase.Server_Data_DockNavi1.IdlingTime = 600;
 
         var dock = await GetJsonAsync(client, "/Docks?bleMeshProfile.deviceKey=KEY-" + dockId);

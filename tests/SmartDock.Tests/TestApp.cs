@@ -4,14 +4,17 @@ using RestfulAPI_Server;
 using RestfulAPI_Server.Utils;
 using RestfulAPI_Server.Web;
 using RestfulAPI_SimDatabase;
+using MQTTnet.Samples.Server;
+using SmartDockShared;
+using SmartDockShared.Models;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SmartDock.Tests;
 
 /// <summary>
-/// The one app-data folder and REST server of this test run: the parts keep their state in
-/// statics, as in the app, so every test shares them.
+/// The one app-data folder, SDK, REST server and MQTT broker of this test run: the parts keep
+/// their state in statics, as in the app, so every test shares them.
 /// </summary>
 internal static class TestApp
 {
@@ -21,11 +24,28 @@ internal static class TestApp
     {
         string folder = Path.Combine(Path.GetTempPath(), "smartdock-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
-        SimulationDatabase.GetSiteIDEvent1 = model => "SiteID_" + model;
-        SimulationDatabase.SiteID_Word = "SiteID_";
+        SimulationDatabase.GetSiteIDEvent1 += DeviceModelHelper.Get_Site_From_Model;
+        SimulationDatabase.SiteID_Word = DeviceModelHelper.SiteID_Word;
         SimulationDatabase.Initialize(folder);
+        // The SDK starts after the database on the same folder, as the app starts it (outside the
+        // test's synchronization context, as the app's store is opened before any page runs).
+        SmartDockSDK.Instance ??= new SmartDockSDK();
+        Task.Run(() => SmartDockSDK.Instance.Initialize(folder)).GetAwaiter().GetResult();
         return folder;
     });
+
+    private static readonly Lazy<Task> _broker = new(() => Task.Run(async () =>
+    {
+        _ = AppData;
+        // The broker's handlers post their store work to this context; the app sets it to its UI
+        // context from the Welcome page.
+        Server_Simple_Samples._mainThreadContext = new SynchronizationContext();
+        // SmartDockSDK.Server_IP keeps its default, 127.0.0.1, an address the generated
+        // certificate names, so the SDK's own client accepts the broker.
+        string pem = SimulationDatabase.MQTT_PemCert, key = SimulationDatabase.MQTT_PemPrivateKey;
+        await Server_Simple_Samples.Run_Minimal_Server(Certificate_Manager.ConvertPemToCertificates(pem, key, pem));
+        await SmartDockSDK.Instance.EnableMQTTAsync2(pem, key, pem);
+    }));
 
     private static readonly Lazy<WebAppHost> _server = new(() =>
     {
@@ -40,6 +60,19 @@ internal static class TestApp
     public static string AppData => _appData.Value;
 
     public static WebAppHost Server => _server.Value;
+
+    /// <summary>The SDK's site, in the app's one SDK.</summary>
+    public static Site Site
+    {
+        get
+        {
+            _ = AppData;
+            return SmartDockSDK.Instance.DockNaviSite!;
+        }
+    }
+
+    /// <summary>The MQTT broker (TLS, port 8883) and the SDK's own client on it, as the app starts them.</summary>
+    public static Task Broker => _broker.Value;
 
     /// <summary>
     /// The server certificate, made from the PEM text the database generated, as the app does.

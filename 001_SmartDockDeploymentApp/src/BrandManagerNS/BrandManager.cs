@@ -671,7 +671,7 @@ docking station management and control."",
             if (AppInfo.Current.Name == "TCONNECT") {
                 result = Color.FromArgb(UserInterfaceFunction.WelcomPageWording1.APP_Color);
             } else {
-                result = FWUpgradeViewModel.Get_Resources_Color("Greyscale500") ?? Color.FromArgb("#9E9E9E");
+                result = ViewModels.Device.DevicesViewModel.Get_Resources_Color("Greyscale500") ?? Color.FromArgb("#9E9E9E");
             }
             return result;
         }

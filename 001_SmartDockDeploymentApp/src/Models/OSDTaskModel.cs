@@ -37,7 +37,7 @@ namespace SmartDockDeploymentApp.Models
         public string ID { get => id; set => SetProperty(ref id, value); }
         public string TaskName { get => taskName; set => SetProperty(ref taskName, value); }
         
-        private TaskStatusEnum taskStatus = TaskStatusEnum.None;
+        private TaskStatusEnum taskStatus = TaskStatusEnum.Progress;
         public TaskStatusEnum TaskStatus 
         { 
             get => taskStatus; 
@@ -52,13 +52,13 @@ namespace SmartDockDeploymentApp.Models
             }
         }
         
-        [JsonIgnore] public string CardButtonText => TaskStatus == TaskStatusEnum.None ? "Manage" : "View Results";
+        [JsonIgnore] public string CardButtonText => TaskStatus == TaskStatusEnum.Progress ? "Manage" : "View Results";
 
         public string StatusTitleText 
         {
             get
             {
-                if (TaskStatus == TaskStatusEnum.None)
+                if (TaskStatus == TaskStatusEnum.Progress)
                 {
                     return CurrentTemplateType switch
                     {
@@ -68,7 +68,7 @@ namespace SmartDockDeploymentApp.Models
                         _ => "LIVE STATUS"
                     };
                 }
-                // Every status other than None, Progress included, shows final results.
+                // Every status other than Progress shows final results.
                 return "FINAL RESULTS";
             }
         }
@@ -463,9 +463,9 @@ namespace SmartDockDeploymentApp.Models
             
             RecalculateVoteCounts();
 
-            // The task is only auto-ended from None, never from Progress, and only when every
+            // The task is only auto-ended from Progress, and only when every
             // active dock has either responded or failed.
-            if (TaskStatus == TaskStatusEnum.None)
+            if (TaskStatus == TaskStatusEnum.Progress)
             {
                 // Docks still only Selected, or in any other state, are left out, so they never
                 // hold the task open. With no active docks the task does not end.

@@ -13,7 +13,6 @@ using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using static RestfulAPI_Server.Utils.Helpers;
 using static RestfulAPI_SimDatabase.SimulationDatabase;
 using static SmartDockDeploymentApp.Pages.Device.RebindNoticePopPage;
 namespace SmartDockDeploymentApp.Pages;

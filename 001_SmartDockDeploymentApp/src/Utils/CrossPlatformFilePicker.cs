@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Maui.Storage;
 using Microsoft.Maui.Controls;
-using Microsoft.UI.Xaml;
 using System.Runtime.InteropServices;
 
 namespace SmartDockDeploymentApp.Utils
@@ -33,7 +32,12 @@ namespace SmartDockDeploymentApp.Utils
             }
 
             // The title defaults to "Select File" when options are null.
+#if WINDOWS
             string path = InternalWin32.PickFile(filter, options?.PickerTitle ?? "Select File");
+#else
+            // No file dialog on this platform: answered as a cancel.
+            string? path = null;
+#endif
 
             if (!string.IsNullOrEmpty(path))
                 return new FileResult(path);
@@ -44,9 +48,14 @@ namespace SmartDockDeploymentApp.Utils
         public static async Task<string?> PickFolderAsync(string initialPath = "", System.Threading.CancellationToken cancellationToken = default)
         {
             // Simplified Folder Picker
+#if WINDOWS
             return InternalWin32.PickFolder("Select Folder");
+#else
+            return null;
+#endif
         }
 
+#if WINDOWS
         private static class InternalWin32
         {
             [DllImport("comdlg32.dll", CharSet = CharSet.Auto, SetLastError = true)]
@@ -189,5 +198,6 @@ namespace SmartDockDeploymentApp.Utils
                 return null;
             }
         }
+#endif
     }
 }

@@ -26,7 +26,7 @@ namespace SmartDockDeploymentApp.Utils
                 return false;
 
             // Allow when Unselected or Selected
-            return status == Dock_OSD_Status.Unselected || status == Dock_OSD_Status.Selected;
+            return status == Dock_OSD_Status.NotSelected || status == Dock_OSD_Status.Selected;
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)

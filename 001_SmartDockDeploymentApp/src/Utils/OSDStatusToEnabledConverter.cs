@@ -11,7 +11,7 @@ namespace SmartDockDeploymentApp.Utils
         {
             if (value is Dock_OSD_Status status)
             {
-                return (status == Dock_OSD_Status.Unselected ||
+                return (status == Dock_OSD_Status.NotSelected ||
                         status == Dock_OSD_Status.Selected);
             }
 

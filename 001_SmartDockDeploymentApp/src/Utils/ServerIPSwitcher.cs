@@ -91,7 +91,7 @@ namespace SmartDockDeploymentApp.Utils {
             } catch { }
 
             // Fingerprint re-measurement: external IP / DNS / RTT all change on switch.
-            await NetworkFingerprintManager.SampleCurrentAsync(interfaceID, iPAddress, reason: "Server IP switched");
+            await NetworkFingerprintManager.SampleCurrentAsync(interfaceID, iPAddress, trigger: "Server IP switched");
             // Runs after the fingerprint is re-sampled, so the stored status matches the new NIC.
             NetworkMonitor.RefreshLastStatus();
 

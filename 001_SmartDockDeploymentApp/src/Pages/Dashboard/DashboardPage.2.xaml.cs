@@ -1,4 +1,3 @@
-using SmartDockDeploymentApp.Pages.General.General_PopPage;
 using SmartDockDeploymentApp.ViewModels.Device;
 using CommunityToolkit.Maui.Views;
 using SkiaSharp.Views.Maui;

@@ -1,21 +1,9 @@
 using CommunityToolkit.Maui.Alerts;
-using Microsoft.UI;
 using Realms;
 using SkiaSharp;
 using SkiaSharp.Views.Maui;
 using SkiaSharp.Views.Maui.Controls;
-using SmartDockDeploymentApp.Data.Models.DB;
-using SmartDockDeploymentApp.Helper.DB.Crud;
-using SmartDockDeploymentApp.Helper.DB.Models;
-using SmartDockDeploymentApp.Helper.RegularExp;
-using SmartDockDeploymentApp.Helpers.SNMP;
-using SmartDockDeploymentApp.Helpers.WebService;
-using SmartDockDeploymentApp.Interfaces.Dialogs;
-using SmartDockDeploymentApp.Platforms.Windows;
-using SmartDockDeploymentApp.Services.UI;
 using SmartDockDeploymentApp.ViewModels.Device;
-using WClip = Windows.ApplicationModel.DataTransfer.Clipboard;
-using WDataPackage = Windows.ApplicationModel.DataTransfer.DataPackage;
 
 namespace SmartDockDeploymentApp.Pages.Dashboard
 {
@@ -191,6 +179,7 @@ namespace SmartDockDeploymentApp.Pages.Dashboard
         }
         private void DashboardPage_PropertyChanged_USBClass(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
+            canvasView_USBClass.InvalidateSurface();
         }
 
         private void DashboardPage_PropertyChanged_USBVendor(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -201,6 +190,7 @@ namespace SmartDockDeploymentApp.Pages.Dashboard
         }
         private void DashboardPage_PropertyChanged_USBVendorXClass(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
+            canvasView_USBVendorXClass.InvalidateSurface();
         }
 
         private void OnCanvasViewPaintSurface_PowerUseStatus(object sender, SKPaintSurfaceEventArgs e)

@@ -3,26 +3,15 @@ using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui;
-using SkiaSharp.QrCode.Models;
-using SmartDockShared.Entities;
 using SmartDockShared.Models;
-using SmartDockShared.REST;
-using SkiaSharp.QrCode;
-using SmartDockShared.Enums;
-using SmartDockMAUI;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Newtonsoft.Json;
 using SkiaSharp;
 using SkiaSharp.Views.Maui;
 using SkiaSharp.Views.Maui.Controls;
-using static SmartDockShared.Entities.GatewayModel;
 using static Microsoft.Maui.ApplicationModel.Permissions;
 using SmartDockDeploymentApp.Pages.Device;
-using SmartDockDeploymentApp.Pages.DeviceMSCGW;
-using SmartDockDeploymentApp.View;
-using SmartDockDeploymentApp.ViewModel;
-using SmartDockDeploymentApp.Pages.HomePage;
 
 namespace SmartDockDeploymentApp.Pages.Device
 {

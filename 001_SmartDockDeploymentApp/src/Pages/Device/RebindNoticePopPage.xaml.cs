@@ -1,7 +1,5 @@
 using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Views;
-using SmartDockDeploymentApp.PopPages;
-using SmartDockDeploymentApp.RealmClasses;
 using SmartDockDeploymentApp.ViewModels.Device;
 using System;
 

@@ -1,7 +1,7 @@
 namespace SmartDockDeploymentApp.Pages.Device;
 
 using CommunityToolkit.Maui.Views;
-using SmartDockDeploymentApp.Utils.UserInterfaceFunction;
+using static SmartDockDeploymentApp.Utils.UserInterfaceFunction;
 using System.Diagnostics.CodeAnalysis;
 
 [SuppressMessage("Maintainability", "CA1515:Consider making public types internal", Justification = "Maui预览器需要访问此类型")]

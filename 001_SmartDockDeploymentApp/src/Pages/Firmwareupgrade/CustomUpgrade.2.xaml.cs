@@ -10,6 +10,11 @@ namespace SmartDockDeploymentApp.Pages.Firmwareupgrade;
 
 public partial class CustomUpgrade : CommunityToolkit.Maui.Views.Popup
 {
+    // The named controls that InitializeComponent builds and Language_Initial relabels.
+    private Label lab_CustomUpgradeTitle, lab_CustomUpgradeModel, lab_CustomUpgradeSelectFWVer, lab_CustomUpgradeSilent;
+    private Label lab_CustomUpgradeName, lab_CustomUpgradeModel2, lab_CustomUpgradeOrigVer, lab_CustomUpgradeStatus;
+    private Entry PageSwitcher;
+    private Button lab_CustomUpgradeUpgrade, lab_CustomUpgradeCancel;
 
     /// <summary>
     /// Every field listed in MemberNotNull must be assigned in this method, or nullable analysis
@@ -235,7 +240,7 @@ public partial class CustomUpgrade : CommunityToolkit.Maui.Views.Popup
 		header.Add(lab_CustomUpgradeStatus, 4, 0);
 
 		dockList.Header = header;
-		dockList.ItemTemplate = new DataTemplate(LoadDockItemTemplate);
+		dockList.ItemTemplate = CreateDeviceItemTemplate();
 		listGrid.Add(dockList);
 		root.Add(listGrid, 0, 3);
 

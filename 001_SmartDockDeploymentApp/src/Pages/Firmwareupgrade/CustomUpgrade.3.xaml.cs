@@ -1,12 +1,5 @@
-using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Maui.Views;
-using CustomControls;
-using ModelLib;
-using ModelLib.Model;
-using SmartDockDeploymentApp.Extensions;
-using SmartDockDeploymentApp.Helpers;
-using SmartDockDeploymentApp.Messages;
 using SmartDockShared;
 
 namespace SmartDockDeploymentApp.Pages.Firmwareupgrade;

@@ -1,22 +1,12 @@
 using CommunityToolkit.Maui.Core;
-using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Maui.Views;
-using FFImageLoading.Extensions;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Realms;
-using SmartDockDeploymentApp.Configuration;
-using SmartDockDeploymentApp.Data;
 using SmartDockDeploymentApp.Models;
 using SmartDockDeploymentApp.Pages.Device;
-using SmartDockDeploymentApp.Pages.MqttService.Payloads;
-using SmartDockDeploymentApp.Services.CommandService;
-using SmartDockDeploymentApp.Services.HelperServices;
-using SmartDockDeploymentApp.Services.HelperServices.Models;
-using SmartDockDeploymentApp.Services.MqttService.Enums;
 using SmartDockDeploymentApp.ViewModels;
-using SmartDockDeploymentApp.ViewModels.HelperClasses;
 
 namespace SmartDockDeploymentApp.Pages.Firmwareupgrade;
 

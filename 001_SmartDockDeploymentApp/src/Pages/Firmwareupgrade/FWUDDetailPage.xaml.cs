@@ -5,7 +5,6 @@ using SmartDockDeploymentApp.ViewModels;
 using SmartDockDeploymentApp.ViewModels.Firmwareupgrade;
 using Microsoft.Maui.Graphics;
 using System.Linq;
-using SmartDockDeploymentApp.ViewModels.MA_Class;
 using Microsoft.Maui.Storage;
 
 

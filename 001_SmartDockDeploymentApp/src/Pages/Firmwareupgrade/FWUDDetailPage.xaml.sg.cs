@@ -7,6 +7,12 @@ namespace SmartDockDeploymentApp.Pages.Firmwareupgrade
 {
 	public partial class FWUDDetailPage : global::CommunityToolkit.Maui.Views.Popup
 	{
+		// The named controls that InitializeComponent builds and Language_Initial relabels.
+		private Label lab_MessageLabel, lab_FWProgress, lab_Downloading, lab_Upgrading, lab_FWTotalDevices, lab_FWDeviceName;
+		private Label lab_FWModel, lab_FWUpgradeVersion, lab_FWStatus, lab_FWProgress2;
+		private ImageButton image1;
+		private Entry PageSwitcher;
+
 		/// <summary>
 		/// Builds the popup in code; every field named in a MemberNotNull attribute must be
 		/// assigned before returning. PageSwitcher's TextChanged handler is attached before its
@@ -259,14 +265,7 @@ namespace SmartDockDeploymentApp.Pages.Firmwareupgrade
 
 			deviceList.Header = headerGrid;
 
-			var rowTemplate = new DataTemplate();
-			var rowTemplateLoader = new wf
-			{
-				parentValues = new object[] { rowTemplate, deviceList, listGrid, rootGrid, frame, this },
-				root = this
-			};
-			rowTemplate.LoadTemplate = rowTemplateLoader.LoadDataTemplate;
-			deviceList.ItemTemplate = rowTemplate;
+			deviceList.ItemTemplate = CreateUpgradeRowTemplate();
 			listGrid.Children.Add(deviceList);
 			rootGrid.Children.Add(listGrid);
 

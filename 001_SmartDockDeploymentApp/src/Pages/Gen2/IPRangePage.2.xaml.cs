@@ -39,12 +39,11 @@ public partial class IPRangePage : ContentPage
     /// </summary>
     private IPRangeViewModel _viewModel => BindingContext as IPRangeViewModel;
 
-    public IPRangePage(IPRangeViewModel viewModel)
+    public IPRangePage(IPRangeViewModel viewModel) : this()
     {
-        // This must run before the injected view model is assigned. It sets its own
+        // this() must run before the injected view model is assigned. It sets its own
         // IPRangeViewModel as BindingContext, so assigning afterwards makes every binding resolve
         // against the injected instance.
-        InitializeComponent();
         BindingContext = viewModel;
     }
 
@@ -215,7 +214,7 @@ public partial class IPRangePage : ContentPage
         AddTapCommand(multicastLabel, "LabelMulticastSelectCommand");
         multicastGrid.Add(multicastLabel);
         multicastGrid.Add(CreateLabel(2, "Max Devices:", new Thickness(10, 0, 5, 0), Colors.Black));
-        Ety_IPv6MulticastLimit = CreateEntry(3, "iPv6MulticastLimit", "254", 60);
+        Ety_IPv6MulticastLimit = CreateEntry(3, "IPv6MulticastLimit", "254", 60);
         Ety_IPv6MulticastLimit.TextChanged += OnIPv6MulticastLimitTextChanged;
         multicastGrid.Add(Ety_IPv6MulticastLimit);
         rangeLayout.Add(multicastGrid);
@@ -242,7 +241,7 @@ public partial class IPRangePage : ContentPage
         ipv6StartGrid.Add(Ety_IPv6StartAddress);
 
         ipv6StartGrid.Add(CreateLabel(3, "Qty:", new Thickness(10, 0, 5, 0), null));
-        Ety_IPv6ScanQty = CreateEntry(4, "iPv6ScanQuantity", "254", 60);
+        Ety_IPv6ScanQty = CreateEntry(4, "IPv6ScanQuantity", "254", 60);
         Ety_IPv6ScanQty.TextChanged += OnIPv6ScanQtyTextChanged;
         ipv6StartGrid.Add(Ety_IPv6ScanQty);
 
@@ -340,7 +339,8 @@ public partial class IPRangePage : ContentPage
             SelectionMode = SelectionMode.Single
         };
         customIPsView.SetBinding(ItemsView.ItemsSourceProperty, "CustomIPs");
-        customIPsView.SetBinding(SelectableItemsView.SelectedItemProperty, "SelectCustomIP");
+        customIPsView.SetBinding(SelectableItemsView.SelectedItemProperty, "selectCustomIP");
+        customIPsView.ItemTemplate = CreateIPItemTemplate();
         customIPsLayout.Add(customIPsView);
         customIPsScroll.Content = customIPsLayout;
         contentGrid.Add(customIPsScroll);

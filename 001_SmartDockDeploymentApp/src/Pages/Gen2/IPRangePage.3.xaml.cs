@@ -1,6 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using SmartDockDeploymentApp.Model;
-using SmartDockDeploymentApp.Model.Gen2;
 using SmartDockDeploymentApp.Utils;
 using SmartDockDeploymentApp.ViewModels;
 using SmartDockDeploymentApp.ViewModels.Gen2;
@@ -9,11 +7,6 @@ namespace SmartDockDeploymentApp.Pages.Gen2;
 
 public partial class IPRangePage : ContentPage
 {
-    public IPRangePage()
-    {
-        InitializeComponent();
-    }
-
     private DataTemplate CreateIPItemTemplate()
     {
         // The factory runs once per row, so each row gets its own grid, label and button.

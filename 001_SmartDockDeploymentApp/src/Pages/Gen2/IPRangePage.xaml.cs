@@ -25,7 +25,7 @@ public partial class IPRangePage : ContentPage
 
         MessagingCenter.Subscribe<IPRangeViewModel>(this, "NavigateToAutoScanningPage", async (sender) =>
         {
-            await NavigateWithRecovery.NavigateWithRecoveryAsync("//AutoScanningPage", nameof(Gen2.AutoScanningPage));
+            await NavigateWithRecovery.NavigateWithRecoveryAsync("//AutoScanningPage", nameof(AutoScanningPage));
         });
     }
 
@@ -77,7 +77,7 @@ public partial class IPRangePage : ContentPage
             Ety_IPv6ScanQty.Text = "254";
             
             // 初始化IPv6局域网扫描范围为254
-            Ety_IPv6MulticastLimit.Text = viewModel.iPv6MulticastLimit ?? "254";
+            Ety_IPv6MulticastLimit.Text = viewModel.IPv6MulticastLimit ?? "254";
         }
     }
 
@@ -343,7 +343,7 @@ public partial class IPRangePage : ContentPage
             }
 
             // 更新ViewModel中的数量属性，供其他模式共享
-            viewModel.iPv6ScanQuantity = entry.Text ?? "1";
+            viewModel.IPv6ScanQuantity = entry.Text ?? "1";
         }
         catch
         {
@@ -389,7 +389,7 @@ public partial class IPRangePage : ContentPage
             }
 
             // 更新ViewModel中的存储范围，供其他模式共享
-            viewModel.iPv6MulticastLimit = entry.Text ?? "254";
+            viewModel.IPv6MulticastLimit = entry.Text ?? "254";
         }
         catch
         {

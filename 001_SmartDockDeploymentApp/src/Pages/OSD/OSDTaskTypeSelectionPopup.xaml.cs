@@ -1,5 +1,4 @@
 using SmartDockDeploymentApp.Models;
-using SmartDockDeploymentApp.Helpers;
 using Microsoft.Maui.Controls;
 
 namespace SmartDockDeploymentApp.Pages.OSD;

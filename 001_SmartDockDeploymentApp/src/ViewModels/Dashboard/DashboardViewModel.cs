@@ -1,10 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SmartDockDeploymentApp.Models.Dashboard;  
-using SmartDockDeploymentApp.ViewModels.FWUpgrade;
-using SmartDockDeploymentApp.Views.Gen2;
-using SmartDockDeploymentApp.Views.Gen2.ContentViews;
-using SmartDockDeploymentApp.Views.Gen2.Operate;
 using SmartDockDeploymentApp.Utils;
 
 namespace SmartDockDeploymentApp.ViewModels.Dashboard

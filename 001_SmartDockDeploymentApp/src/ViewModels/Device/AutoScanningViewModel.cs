@@ -6,9 +6,7 @@ using MQTTnet.Samples.Server;
 using SmartDockDeploymentApp.BrandManagerNS;
 using SmartDockDeploymentApp.Pages;
 using RestfulAPI_SimDatabase;
-using SmartDocknamespace;
 using SmartDockDeploymentApp.Utils;
-using SmartDockDeploymentApp.Utils.MQTT;
 using Microsoft.Maui.Graphics;
 using SmartDockShared;
 using SmartDockShared.Models;
@@ -44,7 +42,7 @@ public partial class AutoScanningViewModel : AuthorizedBaseViewModel
     [ObservableProperty]
     private AddDeviceStage stage;
     [ObservableProperty]
-    Location selectedOffice;
+    SmartDockShared.Models.Location selectedOffice;
     [ObservableProperty]
     Group selectedDepartment;
     [ObservableProperty]
@@ -395,7 +393,7 @@ public partial class AutoScanningViewModel : AuthorizedBaseViewModel
             // ------ End here to simulate device progress ------
 
             await Server_Simple_Samples.LockMQTTInterceptingAsync(); // Lock MQTT Intercepting
-            var result = await SmartDockSDK.Instance.DockNaviSite.StartAddDevicesAsync(SmartDockSDK.Discovereds, deviceSelected_Ckb, PinCheck.PinCheck1.PinCode, addingCancellation.Token, num =>
+            (Dock[] sucessList, Dictionary<Guid, Exception> errorList) result = await SmartDockSDK.Instance.DockNaviSite.StartAddDevicesAsync(SmartDockSDK.Discovereds, deviceSelected_Ckb, PinCheck.PinCheck1.PinCode, addingCancellation.Token, num =>
             {
                 progressNum = num;
                 if (SmartDockSDK.Discovereds.Length == 0)

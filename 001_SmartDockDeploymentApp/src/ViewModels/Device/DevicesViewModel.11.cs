@@ -17,11 +17,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
         [ObservableProperty]
         bool isBatchBtn2Visible;
 
-        [ObservableProperty]
-        bool isErrorLogBtn1Visible;
 
-        [ObservableProperty]
-        bool isErrorLogBtn2Visible;
 
         [ObservableProperty]
         bool isExportBtn1Visible;

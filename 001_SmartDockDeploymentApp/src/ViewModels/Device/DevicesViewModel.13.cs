@@ -1,7 +1,7 @@
 using System.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using System.Net;
 using SmartDockDeploymentApp.Models;
-using SmartDockDeploymentApp.Views.Device;
 using SmartDockDeploymentApp.BrandManagerNS;
 using SmartDockShared;
 using SmartDockShared.Models;
@@ -9,20 +9,22 @@ using SmartDockShared.Snmp;
 #if WINDOWS
 using WindowMonitorNS;
 #endif
-using MQTTnet.Client;
-using SmartDockDeploymentApp.Utils.Cloud_API;
-using SmartDockDeploymentApp.Utils.PinCheck;
+using static SmartDockDeploymentApp.Utils.PinCheck;
 using Microsoft.Maui.Storage;
-using SmartDockDeploymentApp.Utils.QRCode;
 using RestfulAPI_SimDatabase;
 using System.Threading.Tasks;
 using System.Timers;
 
 namespace SmartDockDeploymentApp.ViewModels.Device;
 
-[INotifyPropertyChanged]
 public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributable
 {
+    // The one-shot timer armed by StartAutoRebind: run the rebind on the main thread (it shows alerts).
+    private async void AutoRebindProccess_Elapsed(object sender, ElapsedEventArgs e)
+    {
+        await MainThread.InvokeOnMainThreadAsync(AutoReBind);
+    }
+
     [RelayCommand]
     async Task AutoReBind()
     {
@@ -302,7 +304,7 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
             isAutoRebinding = false;
             IsConnectWaiting = false;
             IsRebinding = false;
-            AutoRebindProccess.Enabled = false;
+            AutoRebindProccess?.Enabled = false;
             AutoRebindCount = 0;
             // Notify close prompt box page event
             RebindNoticeClosePageEvent?.Invoke(this, EventArgs.Empty);

@@ -19,6 +19,8 @@ namespace SmartDockDeploymentApp.ViewModels.Device
         {
             try
             {
+                // boxObject carries the (dockID, clienIP) pair of the dockconfs request.
+                var (dockID, clienIP) = ((string, string))boxObject;
                 var device = Devices.Where(dock_Ream => dock_Ream.Id == dockID).FirstOrDefault();
                 if (device is not null)
                 {

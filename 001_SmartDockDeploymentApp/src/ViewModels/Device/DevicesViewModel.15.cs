@@ -209,6 +209,11 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
                 }
                 catch { }
             }
+            else
+            {
+                // Another deletion is running: give back the lock taken above.
+                await MQTTnet.Samples.Server.Server_Simple_Samples.UnLockMQTTInterceptingAsync();
+            }
         }
         catch (Exception)
         {

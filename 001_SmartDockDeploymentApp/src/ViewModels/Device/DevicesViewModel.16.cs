@@ -5,10 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 
 using SmartDockShared.Models;
-using SmartDockDeploymentApp.Messages;
-using SmartDockShared.SNMP;
 
-using SmartDockShared.Messages;
 
 using SmartDockShared;
 using System.Net;
@@ -17,21 +14,17 @@ using CommunityToolkit.Mvvm.Input;
 using SmartDockShared.Models;
 
 using Microsoft.Maui.ApplicationModel.Communication;
-using SmartDockDeploymentApp.Views.Device;
 using SmartDockDeploymentApp.Utils;
-using SmartDockDeploymentApp.Messages;
 using System;
 using System.Net.NetworkInformation;
 using SmartDockShared.Models;
 using System.Security.Cryptography;
 using System.IO;
 using SmartDockDeploymentApp.Utils;
-using static IDevice.SNMP_Device;
 
 
 using Device = SmartDockShared.Models.Dock;
 using Microsoft.Maui.Controls.Xaml;
-using SmartDockDeploymentApp.Messages.Device;
 using SmartDockShared.Models;
 
 namespace SmartDockDeploymentApp.ViewModels.Device
@@ -115,7 +108,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
              
 
                     string folderResultPath = "";
-                    await MainThread.InvokeOnMainThreadAsync(async () => { folderResultPath = await AppCompatUtil.SelectFolder(); });
+                    await MainThread.InvokeOnMainThreadAsync(async () => { folderResultPath = await CrossPlatformFilePicker.PickFolderAsync(); });
 
 
                     if (string.IsNullOrWhiteSpace(folderResultPath))

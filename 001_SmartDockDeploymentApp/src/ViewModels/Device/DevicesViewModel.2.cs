@@ -1,25 +1,15 @@
-using SmartDockDeploymentApp.Data.Devices;
-using SmartDockDeploymentApp.Data.System;
-using SmartDockDeploymentApp.Helpers;
 using SmartDockDeploymentApp.Utils;
 using SmartDockDeploymentApp.ViewModels.Firmwareupgrade;
-using SmartDockDeploymentApp.ViewModels.Systems;
-using SmartDockDeploymentApp.Views.Firmwareupgrade;
-using SmartDockDeploymentApp.Views.System;
-using SmartDockDeploymentApp.Views.Utility;
-using SmartDockDeploymentApp.Views.Common;
 using SmartDockDeploymentApp.BrandManagerNS;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
-using Platform;
 using RestfulAPI_Server;
 using RestfulAPI_Server.Web;
 using RestfulAPI_Server.Web.Services;
 using SmartDockShared;
 using SmartDockShared.Http.Request;
 using SmartDockShared.Models;
-using SmartDockDeploymentApp.ViewModels.Fileexplorer;
 using DockApp.Utils;
 using System.Collections;
 using System.Collections.ObjectModel;
@@ -34,7 +24,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
         /// lower-case property names are the shape the list is handed out in, and isDockOffline is
         /// the text "True" or "False".
         /// </summary>
-        private IList ConnectedDocksController_OnGebradaVikedDocks()
+        private IList ConnectedDocksController_OnGetConnectedDocks()
         {
             return MainThread.InvokeOnMainThreadAsync<IList>(() =>
             {
@@ -565,7 +555,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
             if (DevicesViewModel.BindProccessDone == true)
             {
                 DevicesViewModel.BindProccessDone = false;
-                StartWaibradaVikAfterBind();
+                StartWaitConnectAfterBind();
             }
 
             RefreshPageSwitcher(this.PageValueOfDevices);
@@ -686,7 +676,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
         }
 
         // ---- Helpers: start/update the wait-connect proccess ----
-        private void StartWaibradaVikAfterBind()
+        private void StartWaitConnectAfterBind()
         {
             try
             {
@@ -705,7 +695,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                 IsRebinding = false;
 
                 this.AutoRebindCount = 20;
-                AutoRebindCountString = waibradaVikInString + (20).ToString() + "s.";
+                AutoRebindCountString = waitConnectInString + (20).ToString() + "s.";
 
                 // Device progress is shown only when bound UUIDs are known; the countdown runs
                 // either way.
@@ -717,13 +707,13 @@ namespace SmartDockDeploymentApp.ViewModels.Device
 
                 // The one-shot timer is created once and reused; enabling it starts a single wait
                 // loop 500 ms later.
-                if (WaibradaVikProccess == null)
+                if (WaitConnectProccess == null)
                 {
-                    WaibradaVikProccess = new System.Timers.Timer(500);
-                    WaibradaVikProccess.Elapsed += WaibradaVikProccess_Elapsed;
-                    WaibradaVikProccess.AutoReset = false;
+                    WaitConnectProccess = new System.Timers.Timer(500);
+                    WaitConnectProccess.Elapsed += WaitConnectProccess_Elapsed;
+                    WaitConnectProccess.AutoReset = false;
                 }
-                WaibradaVikProccess.Enabled = true;
+                WaitConnectProccess.Enabled = true;
             }
             catch
             {
@@ -738,7 +728,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
         /// MQTTStatus false, when AllDeviceConnected holds, when the countdown goes below zero,
         /// after 180 s, or when stopServerChangeProces is set.
         /// </summary>
-        private async void WaibradaVikProccess_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        private async void WaitConnectProccess_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             await MainThread.InvokeOnMainThreadAsync(async () =>
             {
@@ -779,7 +769,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                         // s past it, (int)(-0.4) is 0 and the loop keeps waiting.
                         this.AutoRebindCount = (int)(deadline - DateTime.Now).TotalSeconds;
 
-                        AutoRebindCountString = waibradaVikInString + AutoRebindCount + "s.";
+                        AutoRebindCountString = waitConnectInString + AutoRebindCount + "s.";
 
                         if (AutoRebindCount < 0)
                         {
@@ -804,9 +794,9 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                     IsConnectWaiting = false;
                     IsRebinding = false;
                     AutoRebindCount = 0;
-                    if (WaibradaVikProccess != null)
+                    if (WaitConnectProccess != null)
                     {
-                        WaibradaVikProccess.Enabled = false;
+                        WaitConnectProccess.Enabled = false;
                     }
                     if (RebindNoticeClosePageEvent != null)
                     {

@@ -9,8 +9,6 @@ using System.Linq;
 using System.ComponentModel.DataAnnotations;
 using System.Threading.Tasks;
 using SmartDockShared;
-using SmartDockShared.API.Models;
-using CommunityToolkit.Maui.Core.Extensions;
 using SmartDockShared.Models;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
@@ -42,8 +40,6 @@ namespace SmartDockDeploymentApp.ViewModels.Device;
 public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributable
 {
 
-    System.Timers.Timer NetDiagWatchdog;
-    bool isNetDiagRunning = false;
 
     private async void NetDiagWatchdog_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
     {
@@ -416,6 +412,12 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
         rebindNoDockString = App.LocManager["ServerIPAutoChangePage_RebindNoDock"];
         rebindBusyDockString = App.LocManager["ServerIPAutoChangePage_RebindBusyDock"];
         allDevicesConnectedString = App.LocManager["ServerIPAutoChangePage_AllConnected"];
+        selectedLogInfoAlertString = App.LocManager["DevicePage_SelectedLogInfoAlert"];
+        waitingLogInfo = App.LocManager["DevicePage_WaitingLogInfo"];
+        debugPlusCommitString = App.LocManager["DevicePage_DebugPlusCommit"];
+        debugPlusCommitMessageString = App.LocManager["DevicePage_DebugPlusCommitMessage"];
+        serverChangedString = App.LocManager["DevicePage_ServerChanged"];
+        serverChangedTo = App.LocManager["DevicePage_ServerChangedTo"];
 
         BtnBindDevice = bindDeviceString;
            

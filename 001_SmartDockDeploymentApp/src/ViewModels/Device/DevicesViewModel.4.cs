@@ -23,7 +23,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
         /// <summary>
         /// Clears the device connect progress and sets the number of devices that are expected to restart.
         /// </summary>
-        private void ResetDeviceConnectProgress(IEnumerable<string> scope, int total, bool prefillOnline)
+        private void ResetDeviceConnectProgress(IEnumerable<string> scope, int total, bool prefillOnline = false)
         {
             lock (deviceConnectProgress)
             {
@@ -353,7 +353,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                 {
                     foreach (SmartDockDeploymentApp.Models.OSDTaskModel _task in App.OSDViewModel1.TaskList)
                     {
-                        if (_task.TaskStatus == OSDTaskStatus.IN_PROGRESS)
+                        if (_task.TaskStatus == SmartDockDeploymentApp.Models.TaskStatusEnum.Progress)
                             return true;
                     }
                 }

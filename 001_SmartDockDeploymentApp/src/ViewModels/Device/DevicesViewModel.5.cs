@@ -6,23 +6,15 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Media;
-using MQTTnet.Samples.Helpers;
 using MQTTnet.Samples.Server;
 using RestfulAPI_Server.Web;
-using RestfulAPI_Server.Web.Interface;
 using RestfulAPI_Server.Web.Services;
 using SmartDockDeploymentApp.Pages;
-using SmartDockDeploymentApp.Pages.Defaults;
 using SmartDockDeploymentApp.Pages.Device;
 using SmartDockDeploymentApp.Utils;
 using SmartDockShared;
 using SmartDockShared.Models;
-using SmartDockShared.Models.Restful_API;
 using SmartDockShared.Snmp;
-using SmartDockShared.Thread_Manager;
-using SmartDockShared.WebSocket;
-using SmartDockShared.Welnovel_XDP;
-using SmartDock_Database;
 using System;
 using System.Buffers;
 using System.Buffers.Text;
@@ -48,39 +40,6 @@ using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Input;
 using System.Xml.Serialization;
-using static ZallaTia.Models.Carry_restful_info;
-using static ZallaTia.Models.Customer_restful_info;
-using static ZallaTia.Models.DI_restful_info;
-using static ZallaTia.Models.DO_restful_info;
-using static ZallaTia.Models.Dock_identifys_info;
-using static ZallaTia.Models.Dock_Info;
-using static ZallaTia.Models.Dock_restful_info;
-using static ZallaTia.Models.Extension_restful_info;
-using static ZallaTia.Models.External_restful_info;
-using static ZallaTia.Models.Firmware_restful_info;
-using static ZallaTia.Models.Information_restful_info;
-using static ZallaTia.Models.Keyboard_restful_info;
-using static ZallaTia.Models.LCD_restful_info;
-using static ZallaTia.Models.Mouse_restful_info;
-using static ZallaTia.Models.Monitor_restful_info;
-using static ZallaTia.Models.Mute_restful_info;
-using static ZallaTia.Models.Package_restful_info;
-using static ZallaTia.Models.P2P_restful_info;
-using static ZallaTia.Models.Policy_restful_info;
-using static ZallaTia.Models.Position_restful_info;
-using static ZallaTia.Models.Power_restful_info;
-using static ZallaTia.Models.Site_restful_info;
-using static ZallaTia.Models.Unitprice_restful_info;
-using static ZallaTia.Models.USB_restful_info;
-using static ZallaTia.Models.Volume_restful_info;
-using static ZallaTia.Models.Voltage_restful_info;
-using static ZallaTia.Models.Warehouse_restful_info;
-using static ZallaTia.Models.WOL_restful_info;
-using static ZallaTia.Models.WS_restful_info;
-using static SmartDock_Database.SmartDockDatabase;
-using static SmartDockDeploymentApp.Utils.MqttHelper;
-using static SmartDockDeploymentApp.Utils.SmartDockSDK_UI;
-using static SmartDockDeploymentApp.Utils.Units;
 
 namespace SmartDockDeploymentApp.ViewModels.Device
 {
@@ -295,7 +254,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
             return SnmpManager.IsServerIpInUrl(discoveredDevice.Variable.ServerUrl, oldServerIPAddress);
         }
 
-        private void StartAutoRebind(bool skipConfirm, bool showResult, string oldServerIP)
+        private void StartAutoRebind(bool userConfirmed = false, bool isIPChanged = false, string oldServerIPString = null)
         {
             if (isAutoRebinding)
             {
@@ -310,9 +269,9 @@ namespace SmartDockDeploymentApp.ViewModels.Device
 
             // These values are stored before isAutoRebinding is set and before the timer is
             // enabled, so the tick always sees this run's settings.
-            autoRebindSkipConfirm = skipConfirm;
-            autoRebindShowResult = showResult;
-            autoRebindOldServerIP = oldServerIP;
+            autoRebindSkipConfirm = userConfirmed;
+            autoRebindShowResult = isIPChanged;
+            autoRebindOldServerIP = oldServerIPString;
             stopServerChangeProces = false;
             LastApiRequestTime = DateTime.Now;
             isAutoRebinding = true;
@@ -327,11 +286,11 @@ namespace SmartDockDeploymentApp.ViewModels.Device
             // from the beginning.
             if (!topProgressBusy)
             {
-                StartTopProgress(TopProgressPhase.WaibradaVik, topProgressWaitWord);
+                StartTopProgress(TopProgressPhase.WaitConnect, topProgressWaitWord);
             }
             else
             {
-                SetTopProgressPhase(TopProgressPhase.WaibradaVik);
+                SetTopProgressPhase(TopProgressPhase.WaitConnect);
             }
 
             if (AutoRebindProccess == null)
@@ -596,6 +555,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
         private void DockconfsController_RestDockconfsEventHandler1(string dockID, string clienIP)
         {
             TouchApiRequestTime();
+            SystemTimerEventAsync((dockID, clienIP));
 
             if (showConnectStatus)
             {
@@ -613,7 +573,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                     {
                         try
                         {
-                            var loadingPage = _serviceProvider.GetService<LoadingPage>();
+                            var loadingPage = IPlatformApplication.Current.Services.GetService<LoadingPage>();
                             if (loadingPage?.ViewModel != null)
                             {
                                 // Strips the prefix from the page name, for example
@@ -732,7 +692,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                 Pages.Defaults.TestdevicePopUp.testdevicePopUp_show = false;
                 #endregion
 
-                ShowPopupDeleteDevice();
+                await OnDeleteDevicesAsync(this, EventArgs.Empty);
             }
             catch
             {
@@ -747,9 +707,9 @@ namespace SmartDockDeploymentApp.ViewModels.Device
         [RelayCommand]
         private async Task DeleteDevice2Async()
         {
-            IsDelete2Btn1Visible = false;
-            IsDelete2Btn2Visible = true;
-            var message = this.DockCount == 0 ? no_device : string.Format(selected_Devices, this.DockCount);
+            IsDeleteBtn1Visible = false;
+            IsDeleteBtn2Visible = true;
+            var message = this.DockCount == 0 ? selectOneDeviceString : string.Format(deleteDeviceNoticeString, this.DockCount);
             //指定出口螢幕，並確保顯示（前景）
             var _window = App.Current?.Windows[0];
             Page _mainpage = null;
@@ -760,24 +720,23 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                 _window.Activated += async (s, e) =>
                 {
                     _mainpage = _mainpage ??= _window.Page;
-                    var answer = await _mainpage.DisplayAlert(BatchControlConnectString, message, yesString, noString);
+                    var answer = await _mainpage.DisplayAlert(noticeString, message, oKString, cancelString);
                     if (answer)
                     {
                         // This is the same collection instance, not a copy. Removals raise change
                         // notifications on the live list.
-                        ObservableCollection<Dock> tempDockNaviSite = SmartDockSDK.Instance.DockNaviSite.Docks;
+                        IList<Dock> tempDockNaviSite = SmartDockSDK.Instance.DockNaviSite.Docks;
                         // Walks from the end, so RemoveAt does not shift the items still to be
                         // visited.
                         for (int i = tempDockNaviSite.Count - 1; i >= 0; i--)
                         {
                             if (tempDockNaviSite[i].BeSelectedToDelete == true) tempDockNaviSite.RemoveAt(i);
                         }
-                        SmartDockSDK.Instance.DockNaviSite.Docks = tempDockNaviSite;
                         //離開時必需呼叫，非只最後一個device，以免 MQTT 執行時主執行緒會反映有異動
-                        SmartDockSDK.Instance.DockNaviSite.RestDockconfsOnChangedSrc();
+                        SmartDockSDK.Instance.DockNaviSite.Check_Restful_and_Realm_Data_Correct();
                     }
-                    IsDelete2Btn1Visible = true;
-                    IsDelete2Btn2Visible = false;
+                    IsDeleteBtn1Visible = true;
+                    IsDeleteBtn2Visible = false;
                 };
             }
         }
@@ -982,7 +941,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
             var deviceCount = allDevices.Count();
             if (deviceCount <= 0)
             {
-                await Shell.Current.CurrentPage.DisplayAlert(warningString, no_device, oKString);
+                await Shell.Current.CurrentPage.DisplayAlert(warningString, selectOneDeviceString, oKString);
                 IsErrorLogBtn1Visible = true;
                 IsErrorLogBtn2Visible = false;
                 return;
@@ -996,13 +955,13 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                 _window.Activated += async (s, e) =>
                 {
                     _mainpage = _mainpage ??= _window.Page;
-                    bool _answer = await _mainpage.DisplayAlert(confirmString, selectedLogInfoAlertString, yesString, delayString);
+                    bool _answer = await _mainpage.DisplayAlert(noticeString, selectedLogInfoAlertString, oKString, cancelString);
                     if (_answer)
                     {
                         Waitingview = true;
-                        WaitingLogInfo = "";
+                        DeviceProgressText = "";
 
-                        bool debugPlus = await _mainpage.DisplayAlert(debugPlusCommitString, debugPlusCommitMessageString, yesString, noString);
+                        bool debugPlus = await _mainpage.DisplayAlert(debugPlusCommitString, debugPlusCommitMessageString, oKString, cancelString);
 
                         // Process all selected devices
                         if (allDevices != null)
@@ -1046,7 +1005,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                                 // Invoke to create file process with log information
                                 if (dock.BeSelectedToLog == true)
                                 {
-                                    WaitingLogInfo = waitingLogInfo + dock.Name;
+                                    DeviceProgressText = waitingLogInfo + dock.Name;
                                     if (dock.InUse == true)
                                     {
                                         // Only docks that are in use are counted and fetched.
@@ -1059,7 +1018,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                             }
                             // zipPath holds only the last path returned. If no selected dock was
                             // in use, it is empty.
-                            await _mainpage.DisplayAlert(downloadCompleteString, logSavedPrefixString + zipPath, oKString);
+                            await _mainpage.DisplayAlert(successfulString, exportSuccessMessageString + zipPath, oKString);
                         }
                     }
                     IsErrorLogBtn1Visible = true;

@@ -8,10 +8,8 @@ using Microsoft.Maui.Graphics;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SmartDockShared;
-using SmartDockDeploymentApp.Utilities;
 using Color = Microsoft.Maui.Graphics.Color;
 using System.Diagnostics.CodeAnalysis;
-using static SmartDockDeploymentApp.Transport;
 using System.Diagnostics.Tracing;
 
 namespace SmartDockDeploymentApp.ViewModels.Device
@@ -74,11 +72,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
         [ObservableProperty]
         private string? autoRebindCountString;
 
-        [ObservableProperty]
-        private string? deviceProgressText;
 
-        [ObservableProperty]
-        private string? logProgressText;
 
         [ObservableProperty]
         private string img_InterfaceStatus;

@@ -1,24 +1,15 @@
-using CommunityToolkit.Maui.Behaviors;
 using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DockApp.Utils;
-using FFImageLoading.Maui;
 using Microsoft.Maui.Controls.PlatformConfiguration;
 using Microsoft.Maui.Networking;
 using Newtonsoft.Json;
 using Realms;
-using SharedProject_WCF;
-using SmartDockDeploymentApp.Core.Services;
 using SmartDockDeploymentApp.Pages;
 using SmartDockDeploymentApp.Pages.Device;
-using SmartDockDeploymentApp.Services;
-using SmartDockDeploymentApp.Services.Updates;
 using SmartDockDeploymentApp.ViewModels.Firmwareupgrade;
-using SmartDockShared.Api;
-using SmartDockShared.Data;
 using SmartDockShared.Models;
-using SmartDockShared.Models.Licenses;
 using SmartDockShared.Utils;
 using static System.Net.Mime.MediaTypeNames;
 using static System.Runtime.InteropServices.JavaScript.JSType;
@@ -33,7 +24,7 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
     /// </summary>
     IDisposable devicesNotifyToken;
     [ObservableProperty]
-    Location selectedOffice;
+    SmartDockShared.Models.Location selectedOffice;
 
     [ObservableProperty]
     Group selectedDepartment;
@@ -45,8 +36,6 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsDeviceListNotRefreshing))]
     bool isDeviceListRefreshing;
-
-
 
     /// <summary>
     /// IsDevicesEmpty depends on this count and is raised with it, so an empty-list view follows
@@ -66,15 +55,9 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
     bool queryStringEnabled;
 
     [ObservableProperty]
-    string queryString;
-
-
-
-    [ObservableProperty]
     string serverIP;
     [ObservableProperty]
     bool iPCorrect;
-
 
     [ObservableProperty]
     public bool? pageButtonVisble;
@@ -117,53 +100,11 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
     [ObservableProperty]
     string selectFirmwareVersion;
 
-    [ObservableProperty]
-    string selectFirmwareStatus;
-
-
-
-    [ObservableProperty]
-    string img_Logo_Device_IMG;
-    [ObservableProperty]
-    Thickness imgLogo_Margin;
-
-    [ObservableProperty]
-    int imgLogo_Height;
-    [ObservableProperty]
-    int imgLogo_Width;
-
-
-    [ObservableProperty]
-    string img_Btn_Device_IMG;
-
-    [ObservableProperty]
-    public Color btn_Color;
-
-    [ObservableProperty]
-    bool img_drop_down_Visble;
-    [ObservableProperty]
-    bool img_drop_left_Visble;
-
-    [ObservableProperty]
-    bool filterCol1Visble;
-
-    [ObservableProperty]
-    public int? pageValueOfDevices;
-
-    [ObservableProperty]
-    public string pageLabelOfDevices;
-
-    [ObservableProperty]
-    public string btnBindDevice;
-
     /// <summary>
     /// A plain field with no change notification; the screen only sees its value through
     /// AutoRebindCountString.
     /// </summary>
     public int? AutoRebindCount = 0;
-
-    [ObservableProperty]
-    public string autoRebindCountString;
 
     // Bottom progress text: device count only.
     [ObservableProperty]
@@ -171,77 +112,6 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
     // Log-pull CSV progress text.
     [ObservableProperty]
     public string logProgressText;
-
-
-    [ObservableProperty]
-    string img_InterfaceStatus;
-
-    [ObservableProperty]
-    Color serverIPTextColor;
-
-
-
-    [ObservableProperty]
-    Color pageSwitLabColor;
-    [ObservableProperty]
-    Color pageSwitEntColor;
-
-    [ObservableProperty]
-    bool dEF_IsVisible;
-    [ObservableProperty]
-    bool aUD_IsVisible;
-    [ObservableProperty]
-    bool cOM_IsVisible;
-    [ObservableProperty]
-    bool hID_IsVisible;
-    [ObservableProperty]
-    bool pID_IsVisible;
-    [ObservableProperty]
-    bool iMG_IsVisible;
-    [ObservableProperty]
-    bool pRN_IsVisible;
-    [ObservableProperty]
-    bool mSC_IsVisible;
-    [ObservableProperty]
-    bool hUB_IsVisible;
-    [ObservableProperty]
-    bool cDC_IsVisible;
-    [ObservableProperty]
-    bool cH_SC_IsVisible;
-    [ObservableProperty]
-    bool cS_IsVisible;
-    [ObservableProperty]
-    bool vID_IsVisible;
-    [ObservableProperty]
-    bool pHC_IsVisible;
-    [ObservableProperty]
-    bool a_V_IsVisible;
-    [ObservableProperty]
-    bool bB_IsVisible;
-    [ObservableProperty]
-    bool tCB_IsVisible;
-    [ObservableProperty]
-    bool bD_IsVisible;
-    [ObservableProperty]
-    bool mCTCP_IsVisible;
-    [ObservableProperty]
-    bool i3C_IsVisible;
-    [ObservableProperty]
-    bool xBX_IsVisible;
-    [ObservableProperty]
-    bool dIAG_IsVisible;
-    [ObservableProperty]
-    bool wLS_IsVisible;
-    [ObservableProperty]
-    bool mISC_IsVisible;
-    [ObservableProperty]
-    bool aSI_IsVisible;
-    [ObservableProperty]
-    bool vEND_IsVisible;
-    [ObservableProperty]
-    bool dashboard_IsVisible;
-    [ObservableProperty]
-    bool oSD_IsVisible;
 
     /// <summary>
     /// System.Timers.Timer raises Elapsed on a thread-pool thread, so handlers that touch bound
@@ -308,14 +178,6 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
     private bool networkRecoveryClosedManualList = false;    // Stop found/selected popup activity when recovery succeeds
 
     // Page-bottom progress banner.
-    [ObservableProperty]
-    private bool netStatusVisible;
-
-    [ObservableProperty]
-    private string netStatusText;
-
-    [ObservableProperty]
-    private Color netStatusColor;
 
     /// <summary>
     /// Alerts stay on the bottom banner for 4 seconds.
@@ -332,17 +194,6 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
     private const string netStatusNotFoundWord = "Not found";
 
     // Top progress bar state (Restart/Bind/Wait/Connect).
-    [ObservableProperty]
-    private bool topProgressVisible;
-
-    [ObservableProperty]
-    private double topProgressValue;
-
-    [ObservableProperty]
-    private Color topProgressColor;
-
-    [ObservableProperty]
-    private string topProgressText;
 
     private readonly Dictionary<string, int> deviceConnectProgress = new();
     // Tracks which devices to count toward overall Connect progress and the denominator.
@@ -351,11 +202,10 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
     private bool topProgressBusy;
     private double topProgressWriteRatio;
     // Current progress phase.
-    private enum TopProgressPhase { Idle, Restart, Scan, Write, Connect }
     /// <summary>
-    /// Idle is the starting phase, before any Restart, Scan, Write or Connect step.
+    /// None is the starting phase, before any Restart, Scan, Write or Connect step.
     /// </summary>
-    private TopProgressPhase topProgressPhase = TopProgressPhase.Idle;
+    private TopProgressPhase topProgressPhase = TopProgressPhase.None;
     private System.Timers.Timer? TopProgressPoller;
     /// <summary>
     /// At 300 ms the top progress bar is polled a little more than three times a second.
@@ -371,98 +221,14 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
     private const string topProgressDoneWord = "Done";
     private const string topProgressIncompleteWord = "Incomplete";
 
-    [ObservableProperty]
-    public bool isConnectWaiting = false;
-
-    [ObservableProperty]
-    public bool isRebinding = false;
-    
     bool _isChecked = false;
     /// <summary>
     /// Holds DateTime.MinValue until it is assigned.
     /// </summary>
     DateTime DateTime_Loaded;
 
-    [ObservableProperty]
-    public string dashboardRefreshString;
-
     const int DashboardRefreshFreq = 30;
     int DashboardRefreshCount = 0;
-
-    [ObservableProperty]
-    public bool currentStatusVisible;
-
-    [ObservableProperty]
-    public bool statisticsVisible;
-
-    [ObservableProperty]
-    public Color btn_CurrentStatusColor;
-
-    [ObservableProperty]
-    public Color btn_StatisticsColor;
-
-    [ObservableProperty]
-    DateTime startDate;
-
-    [ObservableProperty]
-    DateTime endDate;
-
-    [ObservableProperty]
-    public string startDateEntry;
-
-    [ObservableProperty]
-    string endDateEntry;
-
-    [ObservableProperty]
-    public Color btn_ClickBColor;
-
-    [ObservableProperty]
-    public Color btn_ClickFColor;
-
-    [ObservableProperty]
-    public Color btn_SaveCSVBColor;
-
-    [ObservableProperty]
-    public Color btn_SaveCSVFColor;
-
-    [ObservableProperty]
-    public bool isBatchBtn1Visible;
-
-    [ObservableProperty]
-    public bool isBatchBtn2Visible;
-
-    [ObservableProperty]
-    public bool isErrorLogBtn1Visible;
-
-    [ObservableProperty]
-    public bool isErrorLogBtn2Visible;
-
-    [ObservableProperty]
-    public bool isExportBtn1Visible;
-
-    [ObservableProperty]
-    public bool isExportBtn2Visible;
-
-    [ObservableProperty]
-    public bool isDeleteBtn1Visible;
-
-    [ObservableProperty]
-    public bool isDeleteBtn2Visible;
-
-    [ObservableProperty]
-    public bool isBindBtn1Visible;
-
-    [ObservableProperty]
-    public bool isBindBtn2Visible;
-
-    [ObservableProperty]
-    bool pageSelectLineHome;
-
-    [ObservableProperty]
-    GridLength col_ModelWidth;
-
-    [ObservableProperty]
-    public FWUpdateTimesClass select_FWUpdate;
 
     string bindDeviceString;
     string connectingString;
@@ -516,6 +282,13 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
     string rebindNoDockString;
     string rebindBusyDockString;
     string allDevicesConnectedString;
+    // Strings of the log-pull and server-change notices (DevicesViewModel.5.cs).
+    string selectedLogInfoAlertString;
+    string waitingLogInfo;
+    string debugPlusCommitString;
+    string debugPlusCommitMessageString;
+    string serverChangedString;
+    string serverChangedTo;
 
     /// <summary>
     /// These delegates stay null until the page assigns them, so anything invoking them must check
@@ -525,7 +298,6 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
     public Func<object, EventArgs, Task> ErrorlogPopPageEvent;
     public Func<object, EventArgs, Task> FWUpdateTimesPopPageEvent;
     public Func<object, EventArgs, Task> EnergySavedPopPageEvent;
-
 
     bool ReBindingProccess = false;
     bool DontRefreshPages = false;
@@ -571,25 +343,19 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
     List<Task_of_FWUG> Task_FW_Updates1;
     List<Task_of_FWUG> Task_FW_UpdatesFilter;
 
-    [ObservableProperty]
-    string fwUpdateTime;
-
-    [ObservableProperty]
-    string savingHours;
-
-    [ObservableProperty]
-    string energySavedTime;
-
-    [ObservableProperty]
-    string moneySaved;
-
-    [ObservableProperty]
-    string iTHourlyWage;
-
-    [ObservableProperty]
-    string energyCostPK;
-
     StatisticsData StatisticsData1;
 
     private bool MoneySavedPageOK;
+
+    // ErrorLogAsync: the waiting view shows while logs download; LogCount counts the docks fetched.
+    [ObservableProperty]
+    bool waitingview;
+    int LogCount;
+
+    // The page the server-change notice returns to through LoadingPage ("Loading_<page>") and its PageSite tag.
+    string _notificationPage;
+    string _page;
+
+    // Docks selected for deletion (DeleteDevice2Async).
+    int DockCount => SmartDockShared.SmartDockSDK.Instance.DockNaviSite.Docks.Count(d => d.BeSelectedToDelete == true);
 }

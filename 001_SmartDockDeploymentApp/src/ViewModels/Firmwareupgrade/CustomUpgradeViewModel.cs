@@ -4,7 +4,6 @@ using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DockNaviApp.Utils;
-using Managers;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.ApplicationModel;
@@ -13,9 +12,7 @@ using Newtonsoft.Json;
 using RestfulAPI_Server.Web.Services;
 using SmartDockDeploymentApp.Utils;
 using SmartDockDeploymentApp.Views;
-using SmartDockDeploymentApp.Views.Firmwareupgrade;
 using SmartDockShared;
-using SmartDockShared.Extensions;
 using SmartDockShared.Models;
 
 namespace SmartDockDeploymentApp.ViewModels.Firmwareupgrade

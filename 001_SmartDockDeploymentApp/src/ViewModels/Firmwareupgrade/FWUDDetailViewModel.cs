@@ -1,10 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DockNaviApp.Models;
 using DockNaviApp.Utils;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using SmartDockShared.Logger;
 using System.Linq;
 
 namespace SmartDockDeploymentApp.ViewModels.Firmwareupgrade;
@@ -28,6 +26,19 @@ public partial class FWUDDetailViewModel:AuthorizedBaseViewModel,IQueryAttributa
     /// </summary>
     const int PageSize = 5;
     public ICommand ImageTappedCommand { get; }
+
+    /// <summary>
+    /// Shows one upgrade task, its rows five to a page, starting on page 1.
+    /// </summary>
+    public FWUDDetailViewModel(Task_of_FWUG task)
+    {
+        Task_of_FWUG1 = task;
+        FW_Upgeade_List = task.FW_Upgeade_UI_List;
+        // Made before the page binds, because this property does not announce a new collection.
+        FW_Upgeade_List_ShowOnUI = new ObservableCollection<FW_Upgeade_UI>();
+        Show_Table_High = GridLength.Star;
+        RefreshPageSwitcher(1);
+    }
 
     void OnImageTapped()
     {

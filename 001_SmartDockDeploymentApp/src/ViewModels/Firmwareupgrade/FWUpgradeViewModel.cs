@@ -3,8 +3,73 @@ using SmartDockShared.Models;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Text.Json.Serialization;
+using SmartDockDeploymentApp.Utils;
+using SmartDockDeploymentApp.ViewModels.Device;
 
 namespace SmartDockDeploymentApp.ViewModels.Firmwareupgrade;
+
+/// <summary>
+/// The firmware upgrade page's view model. App.FWUpgradeViewModel1 is the instance the other view
+/// models read: its task list tells them whether an upgrade is running.
+/// </summary>
+public partial class FWUpgradeViewModel : AuthorizedBaseViewModel
+{
+    /// <summary>
+    /// The upgrade tasks shown on the page, running ones and history (isHistoryData).
+    /// </summary>
+    public ObservableCollection<Task_of_FWUG> Task_FW_UpdatesShowOnUI { get; } = new ObservableCollection<Task_of_FWUG>();
+
+    public FWUpgradeViewModel()
+    {
+        Language_Initial();
+    }
+
+    /// <summary>
+    /// Reads the row status words of the current language. The English and French copies let
+    /// FW_Upgeade_UI.RefreshStatus swap the words already written into a row's status; a culture
+    /// with no strings gives its keys, which match no English word.
+    /// </summary>
+    public void Language_Initial()
+    {
+        var en = new LocalizationManager();
+        en.LoadCulture("en-US");
+        var fr = new LocalizationManager();
+        fr.LoadCulture("fr-FR");
+        FW_Upgeade_UI.SuccessWord_En = en["FirmwarePage_Succeeded"];
+        FW_Upgeade_UI.FailWord_En = en["FirmwarePage_Failed"];
+        FW_Upgeade_UI.BeforeP1Timeout_En = en["FirmwarePage_BeforeDownloadTimeout"];
+        FW_Upgeade_UI.P1Timeout_En = en["FirmwarePage_DownloadTimeout"];
+        FW_Upgeade_UI.P2Timeout_En = en["FirmwarePage_UpgradeTimeout"];
+        FW_Upgeade_UI.SuccessWord_Fr = fr["FirmwarePage_Succeeded"];
+        FW_Upgeade_UI.FailWord_Fr = fr["FirmwarePage_Failed"];
+        FW_Upgeade_UI.BeforeP1Timeout_Fr = fr["FirmwarePage_BeforeDownloadTimeout"];
+        FW_Upgeade_UI.P1Timeout_Fr = fr["FirmwarePage_DownloadTimeout"];
+        FW_Upgeade_UI.P2Timeout_Fr = fr["FirmwarePage_UpgradeTimeout"];
+        FW_Upgeade_UI.SuccessWord = App.LocManager["FirmwarePage_Succeeded"];
+        FW_Upgeade_UI.FailWord = App.LocManager["FirmwarePage_Failed"];
+        FW_Upgeade_UI.BeforeP1Timeout = App.LocManager["FirmwarePage_BeforeDownloadTimeout"];
+        FW_Upgeade_UI.P1Timeout = App.LocManager["FirmwarePage_DownloadTimeout"];
+        FW_Upgeade_UI.P2Timeout = App.LocManager["FirmwarePage_UpgradeTimeout"];
+        FW_Upgeade_UI.P1Word = App.LocManager["FirmwarePage_Downloading"];
+        FW_Upgeade_UI.P2Word1 = App.LocManager["FirmwarePage_Upgrading"];
+        FW_Upgeade_UI.P2Word2 = App.LocManager["FirmwarePage_WaitingForUpgrade"];
+    }
+
+    /// <summary>
+    /// After a language switch: translates every row's status and rebuilds each task's summary.
+    /// </summary>
+    public void RefreshLanguageOfXAMLCS()
+    {
+        foreach (var task in Task_FW_UpdatesShowOnUI)
+        {
+            foreach (var row in task.FW_Upgeade_UI_List)
+            {
+                row.RefreshStatus();
+            }
+            task.Refresh_UI_For_Language();
+        }
+    }
+}
 
 /// <summary>
 /// Pairs one device model with the upgrade rows for that model.
@@ -168,7 +233,7 @@ public class Task_of_FWUG : ObservableObject
         }
     }
     bool progressVisble = true;
-    public Microsoft.Maui.Graphics.Color ProgreesColor { get; set; } = FWUpgradeViewModel.Get_Resources_Color("Primary500");
+    public Microsoft.Maui.Graphics.Color ProgreesColor { get; set; } = DevicesViewModel.Get_Resources_Color("Primary500");
     public List<FW_Upgeade_UI> FW_Upgeade_UI_List { get; set; } = new List<FW_Upgeade_UI>();
     /// <summary>
     /// The summary words end in "(" so Refresh_UI can build "Succeeded(3)" and later recognise a
@@ -320,7 +385,7 @@ public class Task_of_FWUG : ObservableObject
                 successCount++;
             }
         }
-        Progress = (float)(successCount / totalNumber);
+        Progress = totalNumber == 0 ? 0f : (float)(successCount / totalNumber);
         if (FW_Upgeade_UI_List.All(ui => ui.DL_Status1 == FW_Upgeade_UI.DL_Status.Phase_0))
         {
             int successCount2 = 0;
@@ -499,13 +564,13 @@ public class FW_Upgeade_UI : ObservableObject
     {
         get
         {
-            // The color follows the status text. Null and the listed failure texts get the error
-            // color, exactly "Success" gets the success color, and anything else gets the primary
-            // color.
-            if (status == null) return FWUpgradeViewModel.Get_Resources_Color("StatusError300");
-            if (status == "Success") return FWUpgradeViewModel.Get_Resources_Color("StatusSuccess700");
-            else if (status == "Not Successful" || status.Contains("Before Phase1 Timeout") || status.Contains("Phase1 Timeout") || status.Contains("Phase2 Timeout")) return FWUpgradeViewModel.Get_Resources_Color("StatusError300");
-            else return FWUpgradeViewModel.Get_Resources_Color("StatusPrimary700");
+            // The color follows the status text. Null and the failure and timeout words get the
+            // error color, exactly SuccessWord gets the success color, and anything else gets the
+            // primary color.
+            if (status == null) return DevicesViewModel.Get_Resources_Color("StatusError300");
+            if (status == SuccessWord) return DevicesViewModel.Get_Resources_Color("StatusSuccess700");
+            else if (status == FailWord || status == BeforeP1Timeout || status == P1Timeout || status == P2Timeout) return DevicesViewModel.Get_Resources_Color("StatusError300");
+            else return DevicesViewModel.Get_Resources_Color("StatusPrimary700");
         }
         set => SetProperty(ref statusColor, value);
     }

@@ -1,11 +1,6 @@
 using SmartDockDeploymentApp.ViewModels.Dashboard;
-using SmartDockDeploymentApp.Models.Addings;
-using SmartDockDeploymentApp.Database;
-using SmartDockDeploymentApp.Repository;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using SmartDockDeploymentApp.Models.FirmwareVersion;
-using SmartDockDeploymentApp.ViewModels.AddingItem;
 using SmartDockDeploymentApp.Utils;
 
 namespace SmartDockDeploymentApp.ViewModels.Gen2

@@ -191,7 +191,7 @@ namespace SmartDockDeploymentApp.ViewModels.OSD
                             if (dockObj.Status == Dock_OSD_Status.Responded) return;
 
                             // 未被指派任務的 Device 不處理
-                            if (dockObj.Status == Dock_OSD_Status.Unknown) return;
+                            if (dockObj.Status == Dock_OSD_Status.NotSelected) return;
 
                             // 如果我們在 HandleAsk/超時強制更改為代碼結束（Timeout），則忽略伺服器事後發來的延遲時差結果
                             if (dockObj.Status == Dock_OSD_Status.Timeout) return;
@@ -600,8 +600,8 @@ namespace SmartDockDeploymentApp.ViewModels.OSD
 
                 if (typeResult is OSDTemplateType selectedType)
                 {
-                    // An Unknown type ends the command without creating a task.
-                    if (selectedType == OSDTemplateType.Unknown)
+                    // A None type ends the command without creating a task.
+                    if (selectedType == OSDTemplateType.None)
                     {
                         return;
                     }
@@ -774,7 +774,7 @@ namespace SmartDockDeploymentApp.ViewModels.OSD
                         dock.VotedOptionIndex = -1;
                         dock.VotedOptionText = string.Empty;
                         // 曾被指派過的桌子 (非 Unknown)，複本一律乾淨重來
-                        if (dock.Status != Dock_OSD_Status.Unknown)
+                        if (dock.Status != Dock_OSD_Status.NotSelected)
                         {
                             dock.Status = Dock_OSD_Status.Selected;
                             dock.Selected = true;

@@ -858,7 +858,7 @@ public partial class SettingViewModel : AuthorizedBaseViewModel, IQueryAttributa
                 throw new Exception(notFoundDatabaseString);
             }
 
-            if (keyRecord.status == RestfulAPI_Server.Utils.LicensKeyStatus.Activate.ToString())
+            if (keyRecord.status == RestfulAPI_Server.Utils.LicensKeyStatus.Activated.ToString())
             {
                 throw new Exception(requestActivatedString);
             }
@@ -884,7 +884,7 @@ public partial class SettingViewModel : AuthorizedBaseViewModel, IQueryAttributa
 
             keyRecord.requestCapacity = licenseData_New.deviceCapacity;
             keyRecord.activeTime = DateTimeOffset.Now.ToUnixTimeSeconds();
-            keyRecord.status = RestfulAPI_Server.Utils.LicensKeyStatus.Activate.ToString();
+            keyRecord.status = RestfulAPI_Server.Utils.LicensKeyStatus.Activated.ToString();
 
             string encString = Convert.ToBase64String(RestfulAPI_Server.Utils.AES_ECB_Manager.Encrypt(Newtonsoft.Json.JsonConvert.SerializeObject(RestfulAPI_SimDatabase.SimulationDatabase.DockNaviKeyRecords, Newtonsoft.Json.Formatting.Indented), RestfulAPI_SimDatabase.SimulationDatabase.Public_Key_Pem_For_License));
             File.WriteAllText(RestfulAPI_SimDatabase.SimulationDatabase.LicenseKeyRecordPath, encString);
@@ -938,7 +938,7 @@ public partial class SettingViewModel : AuthorizedBaseViewModel, IQueryAttributa
         {
             foreach (RestfulAPI_Server.Utils.DockNaviKeyRecordClass license in RestfulAPI_SimDatabase.SimulationDatabase.DockNaviKeyRecords)
             {
-                if (license.status == RestfulAPI_Server.Utils.LicensKeyStatus.Available.ToString())
+                if (license.status == RestfulAPI_Server.Utils.LicensKeyStatus.Activated.ToString())
                 {
                     license.status = RestfulAPI_Server.Utils.LicensKeyStatus.Transferred.ToString();                    
                 }
@@ -949,7 +949,7 @@ public partial class SettingViewModel : AuthorizedBaseViewModel, IQueryAttributa
 
         RestfulAPI_Server.Utils.DockNaviKeyClass request = new RestfulAPI_Server.Utils.DockNaviKeyClass();
         request.id = Guid.NewGuid().ToString();
-        request.action = RestfulAPI_Server.Utils.LicensKeyAction.TansferRequest.ToString();
+        request.action = RestfulAPI_Server.Utils.LicensKeyAction.TransferRequest.ToString();
         request.deviceCapacity = RestfulAPI_SimDatabase.SimulationDatabase.Device_Capacity;
         request.brandName = SmartDockShared.Models.DeviceModelHelper.BrandName;
         request.ComputerID = RestfulAPI_SimDatabase.SimulationDatabase.ComputerID;
@@ -1068,7 +1068,7 @@ public partial class SettingViewModel : AuthorizedBaseViewModel, IQueryAttributa
                 throw new Exception(notFoundDatabaseString);
             }
 
-            if (keyRecord.status == RestfulAPI_Server.Utils.LicensKeyStatus.Activate.ToString())
+            if (keyRecord.status == RestfulAPI_Server.Utils.LicensKeyStatus.Activated.ToString())
             {
                 throw new Exception(requestActivatedString);
             }
@@ -1093,7 +1093,7 @@ public partial class SettingViewModel : AuthorizedBaseViewModel, IQueryAttributa
 
             keyRecord.requestCapacity = licenseData_New.deviceCapacity;
             keyRecord.activeTime = DateTimeOffset.Now.ToUnixTimeSeconds();
-            keyRecord.status = RestfulAPI_Server.Utils.LicensKeyStatus.Activate.ToString();
+            keyRecord.status = RestfulAPI_Server.Utils.LicensKeyStatus.Activated.ToString();
 
             string encString = Convert.ToBase64String(RestfulAPI_Server.Utils.AES_ECB_Manager.Encrypt(Newtonsoft.Json.JsonConvert.SerializeObject(RestfulAPI_SimDatabase.SimulationDatabase.DockNaviKeyRecords, Newtonsoft.Json.Formatting.Indented), RestfulAPI_SimDatabase.SimulationDatabase.Public_Key_Pem_For_License));
             File.WriteAllText(RestfulAPI_SimDatabase.SimulationDatabase.LicenseKeyRecordPath, encString);
@@ -1147,7 +1147,7 @@ public partial class SettingViewModel : AuthorizedBaseViewModel, IQueryAttributa
         {
             foreach (RestfulAPI_Server.Utils.DockNaviKeyRecordClass license in RestfulAPI_SimDatabase.SimulationDatabase.DockNaviKeyRecords)
             {
-                if (license.status == RestfulAPI_Server.Utils.LicensKeyStatus.Available.ToString())
+                if (license.status == RestfulAPI_Server.Utils.LicensKeyStatus.Activated.ToString())
                 {
                     license.status = RestfulAPI_Server.Utils.LicensKeyStatus.Transferred.ToString();                    
                 }
@@ -1158,7 +1158,7 @@ public partial class SettingViewModel : AuthorizedBaseViewModel, IQueryAttributa
 
         RestfulAPI_Server.Utils.DockNaviKeyClass request = new RestfulAPI_Server.Utils.DockNaviKeyClass();
         request.id = Guid.NewGuid().ToString();
-        request.action = RestfulAPI_Server.Utils.LicensKeyAction.TansferRequest.ToString();
+        request.action = RestfulAPI_Server.Utils.LicensKeyAction.TransferRequest.ToString();
         request.deviceCapacity = RestfulAPI_SimDatabase.SimulationDatabase.Device_Capacity;
         request.brandName = SmartDockShared.Models.DeviceModelHelper.BrandName;
         request.ComputerID = RestfulAPI_SimDatabase.SimulationDatabase.ComputerID;
@@ -1201,6 +1201,7 @@ public partial class SettingViewModel : AuthorizedBaseViewModel, IQueryAttributa
 
         string LanguageFilePath = Path.Combine(Path.Combine(RestfulAPI_SimDatabase.SimulationDatabase.DB_BaseFolder_Path, "UserInterface"), "Language.ini");
         string encString = Convert.ToBase64String(RestfulAPI_Server.Utils.AES_ECB_Manager.Encrypt(App.LocManager.CurrentCulture, RestfulAPI_Server.Utils.AES_ECB_Manager.TheKey));
+        Directory.CreateDirectory(Path.GetDirectoryName(LanguageFilePath));
         File.WriteAllText(LanguageFilePath, encString);
         Language_Initial();
         LanguageEvent?.Invoke(this, EventArgs.Empty);
