@@ -43,13 +43,36 @@ public static class Program
         Environment.Exit(1);
         return 1;
     }
+
+    /// <summary>
+    /// The same platform inside the calling process (for tests): the UI thread is a thread of its own, and
+    /// the window shows the page that <paramref name="root"/> makes instead of the app's start.
+    /// Returns the UI thread's dispatcher once the window is up.
+    /// </summary>
+    public static IDispatcher StartInProcess(string appData, Queue<string> answers, Func<Page> root)
+    {
+        var started = new TaskCompletionSource<IDispatcher>();
+        var thread = new Thread(() =>
+        {
+            var ui = new UiThread();
+            DispatcherProvider.SetCurrent(ui);
+            Essentials.Set(typeof(MauiProgram).Assembly, appData, ui);
+            var host = new Host(answers, ui, root);
+            ui.Dispatch(host.Start);
+            ui.Dispatch(() => started.SetResult(ui));
+            ui.Run(TimeSpan.FromDays(1), host.Render);
+        }) { IsBackground = true };
+        thread.Start();
+        return started.Task.Result;
+    }
 }
 
 /// <summary>
 /// Builds the app, its window and their handlers; after each batch of UI work it "renders": the pages
 /// on screen (the current Shell page, pushed and modal pages) and their views get handlers.
+/// Given a root page, the window shows it in a plain application instead of the app's.
 /// </summary>
-sealed class Host(Queue<string> answers, IDispatcher ui) : IPlatformApplication
+sealed class Host(Queue<string> answers, IDispatcher ui, Func<Page>? root = null) : IPlatformApplication
 {
     static readonly MethodInfo FlushPendingActions = typeof(Page).GetMethod("FlushPendingActions", BindingFlags.NonPublic | BindingFlags.Instance)!;
     IMauiContext context = null!;
@@ -65,7 +88,7 @@ sealed class Host(Queue<string> answers, IDispatcher ui) : IPlatformApplication
         var mauiApp = MauiProgram.CreateMauiApp();
         context = new MauiContext(new HostServices(mauiApp.Services, Alerts.Create(answers, ui)));
         IPlatformApplication.Current = this;
-        Application = context.Services.GetRequiredService<IApplication>();
+        Application = root is null ? context.Services.GetRequiredService<IApplication>() : new RootApplication(root());
         Application.Handler = new NullHandler(context);
         window = (Window)Application.CreateWindow(new ActivationState(context));
         window.Handler = new NullHandler(context);
@@ -122,6 +145,14 @@ sealed class Host(Queue<string> answers, IDispatcher ui) : IPlatformApplication
         page.GetType() == typeof(ContentPage) && page is ContentPage { Content: Layout { Count: 1 } layout }
             ? layout[0].GetType().Name
             : page.GetType().Name;
+}
+
+/// <summary>
+/// An application whose window shows the given page.
+/// </summary>
+sealed class RootApplication(Page root) : Application
+{
+    protected override Window CreateWindow(IActivationState? activationState) => new(root);
 }
 
 /// <summary>

@@ -117,7 +117,8 @@ public class RestServerTests
     [Fact]
     public async Task RestartMovesTheServerToTheNewAddress()
     {
-        _ = TestApp.Server;
+        RestfulAPI_ServerIP.ServerIP = TestApp.ServerAddress;
+        await TestApp.Server.ReStartAsync(TestApp.Certificate);
         using var before = TestApp.Client();
         RestfulAPI_ServerIP.ServerIP = IPAddress.Parse("127.0.0.3");
         await TestApp.Server.ReStartAsync(TestApp.Certificate);

@@ -628,8 +628,21 @@ namespace SmartDockDeploymentApp.ViewModels.Device
             }
         }
 
+        public DevicesViewModel()
+        {
+            // The network monitor's events reach the device page through these handlers.
+            NetworkMonitor.NetworkMonitorEvent += NetworkMonitor_NetworkMonitorEvent;
+            NetworkMonitor.ServerIPChangedEvent += NetworkMonitor_ServerIPChangedEvent;
+            NetworkMonitor.NetworkLostEvent += NetworkMonitor_NetworkLostEvent;
+            NetworkMonitor.NetworkLostCheckingEvent += NetworkMonitor_NetworkLostCheckingEvent;
+        }
+
         public override void Dispose()
         {
+            NetworkMonitor.NetworkMonitorEvent -= NetworkMonitor_NetworkMonitorEvent;
+            NetworkMonitor.ServerIPChangedEvent -= NetworkMonitor_ServerIPChangedEvent;
+            NetworkMonitor.NetworkLostEvent -= NetworkMonitor_NetworkLostEvent;
+            NetworkMonitor.NetworkLostCheckingEvent -= NetworkMonitor_NetworkLostCheckingEvent;
         }
 
 
