@@ -24,8 +24,13 @@ sealed class NullHandler(IMauiContext context) : IViewHandler
     {
     }
 
+    /// <summary>
+    /// Nothing is drawn, so a view asked to take the focus does not get it.
+    /// </summary>
     public void Invoke(string command, object? args = null)
     {
+        if (args is FocusRequest focus)
+            focus.TrySetResult(false);
     }
 
     public void DisconnectHandler() => VirtualView = null;

@@ -46,10 +46,10 @@ public static class Program
 
     /// <summary>
     /// The same platform inside the calling process (for tests): the UI thread is a thread of its own, and
-    /// the window shows the page that <paramref name="root"/> makes instead of the app's start.
+    /// <paramref name="starting"/> gets the app's window before its first page is made.
     /// Returns the UI thread's dispatcher once the window is up.
     /// </summary>
-    public static IDispatcher StartInProcess(string appData, Queue<string> answers, Func<Page> root)
+    public static IDispatcher StartInProcess(string appData, Queue<string> answers, Action<Window> starting)
     {
         var started = new TaskCompletionSource<IDispatcher>();
         var thread = new Thread(() =>
@@ -57,7 +57,7 @@ public static class Program
             var ui = new UiThread();
             DispatcherProvider.SetCurrent(ui);
             Essentials.Set(typeof(MauiProgram).Assembly, appData, ui);
-            var host = new Host(answers, ui, root);
+            var host = new Host(answers, ui, starting);
             ui.Dispatch(host.Start);
             ui.Dispatch(() => started.SetResult(ui));
             ui.Run(TimeSpan.FromDays(1), host.Render);
@@ -69,12 +69,14 @@ public static class Program
 
 /// <summary>
 /// Builds the app, its window and their handlers; after each batch of UI work it "renders": the pages
-/// on screen (the current Shell page, pushed and modal pages) and their views get handlers.
-/// Given a root page, the window shows it in a plain application instead of the app's.
+/// on screen (the current Shell page, pushed and modal pages) and their views get handlers, and lists a view per item.
 /// </summary>
-sealed class Host(Queue<string> answers, IDispatcher ui, Func<Page>? root = null) : IPlatformApplication
+sealed class Host(Queue<string> answers, IDispatcher ui, Action<Window>? starting = null) : IPlatformApplication
 {
     static readonly MethodInfo FlushPendingActions = typeof(Page).GetMethod("FlushPendingActions", BindingFlags.NonPublic | BindingFlags.Instance)!;
+    static readonly MethodInfo AddLogicalChild = typeof(Element).GetMethod("AddLogicalChild", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, [typeof(Element)])!;
+    static readonly MethodInfo RemoveLogicalChild = typeof(Element).GetMethod("RemoveLogicalChild", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, [typeof(Element)])!;
+    readonly System.Runtime.CompilerServices.ConditionalWeakTable<ItemsView, List<(object Item, View View)>> realized = new();
     IMauiContext context = null!;
     Window? window;
     Page? shown;
@@ -88,9 +90,10 @@ sealed class Host(Queue<string> answers, IDispatcher ui, Func<Page>? root = null
         var mauiApp = MauiProgram.CreateMauiApp();
         context = new MauiContext(new HostServices(mauiApp.Services, Alerts.Create(answers, ui)));
         IPlatformApplication.Current = this;
-        Application = root is null ? context.Services.GetRequiredService<IApplication>() : new RootApplication(root());
+        Application = context.Services.GetRequiredService<IApplication>();
         Application.Handler = new NullHandler(context);
         window = (Window)Application.CreateWindow(new ActivationState(context));
+        starting?.Invoke(window);
         window.Handler = new NullHandler(context);
         var alertManager = typeof(Window).GetProperty("AlertManager", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
         alertManager.GetType().GetMethod("Subscribe")!.Invoke(alertManager, null);
@@ -133,9 +136,33 @@ sealed class Host(Queue<string> answers, IDispatcher ui, Func<Page>? root = null
             if (element is Page)
                 FlushPendingActions.Invoke(element, [element, EventArgs.Empty]);
         }
+        if (element is ItemsView { ItemTemplate: { } template } list)
+            Realize(list, template);
         if (withChildren && element is IVisualTreeElement tree)
             foreach (var child in tree.GetVisualChildren().OfType<IElement>().ToList())
                 Attach(child, true);
+    }
+
+    /// <summary>
+    /// A list shows one view per item, made from its item template, as the platform's list does.
+    /// </summary>
+    void Realize(ItemsView list, DataTemplate template)
+    {
+        var shown = realized.GetOrCreateValue(list);
+        var items = list.ItemsSource?.Cast<object>().ToList() ?? [];
+        if (shown.Select(s => s.Item).SequenceEqual(items))
+            return;
+        foreach (var (_, view) in shown)
+            RemoveLogicalChild.Invoke(list, [view]);
+        shown.Clear();
+        foreach (var item in items)
+        {
+            var chosen = template is DataTemplateSelector selector ? selector.SelectTemplate(item, list) : template;
+            var view = (View)chosen.CreateContent();
+            view.BindingContext = item;
+            AddLogicalChild.Invoke(list, [view]);
+            shown.Add((item, view));
+        }
     }
 
     /// <summary>
@@ -145,14 +172,6 @@ sealed class Host(Queue<string> answers, IDispatcher ui, Func<Page>? root = null
         page.GetType() == typeof(ContentPage) && page is ContentPage { Content: Layout { Count: 1 } layout }
             ? layout[0].GetType().Name
             : page.GetType().Name;
-}
-
-/// <summary>
-/// An application whose window shows the given page.
-/// </summary>
-sealed class RootApplication(Page root) : Application
-{
-    protected override Window CreateWindow(IActivationState? activationState) => new(root);
 }
 
 /// <summary>

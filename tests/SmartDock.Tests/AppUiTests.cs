@@ -5,7 +5,14 @@ using RestfulAPI_Server;
 using RestfulAPI_Server.Web;
 using RestfulAPI_Server.Utils;
 using RestfulAPI_SimDatabase;
+using System.Net;
+using MQTTnet.Samples.Server;
+using SmartDockDeploymentApp.Pages.Dashboard;
 using SmartDockDeploymentApp.Pages.Device;
+using SmartDockDeploymentApp.Pages.Firmwareupgrade;
+using SmartDockDeploymentApp.Pages.OSD;
+using SmartDockDeploymentApp.Pages.SettingPage;
+using SmartDockDeploymentApp.ViewModels.Device;
 using SmartDockDeploymentApp.Pages.Gen2;
 using SmartDockDeploymentApp.Utils;
 using SmartDockDeploymentApp.ViewModels.Gen2;
@@ -15,14 +22,56 @@ namespace SmartDock.Tests;
 /// <summary>The app's popups, messages and alerts as its pages and view models use them.</summary>
 public class AppUiTests
 {
-    // The PIN check runs on the Welcome page, which stops at the licence check here: a blank page stands in.
+    // The PIN check runs on the Welcome page, which stops at the licence check here: the app's Shell stands in.
     private const string SetPin = "First login: please set a PIN.", SetPinAgain = "Please enter the PIN again.";
+
+    /// <summary>
+    /// The Start page: Continue with no interface chosen gives the code's alert and the page stays;
+    /// with the run's interface chosen, its address is saved, the device page shows, the REST server
+    /// answers there over HTTPS and the SDK's client is on the broker.
+    /// </summary>
+    [Fact]
+    public async Task StartPageStartsTheServersOnTheChosenInterface()
+    {
+        await AppUi.Started;
+        string output = AppUi.Output;
+        int start = output.IndexOf("Page: StartPage"), refused = output.IndexOf("Alert:  | Please select a network interface. [OK] -> OK");
+        Assert.True(start >= 0 && refused > start && output.IndexOf("Page: ", start + 1) > refused, output);
+        Assert.Contains($"\"NetInterfaceAndIP\": \"{TestNet.Interface} ({TestNet.Address})\"", File.ReadAllText(SimulationDatabase.Server_Data_Path));
+
+        using var client = TestApp.Client();
+        Assert.Equal(TestNet.Address, RestfulAPI_ServerIP.ServerIP);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/Mqttinfo")).StatusCode);
+        Assert.Contains(Server_Simple_Samples.AppOwnClientId, Server_Simple_Samples.MQTT_Client_List);
+    }
+
+    /// <summary>Add and each tab of the device page land on their Shell routes, and the device tab comes back home.</summary>
+    [Fact]
+    public async Task DevicePageTabsLandOnTheirRoutes()
+    {
+        var tabs = new (string Button, Type Page)[]
+        {
+            ("btn_Add", typeof(IPRangePage)), ("btn_TabDashboard", typeof(DashboardPage)), ("btn_TabFirmware", typeof(FWUpgradePage)),
+            ("btn_TabSetting", typeof(SettingPage)), ("btn_TabOSD", typeof(OSDPage)),
+        };
+        foreach (var (button, type) in tabs)
+        {
+            var home = await AppUi.GoToAsync<DevicesPage>("//Home");
+            await Task.Delay(200);
+            await AppUi.ClickAsync(home.FindByName<Button>(button));
+            await AppUi.UntilAsync(() => Shell.Current.CurrentPage?.GetType() == type ? "" : null, type.Name);
+        }
+        var dashboard = await AppUi.GoToAsync<DashboardPage>("//DashboardPage");
+        await Task.Delay(200);
+        await AppUi.Run(() => ((DevicesViewModel)dashboard.BindingContext).GotoDevicePageCommand.Execute(null));
+        await AppUi.UntilAsync(() => Shell.Current.CurrentPage as DevicesPage, "the device page");
+    }
 
     /// <summary>The PIN brand's first start: the PIN is asked twice in popups and stored encrypted.</summary>
     [Fact]
     public async Task FirstStartSetsThePinThroughTwoPopups()
     {
-        await AppUi.ShowAsync(("Blank", typeof(ContentPage)));
+        await AppUi.Started;
         File.Delete(SimulationDatabase.PinCheckPath);
         PinCheck.ForcePinCheck = true;
 
@@ -40,26 +89,17 @@ public class AppUiTests
     [Fact]
     public async Task PinsThatDoNotMatchAreRefused()
     {
-        await AppUi.ShowAsync(("Blank", typeof(ContentPage)));
+        await AppUi.Started;
         File.Delete(SimulationDatabase.PinCheckPath);
         PinCheck.ForcePinCheck = true;
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(TextWriter.Synchronized(output));
-        try
-        {
-            AppUi.Answers.Enqueue("Exit the application");
-            var check = AppUi.Run(() => PinCheck.PinCheckProcess());
-            await AppUi.EnterPinAsync(SetPin, "Abc123");
-            await AppUi.EnterPinAsync(SetPinAgain, "Abc124");
+        int from = AppUi.Output.Length;
+        AppUi.Answers.Enqueue("Exit the application");
+        var check = AppUi.Run(() => PinCheck.PinCheckProcess());
+        await AppUi.EnterPinAsync(SetPin, "Abc123");
+        await AppUi.EnterPinAsync(SetPinAgain, "Abc124");
 
-            Assert.Equal((false, null), await check);
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        Assert.Contains("Alert: Incorrect PIN | The PINs do not match. [Re-enter / Exit the application] -> Exit the application", output.ToString());
+        Assert.Equal((false, null), await check);
+        Assert.Contains("Alert: Incorrect PIN | The PINs do not match. [Re-enter / Exit the application] -> Exit the application", AppUi.Output[from..]);
         Assert.False(File.Exists(SimulationDatabase.PinCheckPath));
     }
 
@@ -67,8 +107,9 @@ public class AppUiTests
     [Fact]
     public async Task BackOnTheIPRangePageGoesHome()
     {
-        await AppUi.ShowAsync(("IPRangePage", typeof(IPRangePage)), ("Home", typeof(DevicesPage)));
-        var back = await AppUi.UntilAsync(() => Shell.Current.CurrentPage is IPRangePage { BindingContext: IPRangeViewModel vm } page
+        await AppUi.Started;
+        var page = await AppUi.GoToAsync<IPRangePage>("//IPRangePage");
+        var back = await AppUi.UntilAsync(() => page.BindingContext is IPRangeViewModel vm
             ? page.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.Command == vm.BackPriCommand)
             : null, "the IP range page's Back button");
 
@@ -81,29 +122,25 @@ public class AppUiTests
     [Fact]
     public async Task HostAddressChangeWithNoDockThereShowsAToast()
     {
-        await TestApp.Broker;
-        WebAppHost.WebAppHost_Interface = TestApp.Server;
-        RestfulAPI_ServerIP.ServerIP = TestApp.ServerAddress;
-        await TestApp.Server.ReStartAsync(TestApp.Certificate);
-        await AppUi.ShowAsync(("Home", typeof(DevicesPage)));
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(TextWriter.Synchronized(output));
+        await AppUi.GoToAsync<DevicesPage>("//Home");
+        int from = AppUi.Output.Length;
         try
         {
             NetworkMonitor.NetworkMonitorStart("lo");
             NetworkMonitor.NetworkAddressChangedCallback(null, EventArgs.Empty);
-            for (var waited = 0; !output.ToString().Contains("Toast"); waited += 200)
+            for (var waited = 0; !AppUi.Output[from..].Contains("Toast"); waited += 200)
             {
-                Assert.True(waited < 40000, output.ToString());
+                Assert.True(waited < 40000, AppUi.Output[from..]);
                 await Task.Delay(200);
             }
+            Assert.Contains("Toast (Long): The devices were left on the previous network.", AppUi.Output[from..]);
+            Assert.Equal("127.0.0.1", RestfulAPI_ServerIP.ServerIP.ToString());
         }
         finally
         {
-            Console.SetOut(console);
+            // Back on the run's own interface, as the Start page left it.
+            await ServerIPSwitcher.SwitchAsync(TestNet.Address, TestNet.Interface, $"{TestNet.Interface} ({TestNet.Address})");
+            NetworkMonitor.NetworkMonitorStart(TestNet.Interface);
         }
-        Assert.Contains("Toast (Long): The devices were left on the previous network.", output.ToString());
-        Assert.Equal("127.0.0.1", RestfulAPI_ServerIP.ServerIP.ToString());
     }
 }

@@ -117,8 +117,7 @@ public class RestServerTests
     [Fact]
     public async Task RestartMovesTheServerToTheNewAddress()
     {
-        RestfulAPI_ServerIP.ServerIP = TestApp.ServerAddress;
-        await TestApp.Server.ReStartAsync(TestApp.Certificate);
+        var home = TestApp.ServerAddress;
         using var before = TestApp.Client();
         RestfulAPI_ServerIP.ServerIP = IPAddress.Parse("127.0.0.3");
         await TestApp.Server.ReStartAsync(TestApp.Certificate);
@@ -135,6 +134,9 @@ public class RestServerTests
         await Assert.ThrowsAsync<HttpRequestException>(() => after.GetAsync("/Mqttinfo"));
         using var local = TestApp.Client();
         Assert.Equal(HttpStatusCode.OK, (await local.GetAsync("/Mqttinfo")).StatusCode);
+
+        RestfulAPI_ServerIP.ServerIP = home;
+        await TestApp.Server.ReStartAsync(TestApp.Certificate);
     }
 
     [Fact]

@@ -166,6 +166,7 @@ public sealed class BoundDocks : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        await TestApp.Broker;
         var site = TestApp.Site;
         var found = new List<DiscoveredDevice>();
         SimulationDatabase.PindToConnectCheck = true;
@@ -194,12 +195,12 @@ public sealed class BoundDocks : IAsyncLifetime
         }
     }
 
-    public Task DisposeAsync()
+    public async Task DisposeAsync()
     {
+        await TestApp.Site.StartRemoveDevicesAsync([.. TestApp.Site.Docks]);
         A.Dispose();
         B.Dispose();
         Refusing.Dispose();
-        return Task.CompletedTask;
     }
 }
 
@@ -218,7 +219,7 @@ public class BoundDockTests(BoundDocks bound) : IClassFixture<BoundDocks>
     public void BindWritesPinServerUrlAndDeviceKeyIntoEachDockAndDropsOneThatRefuses()
     {
         Assert.Equal(["127.0.0.21", "127.0.0.22"], bound.Added.Select(d => d.IPAddress).Order());
-        Assert.Equal("https://127.0.0.1:8000", bound.A[13]);
+        Assert.Equal($"https://{SmartDockSDK.Server_IP}:8000", bound.A[13]);
         Assert.Equal(Rest(bound.DockA).bleMeshProfile.deviceKey, bound.A[12]);
         Assert.Equal(BoundDocks.Pin, AESCBCDecryptor.Decrypt2(bound.A[17]));
         Assert.Equal("1", bound.A[16]);

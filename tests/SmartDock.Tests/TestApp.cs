@@ -14,52 +14,26 @@ namespace SmartDock.Tests;
 
 /// <summary>
 /// The one app-data folder, SDK, REST server and MQTT broker of this test run: the parts keep
-/// their state in statics, as in the app, so every test shares them.
+/// their state in statics, as in the app, so every test shares them. They are the app's, made by
+/// its start in this process and started through its Start page (see AppUi), on the run's own network.
 /// </summary>
 internal static class TestApp
 {
-    public static readonly IPAddress ServerAddress = IPAddress.Parse("127.0.0.2");
+    /// <summary>The address the REST server listens on now.</summary>
+    public static IPAddress ServerAddress => RestfulAPI_ServerIP.ServerIP;
 
-    private static readonly Lazy<string> _appData = new(() =>
+    /// <summary>The app's folder (its database and store), as the app made it on start.</summary>
+    public static string AppData => AppUi.AppDir;
+
+    /// <summary>The app's REST server (HTTPS, port 8000).</summary>
+    public static WebAppHost Server
     {
-        string folder = Path.Combine(Path.GetTempPath(), "smartdock-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        SimulationDatabase.GetSiteIDEvent1 += DeviceModelHelper.Get_Site_From_Model;
-        SimulationDatabase.SiteID_Word = DeviceModelHelper.SiteID_Word;
-        SimulationDatabase.Initialize(folder);
-        // The SDK starts after the database on the same folder, as the app starts it (outside the
-        // test's synchronization context, as the app's store is opened before any page runs).
-        SmartDockSDK.Instance ??= new SmartDockSDK();
-        Task.Run(() => SmartDockSDK.Instance.Initialize(folder)).GetAwaiter().GetResult();
-        return folder;
-    });
-
-    private static readonly Lazy<Task> _broker = new(() => Task.Run(async () =>
-    {
-        _ = AppData;
-        // The broker's handlers post their store work to this context; the app sets it to its UI
-        // context from the Welcome page.
-        Server_Simple_Samples._mainThreadContext = new SynchronizationContext();
-        // SmartDockSDK.Server_IP keeps its default, 127.0.0.1, an address the generated
-        // certificate names, so the SDK's own client accepts the broker.
-        string pem = SimulationDatabase.MQTT_PemCert, key = SimulationDatabase.MQTT_PemPrivateKey;
-        await Server_Simple_Samples.Run_Minimal_Server(Certificate_Manager.ConvertPemToCertificates(pem, key, pem));
-        await SmartDockSDK.Instance.EnableMQTTAsync2(pem, key, pem);
-    }));
-
-    private static readonly Lazy<WebAppHost> _server = new(() =>
-    {
-        _ = AppData;
-        RestfulAPI_ServerIP.ServerIP = ServerAddress;
-        var host = new WebAppHost(new MessageDispatcher(), new CallbackLoggerProvider());
-        host.StartAsync(Certificate).GetAwaiter().GetResult();
-        Assert.False(WebAppHost.RestfulAPI_Fail_Flag, WebAppHost.RestfulAPI_Fail_Message);
-        return host;
-    });
-
-    public static string AppData => _appData.Value;
-
-    public static WebAppHost Server => _server.Value;
+        get
+        {
+            AppUi.Started.GetAwaiter().GetResult();
+            return WebAppHost.WebAppHost_Interface;
+        }
+    }
 
     /// <summary>The SDK's site, in the app's one SDK.</summary>
     public static Site Site
@@ -72,7 +46,7 @@ internal static class TestApp
     }
 
     /// <summary>The MQTT broker (TLS, port 8883) and the SDK's own client on it, as the app starts them.</summary>
-    public static Task Broker => _broker.Value;
+    public static Task Broker => AppUi.Started;
 
     /// <summary>
     /// The server certificate, made from the PEM text the database generated, as the app does.
@@ -97,5 +71,38 @@ internal static class TestApp
             BaseAddress = new Uri($"https://{RestfulAPI_ServerIP.ServerIP}:{WebAppHost.HttpsPort}"),
             Timeout = TimeSpan.FromSeconds(20),
         };
+    }
+}
+
+/// <summary>
+/// The run's own network: a veth pair whose first end has an address, made before the database
+/// makes its certificate (so that the certificate names the address) and removed when the run
+/// ends. The app's Start page lists it as an Ethernet interface.
+/// </summary>
+internal static class TestNet
+{
+    public const string Interface = "sdtest0";
+    public static readonly IPAddress Address = IPAddress.Parse("10.213.0.1");
+
+    public static void Create()
+    {
+        Ip(false, "link", "del", Interface);
+        Ip(true, "link", "add", Interface, "type", "veth", "peer", "name", "sdtest1");
+        Ip(true, "addr", "add", Address + "/24", "dev", Interface);
+        Ip(true, "link", "set", "sdtest1", "up");
+        Ip(true, "link", "set", Interface, "up");
+        AppDomain.CurrentDomain.ProcessExit += (s, e) => Ip(false, "link", "del", Interface);
+    }
+
+    private static void Ip(bool check, params string[] args)
+    {
+        var start = new System.Diagnostics.ProcessStartInfo("ip") { RedirectStandardError = true };
+        foreach (var arg in args)
+        {
+            start.ArgumentList.Add(arg);
+        }
+        using var process = System.Diagnostics.Process.Start(start)!;
+        process.WaitForExit();
+        Assert.True(!check || process.ExitCode == 0, "ip " + string.Join(' ', args) + ": " + process.StandardError.ReadToEnd());
     }
 }

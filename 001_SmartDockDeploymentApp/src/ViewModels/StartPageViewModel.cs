@@ -318,6 +318,7 @@ namespace SmartDockDeploymentApp.ViewModels
 
             try
             {
+                ViewModels.Device.DevicesViewModel.ReBindingProccess = true;
                 MessagingCenter.Send(this, "NavigateToHome");
             }
             catch (Exception ex)

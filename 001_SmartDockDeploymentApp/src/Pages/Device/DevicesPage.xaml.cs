@@ -1,15 +1,88 @@
+using CommunityToolkit.Maui.Views;
+using SmartDockDeploymentApp.Utils;
 using SmartDockDeploymentApp.ViewModels.Device;
+using SmartDockShared.Models;
 
 namespace SmartDockDeploymentApp.Pages.Device;
 
 /// <summary>
 /// The device list (route "Home"); MauiProgram registers it, so Shell injects its view model.
+/// The view model's navigation and popup messages are taken here, whichever page sent them.
 /// </summary>
 public partial class DevicesPage : ContentPage
 {
+    private RebindNoticePopPage rebindNoticePopPage;
+    private ErrorLogProgressPopPage errorLogProgressPopPage;
+
     public DevicesPage(DevicesViewModel viewModel)
     {
         InitializeComponent();
         BindingContext = viewModel;
+        Loaded += (sender, e) => viewModel.Loaded();
+
+        viewModel.RebindNoticePopPageEvent += DeviceViewModel_RebindNoticePopPageEvent;
+        viewModel.RebindNoticeClosePageEvent += DeviceViewModel_RebindNoticeClosePageEvent;
+        viewModel.ErrorlogPopPageEvent += DeviceViewModel_ErrorLogProgressPopPageEvent;
+        viewModel.ErrorlogClosePageEvent += DeviceViewModel_ErrorLogProgressClosePageEvent;
+
+        Subscribe("NavigateToBind", "//IPRangePage", "IPRangePage");
+        Subscribe("NavigateToFWUpgradePage", "//FWUpgradePage", "FWUpgradePage");
+        Subscribe("NavigateToDashboard", "//DashboardPage", "DashboardPage");
+        Subscribe("NavigateToSettingPage", "//SettingPage", "SettingPage");
+        Subscribe("NavigateToHome", "//Home", "Home");
+        Subscribe("NavigateToOSDPage", "//OSDPage", "OSDPage");
+        MessagingCenter.Subscribe<DevicesViewModel>(this, "Run_RestAPI_and_MQTT", async (sender) =>
+        {
+            await sender.Run_RestAPI_and_MQTT();
+        });
+        MessagingCenter.Subscribe<DevicesViewModel>(this, "ShowBatchControlPage", async (sender) =>
+        {
+            await MainThread.InvokeOnMainThreadAsync(() => this.ShowPopupAsync(new BatchControlPage()));
+        });
+        MessagingCenter.Subscribe<DevicesViewModel>(this, "ShowDeviceDetailPage", async (sender) =>
+        {
+            await MainThread.InvokeOnMainThreadAsync(() => this.ShowPopupAsync(new DeviceDetailPopPage(sender.SelectedDevice)));
+        });
+    }
+
+    private void Subscribe(string message, string route, string shellRoute)
+    {
+        MessagingCenter.Subscribe<DevicesViewModel>(this, message, async (sender) =>
+        {
+            await MainThread.InvokeOnMainThreadAsync(() => NavigateWithRecovery.NavigateWithRecoveryAsync(route, shellRoute));
+        });
+    }
+
+    /// <summary>
+    /// A row's box selects its dock for delete, batch control and the error logs.
+    /// </summary>
+    private async void OnDeviceCheckedChanged(object sender, CheckedChangedEventArgs e)
+    {
+        if (sender is CheckBox { BindingContext: Dock dock } && dock.BeSelectedToDelete != e.Value)
+        {
+            await dock.UpdateData_BeSelectedToDeleteAsync(e.Value);
+        }
+    }
+
+    private async Task DeviceViewModel_RebindNoticePopPageEvent(object sender, EventArgs e)
+    {
+        rebindNoticePopPage = new RebindNoticePopPage();
+        await MainThread.InvokeOnMainThreadAsync(() => this.ShowPopupAsync(rebindNoticePopPage));
+    }
+
+    private async void DeviceViewModel_RebindNoticeClosePageEvent(object sender, EventArgs e)
+    {
+        await MainThread.InvokeOnMainThreadAsync(() => rebindNoticePopPage?.Close());
+    }
+
+    private async Task DeviceViewModel_ErrorLogProgressPopPageEvent(object sender, EventArgs e)
+    {
+        errorLogProgressPopPage = new ErrorLogProgressPopPage();
+        await MainThread.InvokeOnMainThreadAsync(() => this.ShowPopupAsync(errorLogProgressPopPage));
+    }
+
+    private async void DeviceViewModel_ErrorLogProgressClosePageEvent(object sender, EventArgs e)
+    {
+        await MainThread.InvokeOnMainThreadAsync(() => errorLogProgressPopPage?.Close());
     }
 }

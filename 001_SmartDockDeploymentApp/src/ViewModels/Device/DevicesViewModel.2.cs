@@ -630,19 +630,57 @@ namespace SmartDockDeploymentApp.ViewModels.Device
 
         public DevicesViewModel()
         {
+            // The device page and the dashboard share this one view model for the whole run.
+            App.DeviceViewModel1 = this;
+            _mainThreadContext = SynchronizationContext.Current;
+            Devices = new List<Dock>();
+            FilteredDevices = new List<Dock>();
+            ShowUIDevices = new ObservableCollection<Dock>();
+            FWUpdateTimes = new ObservableCollection<FWUpdateTimesClass>();
+            FirmwareLatestVersion = new Dictionary<string, int>();
+            ShowDetailCommand = DeviceDetailCommand;
+            ShowBatchControlCommand = BatchControlCommand;
+            EnterCommand = new Command(PageSwitcherEntry);
+
+            Language_Initial();
+            SelectModel = SelectOnline = SelectInUse = SelectPower = SelectUSB = SelectVideo = SelectAudio = allString;
+            SelectEthernet = SelectFirmwareVersion = SelectFirmwareStatus = allString;
+            Btn_Color = Color.FromArgb(UserInterfaceFunction.WelcomPageWording1.APP_Color);
+            BrandManager.GetPageSwitchColor(out string labColor, out string entryColor);
+            PageSwitLabColor = Get_Resources_Color(labColor);
+            PageSwitEntColor = Get_Resources_Color(entryColor);
+            PageValueOfDevices = 1;
+            PageLabelOfDevices = "1 / 1";
+            IsBindBtn1Visible = IsDeleteBtn1Visible = IsExportBtn1Visible = IsBatchBtn1Visible = true;
+            Dashboard_IsVisible = RestfulAPI_SimDatabase.SimulationDatabase.DashboardEnable;
+            OSD_IsVisible = RestfulAPI_SimDatabase.SimulationDatabase.OSDEnable;
+            CurrentStatusVisible = true;
+            ServerIP = RestfulAPI_ServerIP.ServerIP?.ToString();
+            Img_InterfaceStatus = "lasttimeapp.png";
+            ITHourlyWage = "40";
+            EnergyCostPK = "0.35";
+
             // The network monitor's events reach the device page through these handlers.
             NetworkMonitor.NetworkMonitorEvent += NetworkMonitor_NetworkMonitorEvent;
             NetworkMonitor.ServerIPChangedEvent += NetworkMonitor_ServerIPChangedEvent;
             NetworkMonitor.NetworkLostEvent += NetworkMonitor_NetworkLostEvent;
             NetworkMonitor.NetworkLostCheckingEvent += NetworkMonitor_NetworkLostCheckingEvent;
+            // The REST server's requests, the broker's in-use count and the Expo API reach it here.
+            ZallaTia.Controllers.DocksController.RestDockEventHandler1 += DocksController_RestDockEventHandler1;
+            ZallaTia.Controllers.DockconfsController.RestDockconfsEventHandler1 += DockconfsController_RestDockconfsEventHandler1;
+            ZallaTia.Controllers.SitemqttcertsController.RestMQTTCertsEventHandler1 += SitemqttcertsController_RestMQTTCertsEventHandler1;
+            ZallaTia.Controllers.SitemqttcertsController.SaveToDatabase += SitemqttcertsController_SaveToDatabase;
+            MQTTnet.Samples.Server.Server_Simple_Samples.DevicePageEventHandler1 += Server_Simple_Samples_DevicePageEventHandler1;
+            ZallaTia.Controllers.ConnectedDocksController.OnGetConnectedDocks += ConnectedDocksController_OnGetConnectedDocks;
+            ZallaTia.Controllers.PortControlController.OnGetDockStatusControl += PortControlController_OnGetDockStatusControl;
+            ZallaTia.Controllers.PortControlController.RestPortControlEventHandler1 += PortControlController_RestPortControlEventHandler1;
+            ZallaTia.Controllers.PortControlController.OnRestPortControlById += PortControlController_OnRestPortControlById;
+
+            _ = LoadDevicesAsync();
         }
 
         public override void Dispose()
         {
-            NetworkMonitor.NetworkMonitorEvent -= NetworkMonitor_NetworkMonitorEvent;
-            NetworkMonitor.ServerIPChangedEvent -= NetworkMonitor_ServerIPChangedEvent;
-            NetworkMonitor.NetworkLostEvent -= NetworkMonitor_NetworkLostEvent;
-            NetworkMonitor.NetworkLostCheckingEvent -= NetworkMonitor_NetworkLostCheckingEvent;
         }
 
 

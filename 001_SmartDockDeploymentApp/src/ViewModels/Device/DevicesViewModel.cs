@@ -299,7 +299,11 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
     public Func<object, EventArgs, Task> FWUpdateTimesPopPageEvent;
     public Func<object, EventArgs, Task> EnergySavedPopPageEvent;
 
-    bool ReBindingProccess = false;
+    /// <summary>
+    /// Set by the Start page: the device page's next load starts the REST server, the broker and
+    /// the SDK's client, then rebinds the stored docks.
+    /// </summary>
+    public static bool ReBindingProccess = false;
     bool DontRefreshPages = false;
     bool InterfaceIsOK = false;
     Dictionary<string, int> FirmwareLatestVersion;
