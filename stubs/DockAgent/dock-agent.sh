@@ -1,11 +1,14 @@
 #!/bin/bash
 # Stand-in for a dock (the device) in tests: runs Debian's snmpd on one 127.0.0.x address and answers as
 # a dock does (sysDescr, the SNMPv3 user lwip, the vendor values under 1.3.6.1.4.1.26381 served and stored
-# by dock-mib.py). Written from the SDK's callers in this repository; not the device's firmware.
-# Start: dock-agent.sh ADDRESS STATE_DIR [COMMUNITY ...]  (returns once snmpd listens; pid in STATE_DIR/snmpd.pid)
+# by dock-mib.py), and dock-online.py, its HTTPS and MQTT side, which comes online once a bind has written
+# the server URL and device key. Written from the SDK's callers in this repository; not the device's firmware.
+# Start: dock-agent.sh ADDRESS STATE_DIR [COMMUNITY ...]  (returns once snmpd listens; pids in STATE_DIR/snmpd.pid
+#        and STATE_DIR/online.pid; dock-online.py logs to STATE_DIR/online.log)
 # Stop:  dock-agent.sh stop STATE_DIR                       (DOCK_MODEL sets model and sysDescr; default DUD8385)
 set -e
 if [ "$1" = stop ]; then
+    kill "$(cat "$2/online.pid")" || true
     kill "$(cat "$2/snmpd.pid")"
     # snmpd removes its pid file as it exits.
     for _ in $(seq 50); do [ -f "$2/snmpd.pid" ] || exit 0; sleep 0.1; done
@@ -51,4 +54,6 @@ VALUES
     echo 'rwuser lwip priv'
     echo "pass_persist .1.3.6.1.4.1.26381 /usr/bin/python3 $(dirname "$(realpath "$0")")/dock-mib.py $state"
 } > "$state/snmpd.conf"
-SNMP_PERSISTENT_DIR=$state/persist exec snmpd -C -c "$state/snmpd.conf" -p "$state/snmpd.pid" -Lf "$state/snmpd.log" -m ''
+SNMP_PERSISTENT_DIR=$state/persist snmpd -C -c "$state/snmpd.conf" -p "$state/snmpd.pid" -Lf "$state/snmpd.log" -m ''
+/usr/bin/python3 "$(dirname "$(realpath "$0")")/dock-online.py" "$addr" "$state" < /dev/null >> "$state/online.log" 2>&1 &
+echo $! > "$state/online.pid"

@@ -2,6 +2,7 @@ using System.Security.Authentication;
 using Lextm.SharpSnmpLib;
 using MQTTnet;
 using RestfulAPI_Server.Utils;
+using RestfulAPI_Server.Web;
 using RestfulAPI_Server.Web.Services;
 using RestfulAPI_SimDatabase;
 using MQTTnet.Samples.Server;
@@ -168,6 +169,11 @@ public sealed class BoundDocks : IAsyncLifetime
     {
         var site = TestApp.Site;
         var found = new List<DiscoveredDevice>();
+        _ = TestApp.Server;
+        await TestApp.Broker;
+        // The Start page gives the REST server and the SDK (its broker, the server URL it binds) one address.
+        var serverIP = RestfulAPI_ServerIP.ServerIP;
+        RestfulAPI_ServerIP.ServerIP = SmartDockSDK.Server_IP;
         SimulationDatabase.PindToConnectCheck = true;
         try
         {
@@ -191,7 +197,10 @@ public sealed class BoundDocks : IAsyncLifetime
         finally
         {
             SimulationDatabase.PindToConnectCheck = false;
+            RestfulAPI_ServerIP.ServerIP = serverIP;
         }
+        // The stand-ins come online by themselves; the tests start once they have reported.
+        await Sdk.UntilAsync(() => DockA.MQTTStatus == false && DockB.MQTTStatus == false, "the bound docks coming online");
     }
 
     public Task DisposeAsync()

@@ -1,0 +1,207 @@
+# Stand-in for a dock's HTTPS and MQTT side, for dock-agent.sh: once a bind has written the server URL
+# (scalar 13) and device key (scalar 12) into STATE/values, it fetches its records from the REST server,
+# connects to the broker with the site certificate, reports STATE/dock.json (power and port state, chip
+# versions, idle time) and obeys the app's commands. Written from this repository's callers (the REST
+# controllers, the broker's topic handlers, the SDK's publish calls); not the device's firmware.
+# Run: dock-online.py ADDRESS STATE  (every request and connection goes out from ADDRESS)
+import http.client
+import json
+import os
+import ssl
+import sys
+import time
+import urllib.parse
+
+import paho.mqtt.client as mqtt
+
+ADDRESS, STATE = sys.argv[1], sys.argv[2]
+DOCK = os.path.join(STATE, "dock.json")
+PORTS = ("usbas", "usbcs", "eths", "audios", "hdmis", "dps")
+# A DUD8385 in use: linked to its host, powered, every port enabled, a device on the first USB-A,
+# USB-C, Ethernet and HDMI port (bit 1: connected, bit 4: enabled; dock pwrSt bit 4: powered off).
+DEFAULT = {
+    "status": {"dock": {"link": 0, "pwrSt": 0, "pwrButEn": 0}, "usbas": [5, 4, 4, 4, 4],
+               "usbcs": [{"st": 5}, {"st": 4}], "eths": [5], "ethsStatus": [0], "audios": [4],
+               "hdmis": [{"st": 5}, {"st": 4}], "dps": [{"st": 4}, {"st": 4}]},
+    "versions": {"MCU": "4.1.2", "VL108": "1.0.5", "VL822-Q8": "9.1.1", "VL822-Q7": "9.1.1", "VL817": "9.0.3"},
+    "idleTimeInSec": 0,
+}
+
+
+def log(text):
+    print(time.strftime("%H:%M:%S"), text, flush=True)
+
+
+def read_dock():
+    with open(DOCK) as f:
+        return json.load(f)
+
+
+def save_dock(dock):
+    with open(DOCK + ".tmp", "w") as f:
+        json.dump(dock, f)
+    os.replace(DOCK + ".tmp", DOCK)
+
+
+def values():
+    with open(os.path.join(STATE, "values")) as f:
+        rows = [(line.split(" ", 2) + [""])[:3] for line in f.read().splitlines() if line]
+    return {int(n): [t, v] for n, t, v in rows}
+
+
+def binding():
+    """(server URL, device key) as the bind wrote them, or None while the values file is being rewritten."""
+    v = values()
+    return (v[13][1], v[12][1]) if 12 in v and 13 in v else None
+
+
+def clear_binding():
+    v = values()
+    v[12][1] = v[13][1] = ""
+    v[16] = ["integer", "0"]
+    path = os.path.join(STATE, "values")
+    with open(path + ".tmp", "w") as f:
+        f.writelines(f"{n} {t} {x}\n" for n, (t, x) in sorted(v.items()))
+    os.replace(path + ".tmp", path)
+
+
+def context():
+    # The server's and the broker's certificates are accepted as they are.
+    ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_CLIENT)
+    ctx.check_hostname = False
+    ctx.verify_mode = ssl.CERT_NONE
+    return ctx
+
+
+def get(url, path, **query):
+    """The first record of a REST list ({"code":0,"content":[...]}), fetched from ADDRESS."""
+    u = urllib.parse.urlsplit(url)
+    conn = http.client.HTTPSConnection(u.hostname, u.port or 443, timeout=10, context=context(), source_address=(ADDRESS, 0))
+    try:
+        conn.request("GET", f"{path}?{urllib.parse.urlencode(query)}")
+        response = conn.getresponse()
+        body = response.read()
+        if response.status != 200:
+            raise OSError(f"GET {path}: {response.status} {body[:100]!r}")
+        return json.loads(body)["content"][0]
+    finally:
+        conn.close()
+
+
+def enable(port, command):
+    """A port (an int or {"st": int}) with bit 4 (enabled) taken from the command's value for it."""
+    on = (command["st"] if isinstance(command, dict) else command) & 4
+    return dict(port, st=port["st"] & ~4 | on) if isinstance(port, dict) else port & ~4 | on
+
+
+class Online:
+    """One binding's session: its records, the broker connection, the command handlers."""
+
+    def __init__(self, url, key):
+        self.url = url
+        rest = get(url, "/Docks", **{"bleMeshProfile.deviceKey": key})
+        self.id = rest["id"]
+        cert = get(url, "/Sitemqttcerts", entityID=self.id)
+        info = get(url, "/Mqttinfo", rootCA=cert["certificatePem"])
+        self.cmd, self.dt = info["cmdEndpoint"], info["dtEndpoint"]
+        self.sync_config()
+        for name in ("certificatePem", "privateKey"):
+            with open(os.path.join(STATE, name + ".pem"), "w") as f:
+                f.write(cert[name])
+        ctx = context()
+        ctx.minimum_version = ctx.maximum_version = ssl.TLSVersion.TLSv1_2
+        ctx.load_cert_chain(os.path.join(STATE, "certificatePem.pem"), os.path.join(STATE, "privateKey.pem"))
+        # One handler per command topic <cmdEndpoint>/NAME.
+        self.handlers = {"dockstatuses": self.control, "reset": self.reset, "syncConfig": self.sync_config,
+                         "getversion": self.report_versions}
+        self.sent = None
+        self.client = mqtt.Client(client_id=cert["thingName"])
+        self.client.tls_set_context(ctx)
+        self.client.on_connect = self.on_connect
+        self.client.on_message = self.on_message
+        log(f"dock {self.id}: connecting to {info['uri']}:8883 as {cert['thingName']}")
+        self.client.connect(info["uri"], 8883, bind_address=ADDRESS)
+        self.client.loop_start()
+
+    def on_connect(self, client, userdata, flags, rc):
+        log(f"connected: rc={rc}")
+        if rc == 0:
+            client.subscribe(self.cmd + "/#")
+            self.report_versions()
+            self.report_status()
+
+    def on_message(self, client, userdata, message):
+        name = message.topic[len(self.cmd) + 1:]
+        log(f"command {name}: {message.payload[:200]!r}")
+        handler = self.handlers.get(name)
+        if handler:
+            try:
+                handler(json.loads(message.payload or b"{}"))
+            except (OSError, ValueError, LookupError, TypeError) as e:
+                log(f"command {name} failed: {e!r}")
+
+    def publish(self, name, payload):
+        self.client.publish(f"{self.dt}/{name}", json.dumps(dict(payload, sessID=str(int(time.time())))))
+
+    def report_versions(self, command=None):
+        self.publish("chipversion", dict(read_dock()["versions"], meshAddr=101))
+
+    def report_status(self):
+        status = read_dock()["status"]
+        self.sent = status
+        self.publish("dockstatuses", {"data": [dict(status, addr="1", meshAddr=101)]})
+
+    def control(self, command):
+        """A dockstatuses command (DockStatusControl): power (pwrSt bit 4: off) and each port's enabled bit."""
+        dock = read_dock()
+        status, data = dock["status"], command["data"][0]
+        if "pwrSt" in data.get("dock", {}):
+            status["dock"]["pwrSt"] = status["dock"]["pwrSt"] & ~4 | data["dock"]["pwrSt"] & 4
+        for key in PORTS:
+            for i, value in enumerate((data.get(key) or [])[:len(status.get(key, []))]):
+                status[key][i] = enable(status[key][i], value)
+        save_dock(dock)
+        self.report_status()
+
+    def reset(self, command):
+        clear_binding()
+        self.client.disconnect()
+
+    def sync_config(self, command=None):
+        dock = read_dock()
+        dock["idleTimeInSec"] = get(self.url, "/Dockconfs", dockID=self.id)["idleTimeInSec"]
+        save_dock(dock)
+
+    def tick(self):
+        """Reports the state folder again when something else changed it."""
+        if self.client.is_connected() and read_dock()["status"] != self.sent:
+            self.report_status()
+
+    def stop(self):
+        self.client.disconnect()
+        self.client.loop_stop()
+
+
+def main():
+    if not os.path.exists(DOCK):
+        save_dock(DEFAULT)
+    bound, online = None, None
+    while True:
+        now = binding()
+        if now is not None and now != bound:
+            if online:
+                log("binding changed: disconnecting")
+                online.stop()
+            bound, online = now, None
+        try:
+            if online is None and bound and all(bound):
+                online = Online(*bound)
+            elif online:
+                online.tick()
+        except (OSError, ValueError, LookupError) as e:
+            log(f"not online: {e!r}")
+            time.sleep(2)
+        time.sleep(0.2)
+
+
+main()
