@@ -30,6 +30,16 @@ internal sealed class DockAgent : IDisposable
         File.WriteAllLines(Path.Combine(state, "values"), typeAndValue == null ? lines : lines.Append($"{n} {typeAndValue}"));
     }
 
+    /// <summary>Changes the state the dock reports (STATE/dock.json, written once it is bound); it reports it again.</summary>
+    public void Change(Action<Newtonsoft.Json.Linq.JObject> change)
+    {
+        string path = Path.Combine(state, "dock.json");
+        var dock = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path));
+        change(dock);
+        File.WriteAllText(path + ".tmp", dock.ToString());
+        File.Move(path + ".tmp", path, true);
+    }
+
     public void Dispose()
     {
         Run(null, "stop", state);
