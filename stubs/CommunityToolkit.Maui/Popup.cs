@@ -90,7 +90,9 @@ namespace CommunityToolkit.Maui.Views
             };
             backdrop.GestureRecognizers.Add(outside);
             host = new ContentPage { BackgroundColor = Colors.Transparent, Content = backdrop };
-            navigation = parent.Navigation;
+            // On the window's modal stack, not through Shell: the toolkit's popup is no navigation, so the
+            // page under it gets no NavigatedTo or Appearing when it closes.
+            navigation = parent.Window?.Navigation ?? parent.Navigation;
             await (pushed = navigation.PushModalAsync(host, false));
             Opened?.Invoke(this, new PopupOpenedEventArgs());
             return await done.Task;

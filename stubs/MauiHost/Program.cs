@@ -76,10 +76,13 @@ sealed class Host(Queue<string> answers, IDispatcher ui, Action<Window>? startin
     static readonly MethodInfo FlushPendingActions = typeof(Page).GetMethod("FlushPendingActions", BindingFlags.NonPublic | BindingFlags.Instance)!;
     static readonly MethodInfo AddLogicalChild = typeof(Element).GetMethod("AddLogicalChild", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, [typeof(Element)])!;
     static readonly MethodInfo RemoveLogicalChild = typeof(Element).GetMethod("RemoveLogicalChild", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, [typeof(Element)])!;
+    static readonly MethodInfo SendLoaded = typeof(VisualElement).GetMethod("SendLoaded", BindingFlags.NonPublic | BindingFlags.Instance, [])!;
+    static readonly MethodInfo SendUnloaded = typeof(VisualElement).GetMethod("SendUnloaded", BindingFlags.NonPublic | BindingFlags.Instance, [])!;
     readonly System.Runtime.CompilerServices.ConditionalWeakTable<ItemsView, List<(object Item, View View)>> realized = new();
     IMauiContext context = null!;
     Window? window;
     Page? shown;
+    Page? inView;
 
     public IServiceProvider Services => context.Services;
 
@@ -123,6 +126,16 @@ sealed class Host(Queue<string> answers, IDispatcher ui, Action<Window>? startin
         }
         foreach (var page in pages)
             Attach(page, true);
+        // WinUI takes a Shell page that Shell keeps (one not made anew) out of its visual tree while
+        // another is in view and puts it back when it comes again: its elements are Unloaded, then Loaded.
+        if (window?.Page is Shell && pages.FirstOrDefault() is { } content && content != inView)
+        {
+            foreach (var element in inView?.GetVisualTreeDescendants().OfType<VisualElement>() ?? [])
+                SendUnloaded.Invoke(element, null);
+            foreach (var element in content.GetVisualTreeDescendants().OfType<VisualElement>())
+                SendLoaded.Invoke(element, null);
+            inView = content;
+        }
     }
 
     void Attach(IElement element, bool withChildren)

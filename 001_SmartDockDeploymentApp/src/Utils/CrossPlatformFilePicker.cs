@@ -51,7 +51,7 @@ namespace SmartDockDeploymentApp.Utils
 #if WINDOWS
             return InternalWin32.PickFolder("Select Folder");
 #else
-            return null;
+            return (await CommunityToolkit.Maui.Storage.FolderPicker.PickAsync(initialPath, cancellationToken)).Folder?.Path;
 #endif
         }
 
