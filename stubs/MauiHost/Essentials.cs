@@ -1,5 +1,5 @@
 // Stand-in for MAUI's WinUI platform (the Linux start): the Essentials services that only the platform
-// builds implement (AppInfo, FileSystem, Preferences, MainThread), written from what the app calls; not MAUI's code.
+// builds implement (AppInfo, FileSystem, Preferences, MainThread, FilePicker), written from what the app calls; not MAUI's code.
 using System.Collections.Concurrent;
 using System.Reflection;
 
@@ -10,12 +10,13 @@ static class Essentials
     /// <summary>
     /// Hands the implementations to Essentials through the internal setters the platform builds use.
     /// </summary>
-    public static void Set(Assembly app, string appData, UiThread ui)
+    public static void Set(Assembly app, string appData, UiThread ui, Queue<string> answers)
     {
         Call(typeof(AppInfo), "SetCurrent", new HostAppInfo(app));
         Call(typeof(FileSystem), "SetCurrent", new HostFileSystem(appData));
         Call(typeof(Preferences), "SetDefault", new HostPreferences());
         Call(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => !ui.IsDispatchRequired), (Action<Action>)(a => ui.Dispatch(a)));
+        Call(typeof(FilePicker), "SetDefault", new HostFilePicker(answers));
     }
 
     static void Call(Type type, string name, params object[] args) =>
@@ -91,4 +92,20 @@ sealed class HostPreferences : IPreferences
 
     public T Get<T>(string key, T defaultValue, string? sharedName) =>
         values.TryGetValue((sharedName, key), out var value) && value is T found ? found : defaultValue;
+}
+
+/// <summary>
+/// No file dialog here: the next supplied answer is the picked file's path, printed like the alerts; none is a cancel.
+/// </summary>
+sealed class HostFilePicker(Queue<string> answers) : IFilePicker
+{
+    public Task<FileResult?> PickAsync(PickOptions? options)
+    {
+        var path = answers.TryDequeue(out var answer) ? answer : null;
+        Console.WriteLine($"File picker: {options?.PickerTitle} -> {path}");
+        return Task.FromResult(path is null ? null : new FileResult(path));
+    }
+
+    public async Task<IEnumerable<FileResult?>> PickMultipleAsync(PickOptions? options) =>
+        await PickAsync(options) is { } file ? [file] : [];
 }
