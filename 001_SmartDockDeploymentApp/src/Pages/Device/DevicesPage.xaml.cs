@@ -37,11 +37,11 @@ public partial class DevicesPage : ContentPage
         });
         MessagingCenter.Subscribe<DevicesViewModel>(this, "ShowBatchControlPage", async (sender) =>
         {
-            await MainThread.InvokeOnMainThreadAsync(() => this.ShowPopupAsync(new BatchControlPage()));
+            sender.BatchControlClosed(await MainThread.InvokeOnMainThreadAsync(() => this.ShowPopupAsync(new BatchControlPage())));
         });
         MessagingCenter.Subscribe<DevicesViewModel>(this, "ShowDeviceDetailPage", async (sender) =>
         {
-            await MainThread.InvokeOnMainThreadAsync(() => this.ShowPopupAsync(new DeviceDetailPopPage(sender.SelectedDevice)));
+            sender.DeviceDetailClosed(await MainThread.InvokeOnMainThreadAsync(() => this.ShowPopupAsync(new DeviceDetailPopPage(sender.SelectedDevice))));
         });
     }
 

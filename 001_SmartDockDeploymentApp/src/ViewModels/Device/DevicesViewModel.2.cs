@@ -22,7 +22,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
         /// <summary>
         /// Reads Docks on the main thread and blocks the caller until the list is built. The
         /// lower-case property names are the shape the list is handed out in, and isDockOffline is
-        /// the text "True" or "False".
+        /// the text "True" or "False" (MQTTStatus true: offline).
         /// </summary>
         private IList ConnectedDocksController_OnGetConnectedDocks()
         {
@@ -39,7 +39,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                             name = d.Name,
                             firmwareVersion = d.FirmwareMainVer,
                             model = d.Model.ToString(),
-                            isDockOffline = (!d.MQTTStatus).ToString()
+                            isDockOffline = d.MQTTStatus.ToString()
                         });
                     }
                 }

@@ -1059,6 +1059,16 @@ namespace SmartDockDeploymentApp.ViewModels.Device
             return await _popupClosedTcs.Task;
         }
 
+        /// <summary>
+        /// The page hands the batch control popup's result back here when it closes.
+        /// </summary>
+        public void BatchControlClosed(object result) => _popupClosedTcs?.TrySetResult(result as List<bool> ?? new List<bool>());
+
+        /// <summary>
+        /// The page hands the device detail popup's result back here when it closes.
+        /// </summary>
+        public void DeviceDetailClosed(object result) => _popupClosedTcs2?.TrySetResult(result as List<bool> ?? new List<bool>());
+
 
         public ICommand DeviceDetailCommand => new Command<Dock>((Dock item) =>
         {

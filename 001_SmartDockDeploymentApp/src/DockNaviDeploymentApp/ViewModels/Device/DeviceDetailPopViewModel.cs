@@ -198,6 +198,13 @@ public partial class DeviceDetailPopViewModel : AuthorizedBaseViewModel
         IsUSBHub1_Visble = hub1;
         IsUSBHub2_Visble = hub2;
         IsUSBHub3_Visble = hub3;
+        // The component versions, as the dock last reported them (dt/chipversion).
+        MCU_Version = dock.MCU_FWVersion;
+        Display_Version = dock.Display_FWVersion;
+        PD_Version = dock.PD_FWVersion;
+        USBHub1_Version = dock.USBHub1_FWVersion;
+        USBHub2_Version = dock.USBHub2_FWVersion;
+        USBHub3_Version = dock.USBHub3_FWVersion;
 
         // A missing entry leaves that MAC null. When a name appears twice, the later entry wins.
         if (dock.MACAddresses != null)
