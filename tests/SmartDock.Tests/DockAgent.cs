@@ -20,6 +20,9 @@ internal sealed class DockAgent : IDisposable
 
     public IPAddress Address { get; }
 
+    /// <summary>The stand-in's state folder.</summary>
+    public string State => state;
+
     /// <summary>The value of scalar 1.3.6.1.4.1.26381.1.3.N.0 as the dock holds it now.</summary>
     public string this[int n] => Lines().Select(line => line.Split(' ', 3)).Single(p => p[0] == n.ToString()).ElementAtOrDefault(2) ?? "";
 

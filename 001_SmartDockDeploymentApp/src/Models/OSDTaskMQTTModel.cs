@@ -94,8 +94,10 @@ namespace SmartDockDeploymentApp.Models
                 {
                     var mqttImage = new OSD_MQTT_Image();
                     mqttImage.IsVisible = image.IsVisible;
-                    // DockImageName and URL are not copied and stay "".
+                    // The dock shows its built-in image by name, or fetches the app's image from URL.
                     mqttImage.ImageSourceMode = image.ImageSourceMode;
+                    mqttImage.DockImageName = image.DockImageName;
+                    mqttImage.URL = image.URL;
                     mqttImage.LocationX = -1;
                     mqttImage.LocationY = -1;
                     OSD_Images.Add(mqttImage);

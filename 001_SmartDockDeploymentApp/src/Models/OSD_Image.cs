@@ -3,8 +3,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace SmartDockDeploymentApp.Models
 {
     /// <summary>
-    /// Only IsVisible and ImageSourceMode are carried into OSD_MQTT_Image. The names, URL and
-    /// location stay on this object.
+    /// IsVisible, ImageSourceMode, DockImageName and URL are carried into OSD_MQTT_Image. The app
+    /// image's name and the location stay on this object.
     /// </summary>
     public class OSD_Image : ObservableObject
     {
