@@ -101,9 +101,12 @@ class Online:
         self.url = url
         rest = get(url, "/Docks", **{"bleMeshProfile.deviceKey": key})
         self.id = rest["id"]
+        self.uuid = rest["bleMeshProfile"]["uuid"]
         cert = get(url, "/Sitemqttcerts", entityID=self.id)
         info = get(url, "/Mqttinfo", rootCA=cert["certificatePem"])
         self.cmd, self.dt = info["cmdEndpoint"], info["dtEndpoint"]
+        # OSD tasks come on one topic for all docks, and their answers go back at the root too.
+        self.root = info["topicRoot"]
         self.sync_config()
         for name in ("certificatePem", "privateKey"):
             with open(os.path.join(STATE, name + ".pem"), "w") as f:
@@ -127,13 +130,15 @@ class Online:
         log(f"connected: rc={rc}")
         if rc == 0:
             client.subscribe(self.cmd + "/#")
+            client.subscribe(self.root + "/cmd/OSDTask")
             self.report_versions()
             self.report_status()
 
     def on_message(self, client, userdata, message):
-        name = message.topic[len(self.cmd) + 1:]
+        osd = message.topic == self.root + "/cmd/OSDTask"
+        name = "OSDTask" if osd else message.topic[len(self.cmd) + 1:]
         log(f"command {name}: {message.payload[:200]!r}")
-        handler = self.handlers.get(name)
+        handler = self.osd_task if osd else self.handlers.get(name)
         if handler:
             try:
                 handler(json.loads(message.payload or b"{}"))
@@ -171,6 +176,24 @@ class Online:
         dock = read_dock()
         dock["idleTimeInSec"] = get(self.url, "/Dockconfs", dockID=self.id)["idleTimeInSec"]
         save_dock(dock)
+
+    def osd_task(self, task):
+        """An OSD task (SmartDockSDK.Set_OSD_Task) naming this dock: noted in STATE/osd-tasks, ACKed
+        (dt/OSDACK), then answered (dt/OSDTask) with the option in STATE/osd-vote (default 1);
+        "ack" there: ACKed only; "none": neither ACKed nor answered."""
+        if self.uuid not in task.get("TargetDeviceUUIDs", []):
+            return
+        with open(os.path.join(STATE, "osd-tasks"), "a") as f:
+            f.write(task["ID"] + "\n")
+        path = os.path.join(STATE, "osd-vote")
+        vote = open(path).read().strip() if os.path.exists(path) else "1"
+        log(f"OSD task {task['ID']}: vote {vote}")
+        if vote == "none":
+            return
+        answer = {"ID": task["ID"], "UUID": self.uuid, "Errormessage": ""}
+        self.client.publish(self.root + "/dt/OSDACK", json.dumps(answer))
+        if vote != "ack":
+            self.client.publish(self.root + "/dt/OSDTask", json.dumps(dict(answer, OptionNumber=int(vote))))
 
     def tick(self):
         """Reports the state folder again when something else changed it."""

@@ -97,7 +97,7 @@ public class OSDPageTests(OSDDocks docks) : IClassFixture<OSDDocks>
         return await PopupAsync<OSDTaskPopupPage>();
     }
 
-    /// <summary>Names the task, ticks the docks at these addresses, sets the timeout in seconds and clicks Send.</summary>
+    /// <summary>Names the task, sets its timeout in seconds, ticks these docks only and clicks Send.</summary>
     private static async Task SendAsync(OSDTaskPopupPage editor, string name, int timeout, params Dock[] targets)
     {
         await AppUi.Run(() =>
@@ -159,6 +159,19 @@ public class OSDPageTests(OSDDocks docks) : IClassFixture<OSDDocks>
         await AppUi.Run(() => ((IButton)editor.FindByName<Button>("btn_Cancel")).Clicked());
         await AppUi.UntilAsync(() => Application.Current!.Windows[0].Navigation.ModalStack.Count == 0 ? "" : null, "the editor closed");
         Assert.Equal(count, Tasks.Length);
+    }
+
+    /// <summary>The device page's OSD tab opens the page; its Device tab goes back.</summary>
+    [Fact]
+    public async Task TabsGoToTheOSDPageAndBack()
+    {
+        var home = await AppUi.GoToAsync<SmartDockDeploymentApp.Pages.Device.DevicesPage>("//Home");
+        await Task.Delay(200);
+        await AppUi.ClickAsync(home.FindByName<Button>("btn_TabOSD"));
+        var page = await AppUi.UntilAsync(() => Shell.Current.CurrentPage as OSDPage, "the OSD page");
+        await Task.Delay(200);
+        await AppUi.ClickAsync(page.FindByName<Button>("btn_TabDevice"));
+        await AppUi.UntilAsync(() => Shell.Current.CurrentPage as SmartDockDeploymentApp.Pages.Device.DevicesPage, "the device page");
     }
 
     /// <summary>Duplicate sends a fresh copy under a _Copy name; Delete removes a task from the list and its file.</summary>
@@ -226,31 +239,31 @@ public class OSDPageTests(OSDDocks docks) : IClassFixture<OSDDocks>
     }
 
     /// <summary>
-    /// A dock that does not answer gets the one resend (10 s after sending) and is marked Timeout
-    /// when the task's own timeout, set short in the editor, has passed; the other dock's vote stays.
+    /// A dock that neither ACKs nor answers gets the one resend (10 s after sending), a dock that
+    /// only ACKs gets none; both are marked Timeout once the task's own timeout, set short in the
+    /// editor, has passed, and the task ends.
     /// </summary>
     [Fact]
     public async Task SilentDockGetsOneResendThenTimesOut()
     {
-        Vote(0, "1");
+        Vote(0, "ack");
         Vote(1, "none");
         try
         {
             var page = await PageAsync();
             await SendAsync(await NewVotingTaskAsync(page), "Silent", 14, docks.Docks);
-            await CardAsync(page, "Silent", "waiting: 1, received: 0, responded: 1");
+            await CardAsync(page, "Silent", "waiting: 1, received: 1, responded: 0");
             var task = Tasks.Single(t => t.TaskName == "Silent");
 
-            await AppUi.UntilAsync(() => task.ResendCount == 1 ? "" : null, "the resend");
             await AppUi.UntilAsync(() => Taken(1, task.ID) == 2 ? "" : null, "the silent dock taking the task again");
             Assert.Equal(1, Taken(0, task.ID));
-
-            Assert.Equal("Silent | FINAL RESULTS | Docks: 2, waiting: 0, received: 0, responded: 1, error: 0", await CardAsync(page, "Silent", "FINAL"));
-            Assert.Equal([Dock_OSD_Status.Responded, Dock_OSD_Status.Timeout], task.OSD_Docks.OrderBy(d => d.IPAddress).Select(d => d.Status));
-            Assert.Equal(1, task.ResendCount);
+            Assert.Equal("Silent | FINAL RESULTS | Docks: 2, waiting: 0, received: 0, responded: 0, error: 0", await CardAsync(page, "Silent", "FINAL"));
+            Assert.Equal([Dock_OSD_Status.Timeout, Dock_OSD_Status.Timeout], task.OSD_Docks.Where(d => d.Selected).Select(d => d.Status));
+            Assert.Equal((1, 1, 2), (task.ResendCount, Taken(0, task.ID), Taken(1, task.ID)));
         }
         finally
         {
+            Vote(0, "1");
             Vote(1, "1");
         }
     }
