@@ -85,6 +85,9 @@ public class DeviceActionsTests(ActionDocks docks) : IClassFixture<ActionDocks>
         return page;
     }
 
+    /// <summary>The error log a stand-in serves over SNMP (STATE/errorlog, one 16-hex-digit record a line).</summary>
+    private static void ErrorLog(DockAgent agent, params string[] records) => File.WriteAllLines(Path.Combine(agent.State, "errorlog"), records);
+
     private static Task<T> PopupAsync<T>() where T : Element =>
         AppUi.UntilAsync(() => Application.Current!.Windows[0].Navigation.ModalStack
             .SelectMany(p => p.GetVisualTreeDescendants()).OfType<T>().FirstOrDefault(), typeof(T).Name);
@@ -225,7 +228,7 @@ public class DeviceActionsTests(ActionDocks docks) : IClassFixture<ActionDocks>
     [Fact]
     public async Task ErrorLogsAreReadOverSnmpIntoAZip()
     {
-        docks.Agents[2].SetErrorLog("65A1B2C300000000", "65A1B2C3");
+        ErrorLog(docks.Agents[2], "65A1B2C300000000", "65A1B2C3");
         try
         {
             var page = await HomeAsync(112, 113, 114);
@@ -246,7 +249,7 @@ public class DeviceActionsTests(ActionDocks docks) : IClassFixture<ActionDocks>
         }
         finally
         {
-            docks.Agents[2].SetErrorLog("65A1B2C300000000", "65A1B2D007020001", "65A1B2E0030D0150");
+            ErrorLog(docks.Agents[2], "65A1B2C300000000", "65A1B2D007020001", "65A1B2E0030D0150");
         }
     }
 

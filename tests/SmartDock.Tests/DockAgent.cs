@@ -43,9 +43,6 @@ internal sealed class DockAgent : IDisposable
         File.Move(path + ".tmp", path, true);
     }
 
-    /// <summary>Replaces the error log the dock serves over SNMP (STATE/errorlog, one 16-hex-digit record a line).</summary>
-    public void SetErrorLog(params string[] records) => File.WriteAllLines(Path.Combine(state, "errorlog"), records);
-
     public void Dispose()
     {
         Run(null, "stop", state);
