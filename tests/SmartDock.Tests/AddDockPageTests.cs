@@ -36,6 +36,9 @@ public sealed class ScannedDocks : IAsyncLifetime
         }
         Ip(true, "link", "set", Link + "p", "up");
         Ip(true, "link", "set", Link, "up");
+        // Removed as the run ends, as TestNet's: an address change while the later tests move the
+        // server's address would reach the app's network monitor.
+        AppDomain.CurrentDomain.ProcessExit += (s, e) => Ip(false, "link", "del", Link);
         Agents = [.. new[] { 101, 102, 103 }.Select(n => new DockAgent("10.213.13." + n, Sdk.Community))];
     }
 
@@ -46,7 +49,6 @@ public sealed class ScannedDocks : IAsyncLifetime
         {
             agent.Dispose();
         }
-        Ip(false, "link", "del", Link);
     }
 
     private static void Ip(bool check, params string[] args)
@@ -128,7 +130,7 @@ public class AddDockPageTests(ScannedDocks docks) : IClassFixture<ScannedDocks>
         var scan = await ScanAsync("101", "102", 2);
 
         await AppUi.ClickAsync(scan.FindByName<Button>("btn_NextStage"));
-        // Shell makes the device page anew; its Loaded starts the wait for the bound docks.
+        // The device page is shown again; its Loaded starts the wait for the bound docks.
         var home = await AppUi.UntilAsync(() => Shell.Current.CurrentPage as DevicesPage, "the device page");
 
         foreach (var agent in docks.Agents[..2])

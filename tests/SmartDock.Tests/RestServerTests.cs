@@ -117,6 +117,8 @@ public class RestServerTests
     [Fact]
     public async Task RestartMovesTheServerToTheNewAddress()
     {
+        // The address the Start page gave, once it has (this test may run first).
+        await TestApp.Broker;
         var home = TestApp.ServerAddress;
         using var before = TestApp.Client();
         RestfulAPI_ServerIP.ServerIP = IPAddress.Parse("127.0.0.3");
