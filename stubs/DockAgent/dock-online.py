@@ -117,10 +117,13 @@ class Online:
         self.sent = None
         self.client = mqtt.Client(client_id=cert["thingName"])
         self.client.tls_set_context(ctx)
+        # A dock notices a broker gone silent within seconds (its keepalive, below) and tries it
+        # again every two seconds at most.
+        self.client.reconnect_delay_set(1, 2)
         self.client.on_connect = self.on_connect
         self.client.on_message = self.on_message
         log(f"dock {self.id}: connecting to {info['uri']}:8883 as {cert['thingName']}")
-        self.client.connect(info["uri"], 8883, bind_address=ADDRESS)
+        self.client.connect(info["uri"], 8883, keepalive=5, bind_address=ADDRESS)
         self.client.loop_start()
 
     def on_connect(self, client, userdata, flags, rc):

@@ -117,30 +117,4 @@ public class AppUiTests
 
         await AppUi.UntilAsync(() => Shell.Current.CurrentPage as DevicesPage, "the Home page");
     }
-
-    /// <summary>The host's address changes and no dock is there to follow: the services move and a toast says the docks stayed.</summary>
-    [Fact]
-    public async Task HostAddressChangeWithNoDockThereShowsAToast()
-    {
-        await AppUi.GoToAsync<DevicesPage>("//Home");
-        int from = AppUi.Output.Length;
-        try
-        {
-            NetworkMonitor.NetworkMonitorStart("lo");
-            NetworkMonitor.NetworkAddressChangedCallback(null, EventArgs.Empty);
-            for (var waited = 0; !AppUi.Output[from..].Contains("Toast"); waited += 200)
-            {
-                Assert.True(waited < 40000, AppUi.Output[from..]);
-                await Task.Delay(200);
-            }
-            Assert.Contains("Toast (Long): The devices were left on the previous network.", AppUi.Output[from..]);
-            Assert.Equal("127.0.0.1", RestfulAPI_ServerIP.ServerIP.ToString());
-        }
-        finally
-        {
-            // Back on the run's own interface, as the Start page left it.
-            await ServerIPSwitcher.SwitchAsync(TestNet.Address, TestNet.Interface, $"{TestNet.Interface} ({TestNet.Address})");
-            NetworkMonitor.NetworkMonitorStart(TestNet.Interface);
-        }
-    }
 }

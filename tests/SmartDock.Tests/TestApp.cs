@@ -84,17 +84,36 @@ internal static class TestNet
     public const string Interface = "sdtest0";
     public static readonly IPAddress Address = IPAddress.Parse("10.213.0.1");
 
+    /// <summary>
+    /// Addresses the server address tests move to, present from the start so that the certificate
+    /// names them too: a second one on the run's interface (Moved, /30) and one on a second veth pair
+    /// (Interface2, /30).
+    /// </summary>
+    public static readonly IPAddress Moved = IPAddress.Parse("10.213.1.1");
+    public const string Interface2 = "sdtest2";
+    public static readonly IPAddress Address2 = IPAddress.Parse("10.213.2.1");
+
     public static void Create()
     {
         Ip(false, "link", "del", Interface);
+        Ip(false, "link", "del", Interface2);
         Ip(true, "link", "add", Interface, "type", "veth", "peer", "name", "sdtest1");
         Ip(true, "addr", "add", Address + "/24", "dev", Interface);
+        Ip(true, "addr", "add", Moved + "/30", "dev", Interface);
         Ip(true, "link", "set", "sdtest1", "up");
         Ip(true, "link", "set", Interface, "up");
-        AppDomain.CurrentDomain.ProcessExit += (s, e) => Ip(false, "link", "del", Interface);
+        Ip(true, "link", "add", Interface2, "type", "veth", "peer", "name", "sdtest3");
+        Ip(true, "addr", "add", Address2 + "/30", "dev", Interface2);
+        Ip(true, "link", "set", "sdtest3", "up");
+        Ip(true, "link", "set", Interface2, "up");
+        AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+        {
+            Ip(false, "link", "del", Interface);
+            Ip(false, "link", "del", Interface2);
+        };
     }
 
-    private static void Ip(bool check, params string[] args)
+    internal static void Ip(bool check, params string[] args)
     {
         var start = new System.Diagnostics.ProcessStartInfo("ip") { RedirectStandardError = true };
         foreach (var arg in args)

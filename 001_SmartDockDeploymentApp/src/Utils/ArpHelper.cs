@@ -206,6 +206,9 @@ namespace SmartDockDeploymentApp.Utils
         /// </summary>
         private static Dictionary<string, string> GetArpTable(int interfaceIndex)
         {
+            if (!OperatingSystem.IsWindows())
+                return GetLinuxArpTable(interfaceIndex);
+
             var macByAddress = new Dictionary<string, string>();
             IntPtr tablePtr = IntPtr.Zero;
             try
@@ -260,6 +263,39 @@ namespace SmartDockDeploymentApp.Utils
                 {
                     Marshal.FreeCoTaskMem(tablePtr);
                 }
+            }
+            return macByAddress;
+        }
+
+        /// <summary>
+        /// Linux has no iphlpapi: the kernel's table is /proc/net/arp (IP address, HW type, flags,
+        /// HW address, mask, device). Only complete entries (flag 0x2) count, and the device name
+        /// gives the interface index.
+        /// </summary>
+        private static Dictionary<string, string> GetLinuxArpTable(int interfaceIndex)
+        {
+            var macByAddress = new Dictionary<string, string>();
+            try
+            {
+                var indexByName = NetworkInterface.GetAllNetworkInterfaces()
+                    .ToDictionary(nic => nic.Name, nic => NetworkFingerprintManager.GetInterfaceIndex(nic.GetIPProperties()));
+                foreach (string row in System.IO.File.ReadLines("/proc/net/arp").Skip(1))
+                {
+                    string[] fields = row.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    if (fields.Length < 6 || (Convert.ToInt32(fields[2], 16) & 0x2) == 0)
+                        continue;
+
+                    if (interfaceIndex > 0 && (!indexByName.TryGetValue(fields[5], out int index) || index != interfaceIndex))
+                        continue;
+
+                    byte[] macBytes = PhysicalAddress.Parse(fields[3]).GetAddressBytes();
+                    string macAddress = macBytes.Length == 6 ? FormatMac(macBytes, 6) : "";
+                    if (macAddress.Length > 0)
+                        macByAddress[fields[0]] = macAddress;
+                }
+            }
+            catch (Exception)
+            {
             }
             return macByAddress;
         }

@@ -68,6 +68,8 @@ namespace SmartDockDeploymentApp.Utils
 				// share the same CSV format. Line and Now live here, so the hook
 				// has to be registered here too.
 				DiagnosticLog.WriteEvent = Write;
+				// Every request that reaches port 8000 comes here from the REST server.
+				RestfulAPI_Server.Web.WebAppHostProgram.RequestReceived = NoteRestRequest;
 				// This uses WriteLines directly, so the start row is never held back by the
 				// duplicate check.
 				WriteLines(new List<string>

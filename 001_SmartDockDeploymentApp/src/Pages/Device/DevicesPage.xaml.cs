@@ -24,6 +24,15 @@ public partial class DevicesPage : ContentPage
         viewModel.RebindNoticeClosePageEvent += DeviceViewModel_RebindNoticeClosePageEvent;
         viewModel.ErrorlogPopPageEvent += DeviceViewModel_ErrorLogProgressPopPageEvent;
         viewModel.ErrorlogClosePageEvent += DeviceViewModel_ErrorLogProgressClosePageEvent;
+        // The top strip goes away a while after it reached its end (unless a new run started it
+        // again); the network status line shows only while it is hidden.
+        viewModel.TopProgressFadeOutEvent += (sender, e) => MainThread.BeginInvokeOnMainThread(() =>
+        {
+            if (viewModel.TopProgressValue >= 1)
+            {
+                viewModel.TopProgressVisible = false;
+            }
+        });
 
         Subscribe("NavigateToBind", "//IPRangePage", "IPRangePage");
         Subscribe("NavigateToFWUpgradePage", "//FWUpgradePage", "FWUpgradePage");

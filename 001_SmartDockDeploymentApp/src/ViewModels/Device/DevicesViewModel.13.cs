@@ -48,6 +48,11 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
             autoRebindSkipConfirm = false;
             autoRebindShowResult = false;
             autoRebindOldServerIP = null;
+            // A stop asked of an earlier run does not stop this one (StartAutoRebind clears it itself).
+            if (!isAutoRebinding)
+            {
+                stopServerChangeProces = false;
+            }
 
             if (SmartDockSDK.Instance.DockNaviSite.Docks == null || SmartDockSDK.Instance.DockNaviSite.Docks.Count == 0)
             {

@@ -29,6 +29,12 @@ public class WebAppHostProgram
     // 紀錄被攔截時刻
     private static ConcurrentDictionary<string, DateTime> _bannedIps = new ConcurrentDictionary<string, DateTime>();
 
+    /// <summary>
+    /// Told of every request that reaches the server: the address it came from and its path. The app
+    /// hands it to its network diagnostic log.
+    /// </summary>
+    public static Action<string, string>? RequestReceived;
+
     public static async Task<WebApplication> CreateWebApp(int httpPort, int httpsPort, string applicationName, X509Certificate2 certificate, CallbackLoggerProvider loggerProvider)
     {
         WebApplicationBuilder builder = WebApplication.CreateBuilder(new WebApplicationOptions() { ApplicationName = applicationName });
@@ -79,6 +85,7 @@ public class WebAppHostProgram
 
         app.Use(async (context, next) =>
         {
+            RequestReceived?.Invoke(context.Connection.RemoteIpAddress?.ToString(), context.Request.Path);
             if (!SimulationDatabase.RestfulAPIDebugLogEnable)
             {
                 await next();
