@@ -630,6 +630,15 @@ namespace SmartDockDeploymentApp.ViewModels.Device
 
         public DevicesViewModel()
         {
+            // Shell makes the device page, and so this view model, again when it comes back to it: the
+            // newest one follows the network monitor, or each would run its own change and recovery.
+            if (App.DeviceViewModel1 is DevicesViewModel previous)
+            {
+                NetworkMonitor.NetworkMonitorEvent -= previous.NetworkMonitor_NetworkMonitorEvent;
+                NetworkMonitor.ServerIPChangedEvent -= previous.NetworkMonitor_ServerIPChangedEvent;
+                NetworkMonitor.NetworkLostEvent -= previous.NetworkMonitor_NetworkLostEvent;
+                NetworkMonitor.NetworkLostCheckingEvent -= previous.NetworkMonitor_NetworkLostCheckingEvent;
+            }
             // The device page and the dashboard share this one view model for the whole run.
             App.DeviceViewModel1 = this;
             _mainThreadContext = SynchronizationContext.Current;
