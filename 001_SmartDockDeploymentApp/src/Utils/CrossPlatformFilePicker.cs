@@ -51,7 +51,8 @@ namespace SmartDockDeploymentApp.Utils
 #if WINDOWS
             return InternalWin32.PickFolder("Select Folder");
 #else
-            return null;
+            // No folder dialog here: the CommunityToolkit folder picker asks for the path.
+            return (await CommunityToolkit.Maui.Storage.FolderPicker.PickAsync(initialPath, cancellationToken)).Folder?.Path;
 #endif
         }
 

@@ -69,6 +69,26 @@ namespace SmartDockDeploymentApp.Pages.Dashboard
 
         }
         /// <summary>
+        /// A picked day goes to the view model and its date command; the day the view model shows
+        /// (bound one way) is no pick.
+        /// </summary>
+        private void OnStartDateSelected(object sender, DateChangedEventArgs e)
+        {
+            if (BindingContext is DevicesViewModel viewModel && e.NewDate is DateTime date && viewModel.StartDate.Date != date.Date)
+            {
+                viewModel.StartDate = date;
+                viewModel.StartDatePickerSelectedCommand.Execute(null);
+            }
+        }
+        private void OnEndDateSelected(object sender, DateChangedEventArgs e)
+        {
+            if (BindingContext is DevicesViewModel viewModel && e.NewDate is DateTime date && viewModel.EndDate.Date != date.Date)
+            {
+                viewModel.EndDate = date;
+                viewModel.EndDatePickerSelectedCommand.Execute(null);
+            }
+        }
+        /// <summary>
         /// Each change event is tied to its own canvas, so a change redraws only that chart.
         /// </summary>
         private void CanvasView_Initial(DevicesViewModel viewModel)
