@@ -18,22 +18,14 @@ using ZallaTia.Services;
 namespace SmartDock.Tests;
 
 /// <summary>
-/// Five docks at 127.0.0.71-75, bound through the SDK, that report as docks do on MQTT: two in use
-/// (one with USB devices sensed on its ports), one not in use, one powered off, one never reporting.
+/// Five docks at 127.0.0.71-75, bound through the SDK; the stand-ins come online and report: two in
+/// use (71 as it starts, with USB devices sensed on its ports; 72 with other ports connected), one
+/// not in use, one powered off, and one gone from the network.
 /// </summary>
 public sealed class DashboardDocks : IAsyncLifetime
 {
     private readonly DockAgent[] agents = [.. Enumerable.Range(71, 5).Select(n => new DockAgent("127.0.0." + n, Sdk.Community))];
-    private readonly List<IMqttClient> clients = [];
-
-    // Dock: Link 0 = linked to a host, PwrSt bit 2 = powered off; port bit 0 = connected, bit 2 = enabled.
-    private static readonly Dictionary<int, string> Statuses = new()
-    {
-        [71] = "\"Dock\":{\"Link\":0,\"PwrSt\":0},\"Usbas\":[5,4],\"Usbcs\":[{\"St\":5}],\"Hdmis\":[{\"St\":5}],\"Eths\":[5],\"Audios\":[4]",
-        [72] = "\"Dock\":{\"Link\":0,\"PwrSt\":0},\"Usbas\":[5],\"Usbcs\":[{\"St\":4}],\"Hdmis\":[{\"St\":4}],\"Eths\":[4],\"Audios\":[5]",
-        [73] = "\"Dock\":{\"Link\":1,\"PwrSt\":0},\"Usbas\":[4],\"Usbcs\":[{\"St\":4}],\"Hdmis\":[{\"St\":4}],\"Eths\":[4],\"Audios\":[4]",
-        [74] = "\"Dock\":{\"Link\":1,\"PwrSt\":4},\"Usbas\":[0],\"Usbcs\":[{\"St\":0}],\"Hdmis\":[{\"St\":0}],\"Eths\":[0],\"Audios\":[0]",
-    };
+    private IMqttClient? portSense;
 
     // Three devices on dock 71: USB-A 1 and 3 (2 is empty) and USB-C 1.
     private const string PortSense = "{\"Sender\":1,\"sessID\":\"1\",\"ver\":1,\"data\":[{\"addr\":\"1\",\"meshAddr\":101,\"usbas\":[" +
@@ -59,35 +51,40 @@ public sealed class DashboardDocks : IAsyncLifetime
             await Server_Simple_Samples.UnLockMQTTInterceptingAsync();
         }
         TestApp.Site.Check_Restful_and_Realm_Data_Correct();
+        await Sdk.UntilAsync(() => TestApp.Site.Docks.Count(d => d.MQTTStatus == false) == 5, "the docks coming online");
 
-        foreach (var (n, status) in Statuses)
+        // Port bit 0: connected, bit 2: enabled; dock link 1: no host, pwrSt bit 2: powered off.
+        agents[1].Change(dock =>
         {
-            var dock = TestApp.Site.Docks.Single(d => d.IPAddress == "127.0.0." + n);
-            var cert = SitemqttcertsService.Sitemqttcertses.content
-                .Single(c => c.entityID == RestfulAPI_Server.Web.Services.DocksService.Docks1.content.Single(d => d.bleMeshProfile.uuid == dock.UUID).id);
-            string dt = RestfulAPI_Server.Web.Services.MqttinfoService.Mqttinfo1.content.Single(m => m.cmdEndpoint.Contains(dock.UplinkGroupID)).dtEndpoint;
-            var client = await Sdk.ConnectAsync("dock-" + n, cert.certificatePem, cert.privateKey);
-            clients.Add(client);
-            await client.PublishStringAsync(dt + "/dockstatuses", "{\"Sender\":1,\"SessID\":\"1\",\"Ver\":1,\"Data\":[{\"Addr\":\"1\",\"MeshAddr\":101," + status + "}]}");
-            if (n == 71)
-            {
-                // The brand (HasPortsense) has the broker take the dock's port sense.
-                Assert.True(SimulationDatabase.PortSenseEnable);
-                await client.PublishStringAsync(dt + "/dockportsense", PortSense);
-            }
-        }
-        await AppUi.UntilAsync(() => TestApp.Site.Docks.Count(d => d.Status?.IsOnline == true) == 4 &&
-            TestApp.Site.Docks.Any(d => d.WifiAP?.Contains("portsense") == true) ? "" : null, "the docks' reports");
+            var status = dock["status"]!;
+            status["hdmis"]![0]!["st"] = 4;
+            status["eths"]![0] = 4;
+            status["audios"]![0] = 5;
+        });
+        agents[2].Change(dock => dock["status"]!["dock"]!["link"] = 1);
+        agents[3].Change(dock => dock["status"]!["dock"]!["pwrSt"] = 4);
+        agents[4].Dispose();
+
+        // The brand (HasPortsense) has the broker take a dock's port sense; dock 71 sends it.
+        Assert.True(SimulationDatabase.PortSenseEnable);
+        var dock71 = TestApp.Site.Docks.Single(d => d.IPAddress == "127.0.0.71");
+        var cert = SitemqttcertsService.Sitemqttcertses.content
+            .Single(c => c.entityID == RestfulAPI_Server.Web.Services.DocksService.Docks1.content.Single(d => d.bleMeshProfile.uuid == dock71.UUID).id);
+        string dt = RestfulAPI_Server.Web.Services.MqttinfoService.Mqttinfo1.content.Single(m => m.cmdEndpoint.Contains(dock71.UplinkGroupID)).dtEndpoint;
+        portSense = await Sdk.ConnectAsync("dock-71", cert.certificatePem, cert.privateKey);
+        await portSense.PublishStringAsync(dt + "/dockportsense", PortSense);
+
+        string States() => string.Join(" ", TestApp.Site.Docks.OrderBy(d => d.IPAddress).Select(d => d.Status.GetStatusState()));
+        await Sdk.UntilAsync(() => States() == "InUse InUse NotInUse PowerOff Offline" &&
+            dock71.WifiAP?.Contains("portsense") == true &&
+            TestApp.Site.Docks.Single(d => d.IPAddress == "127.0.0.72").Status.Ports.Any(p => p.PortType == PortType.Audio && p.IsConnected), "the docks' reports");
     }
 
     public async Task DisposeAsync()
     {
-        foreach (var client in clients)
-        {
-            client.Dispose();
-        }
+        portSense?.Dispose();
         await TestApp.Site.StartRemoveDevicesAsync([.. TestApp.Site.Docks]);
-        foreach (var agent in agents)
+        foreach (var agent in agents[..4])
         {
             agent.Dispose();
         }
