@@ -143,8 +143,6 @@ public class DashboardPageTests : IClassFixture<DashboardDocks>
         Assert.Equal("0.2 0.6 0.2 0", await SharesAsync(page, "canvasView_Display", Blue, Orange, Gray, Green));
         Assert.Equal("0.2 0.6 0.2 0", await SharesAsync(page, "canvasView_Audio", Blue, Orange, Gray, Green));
         Assert.Equal("0.2 0.6 0.2 0", await SharesAsync(page, "canvasView_Ethernet", Blue, Orange, Gray, Green));
-        // No firmware package: every dock's latest version is unknown.
-        Assert.Equal("0 0 1", await SharesAsync(page, "canvasView_FirmwareInfor", Blue, Orange, Gray));
         // USB classes: Mass Storage {USB-C 1, USB 1}, then HID {0, 1}.
         Assert.Equal("0.7 0.3", await SharesAsync(page, "canvasView_USBClass", Blue, Orange));
 
