@@ -1,5 +1,5 @@
 // Stand-in for MAUI's WinUI platform (the Linux start): the Essentials services that only the platform
-// builds implement (AppInfo, FileSystem, Preferences, MainThread), written from what the app calls; not MAUI's code.
+// builds implement (AppInfo, FileSystem, Preferences, MainThread, DeviceInfo, FilePicker), written from what the app calls; not MAUI's code.
 using System.Collections.Concurrent;
 using System.Reflection;
 
@@ -10,12 +10,14 @@ static class Essentials
     /// <summary>
     /// Hands the implementations to Essentials through the internal setters the platform builds use.
     /// </summary>
-    public static void Set(Assembly app, string appData, UiThread ui)
+    public static void Set(Assembly app, string appData, UiThread ui, Queue<string> answers)
     {
         Call(typeof(AppInfo), "SetCurrent", new HostAppInfo(app));
         Call(typeof(FileSystem), "SetCurrent", new HostFileSystem(appData));
         Call(typeof(Preferences), "SetDefault", new HostPreferences());
         Call(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => !ui.IsDispatchRequired), (Action<Action>)(a => ui.Dispatch(a)));
+        Call(typeof(DeviceInfo), "SetCurrent", new HostDeviceInfo());
+        Call(typeof(FilePicker), "SetDefault", new HostFilePicker(answers));
     }
 
     static void Call(Type type, string name, params object[] args) =>
@@ -46,6 +48,44 @@ sealed class HostAppInfo(Assembly app) : IAppInfo
     public AppPackagingModel PackagingModel => AppPackagingModel.Unpackaged;
 
     public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
+}
+
+/// <summary>
+/// The host stands in for the WinUI platform, so it reports that platform (file type filters are read for it).
+/// </summary>
+sealed class HostDeviceInfo : IDeviceInfo
+{
+    public string Model => "";
+
+    public string Manufacturer => "";
+
+    public string Name => Environment.MachineName;
+
+    public string VersionString => Environment.OSVersion.VersionString;
+
+    public Version Version => Environment.OSVersion.Version;
+
+    public DevicePlatform Platform => DevicePlatform.WinUI;
+
+    public DeviceIdiom Idiom => DeviceIdiom.Desktop;
+
+    public DeviceType DeviceType => DeviceType.Physical;
+}
+
+/// <summary>
+/// A file pick is answered as a prompt is: the next supplied answer is the file's path (none, or no
+/// such file, is a cancel). Printed as "File pick: TITLE -> PATH".
+/// </summary>
+sealed class HostFilePicker(Queue<string> answers) : IFilePicker
+{
+    public Task<FileResult?> PickAsync(PickOptions? options = null)
+    {
+        var path = answers.TryDequeue(out var answer) ? answer : null;
+        Console.WriteLine($"File pick: {options?.PickerTitle} -> {path}");
+        return Task.FromResult(File.Exists(path) ? new FileResult(path) : null);
+    }
+
+    public async Task<IEnumerable<FileResult?>> PickMultipleAsync(PickOptions? options = null) => [await PickAsync(options)];
 }
 
 /// <summary>

@@ -34,7 +34,7 @@ public static class Program
         AppDomain.CurrentDomain.ProcessExit += (s, e) => Console.WriteLine($"Exit: {Environment.ExitCode}");
         var ui = new UiThread();
         DispatcherProvider.SetCurrent(ui);
-        Essentials.Set(app, appData, ui);
+        Essentials.Set(app, appData, ui, answers);
         Console.WriteLine($"App data: {FileSystem.Current.AppDataDirectory}");
         var host = new Host(answers, ui);
         ui.Dispatch(host.Start);
@@ -56,7 +56,7 @@ public static class Program
         {
             var ui = new UiThread();
             DispatcherProvider.SetCurrent(ui);
-            Essentials.Set(typeof(MauiProgram).Assembly, appData, ui);
+            Essentials.Set(typeof(MauiProgram).Assembly, appData, ui, answers);
             var host = new Host(answers, ui, starting);
             ui.Dispatch(host.Start);
             ui.Dispatch(() => started.SetResult(ui));

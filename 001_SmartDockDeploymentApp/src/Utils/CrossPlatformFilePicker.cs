@@ -35,8 +35,8 @@ namespace SmartDockDeploymentApp.Utils
 #if WINDOWS
             string path = InternalWin32.PickFile(filter, options?.PickerTitle ?? "Select File");
 #else
-            // No file dialog on this platform: answered as a cancel.
-            string? path = null;
+            // No Win32 dialog here: MAUI's file picker, as the platform (on Linux, its start) answers it.
+            string? path = (await FilePicker.PickAsync(options))?.FullPath;
 #endif
 
             if (!string.IsNullOrEmpty(path))
@@ -51,7 +51,7 @@ namespace SmartDockDeploymentApp.Utils
 #if WINDOWS
             return InternalWin32.PickFolder("Select Folder");
 #else
-            return null;
+            return (await CommunityToolkit.Maui.Storage.FolderPicker.PickAsync(initialPath, cancellationToken)).Folder?.Path;
 #endif
         }
 

@@ -1,17 +1,33 @@
+using SmartDockDeploymentApp.Utils;
 using SmartDockDeploymentApp.ViewModels.Firmwareupgrade;
 
 namespace SmartDockDeploymentApp.Pages.Firmwareupgrade;
 
 /// <summary>
-/// The firmware upgrade page; MauiProgram registers it, so Shell injects a view model. It binds
-/// the shared App.FWUpgradeViewModel1 (the one the other view models read) and only takes the
-/// injected one while none exists yet.
+/// The firmware upgrade page. It binds the shared App.FWUpgradeViewModel1 (the one the other view
+/// models read; its constructor subscribes the broker's and the Expo API's events, so a second
+/// instance would handle them twice) and takes its view model's tab messages.
 /// </summary>
 public partial class FWUpgradePage : ContentPage
 {
-    public FWUpgradePage(FWUpgradeViewModel viewModel)
+    public FWUpgradePage()
     {
         InitializeComponent();
-        BindingContext = App.FWUpgradeViewModel1 ??= viewModel;
+        var viewModel = App.FWUpgradeViewModel1 ??= new FWUpgradeViewModel();
+        BindingContext = viewModel;
+        Loaded += (sender, e) => viewModel.Loaded();
+
+        Subscribe("NavigateToHome", "//Home", "Home");
+        Subscribe("NavigateToDashboard", "//DashboardPage", "DashboardPage");
+        Subscribe("NavigateToSettingPage", "//SettingPage", "SettingPage");
+        Subscribe("NavigateToOSDPage", "//OSDPage", "OSDPage");
+    }
+
+    private void Subscribe(string message, string route, string shellRoute)
+    {
+        MessagingCenter.Subscribe<FWUpgradeViewModel>(this, message, async (sender) =>
+        {
+            await MainThread.InvokeOnMainThreadAsync(() => NavigateWithRecovery.NavigateWithRecoveryAsync(route, shellRoute));
+        });
     }
 }

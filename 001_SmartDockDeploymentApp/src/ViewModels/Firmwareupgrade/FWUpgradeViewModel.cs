@@ -22,6 +22,7 @@ public partial class FWUpgradeViewModel : AuthorizedBaseViewModel
     public FWUpgradeViewModel()
     {
         Language_Initial();
+        Initial();
     }
 
     /// <summary>

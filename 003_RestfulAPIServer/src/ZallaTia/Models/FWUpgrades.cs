@@ -9,8 +9,13 @@ namespace ZallaTia.Models
         public List<Schedule> content { get; set; } = new List<Schedule>();
     }
 
+    /// <summary>
+    /// One upgrade: the dock that is told to upgrade with this id reads it here, then fetches the
+    /// package firmwareID names from /Firmwareurls.
+    /// </summary>
     public class Schedule
     {
         public string id { get; set; }
+        public string firmwareID { get; set; }
     }
 }
