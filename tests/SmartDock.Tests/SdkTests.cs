@@ -193,6 +193,8 @@ public sealed class BoundDocks : IAsyncLifetime
         {
             SimulationDatabase.PindToConnectCheck = false;
         }
+        // The stand-ins come online by themselves; the tests start once they have reported.
+        await Sdk.UntilAsync(() => DockA.MQTTStatus == false && DockB.MQTTStatus == false, "the bound docks coming online");
     }
 
     public async Task DisposeAsync()
