@@ -3,12 +3,22 @@
 # connects to the broker with the site certificate, reports STATE/dock.json (power and port state, chip
 # versions, idle time) and obeys the app's commands. Written from this repository's callers (the REST
 # controllers, the broker's topic handlers, the SDK's publish calls); not the device's firmware.
+# Firmware upgrade (cmd/silentupdatemode, cmd/firmwareupdate {fwUpgradeID}): it reads its upgrade record
+# (/FWUpgrades?id=fwUpgradeID, naming the package firmwareID) and the package (/Firmwareurls?id=firmwareID),
+# downloads each firmlet from fss in ranges and checks its sha256, reporting on the SDK's topic scheme
+# <dtEndpoint>/NAME, as the first commit names no topic for these reports:
+#   dt/otaprogress {sessID, meshAddr, fwUpgradeID, progress}  (OTAProgressReport; progress in percent)
+#   dt/otaresult   {sessID, meshAddr, fwUpgradeID, code}      (OTAProgressResult; 0: package in place, 1: failed)
+# then installs it (in silent mode only once no host is linked: status.dock.link != 0): its chips take the
+# firmlets' versions, reported as versions are (dt/chipversion).
 # Run: dock-online.py ADDRESS STATE  (every request and connection goes out from ADDRESS)
+import hashlib
 import http.client
 import json
 import os
 import ssl
 import sys
+import threading
 import time
 import urllib.parse
 
@@ -26,6 +36,9 @@ DEFAULT = {
     "versions": {"MCU": "4.1.2", "VL108": "1.0.5", "VL822-Q8": "9.1.1", "VL822-Q7": "9.1.1", "VL817": "9.0.3"},
     "idleTimeInSec": 0,
 }
+# The chip each firmware file is for (file M467_4.2.0.bin: chip M467), under the name the dock reports it by.
+CHIPS = {"M467": "MCU", "VL108": "VL108", "VL822Q8": "VL822-Q8", "VL822Q7": "VL822-Q7", "VL817Q7": "VL817"}
+RANGE = 16384
 
 
 def log(text):
@@ -88,6 +101,25 @@ def get(url, path, **query):
         conn.close()
 
 
+def download(url, path):
+    """A package file from fss, RANGE bytes a request, fetched from ADDRESS."""
+    u = urllib.parse.urlsplit(url)
+    conn = http.client.HTTPSConnection(u.hostname, u.port or 443, timeout=10, context=context(), source_address=(ADDRESS, 0))
+    data, size = b"", None
+    try:
+        while size is None or len(data) < size:
+            conn.request("GET", path, headers={"Range": f"bytes={len(data)}-{len(data) + RANGE - 1}"})
+            response = conn.getresponse()
+            body = response.read()
+            if response.status != 206:
+                raise OSError(f"GET {path}: {response.status} {body[:100]!r}")
+            size = int(response.getheader("Content-Range").rsplit("/", 1)[1])
+            data += body
+        return data
+    finally:
+        conn.close()
+
+
 def enable(port, command):
     """A port (an int or {"st": int}) with bit 4 (enabled) taken from the command's value for it."""
     on = (command["st"] if isinstance(command, dict) else command) & 4
@@ -113,8 +145,10 @@ class Online:
         ctx.load_cert_chain(os.path.join(STATE, "certificatePem.pem"), os.path.join(STATE, "privateKey.pem"))
         # One handler per command topic <cmdEndpoint>/NAME.
         self.handlers = {"dockstatuses": self.control, "reset": self.reset, "syncConfig": self.sync_config,
-                         "getversion": self.report_versions}
+                         "getversion": self.report_versions, "silentupdatemode": self.silent_mode,
+                         "firmwareupdate": self.firmware_update}
         self.sent = None
+        self.silent, self.pending = True, None
         self.client = mqtt.Client(client_id=cert["thingName"])
         self.client.tls_set_context(ctx)
         self.client.on_connect = self.on_connect
@@ -172,8 +206,40 @@ class Online:
         dock["idleTimeInSec"] = get(self.url, "/Dockconfs", dockID=self.id)["idleTimeInSec"]
         save_dock(dock)
 
+    def silent_mode(self, command):
+        self.silent = command["silentMode"]
+
+    def firmware_update(self, command):
+        # The download runs beside the broker connection, which goes on meanwhile.
+        threading.Thread(target=self.upgrade, args=(command["fwUpgradeID"],), daemon=True).start()
+
+    def upgrade(self, fw_id):
+        """Fetches the package of the upgrade record, reporting progress, then the result."""
+        report = lambda name, **values: self.publish(name, dict(values, meshAddr=101, fwUpgradeID=fw_id))
+        try:
+            package = get(self.url, "/Firmwareurls", id=get(self.url, "/FWUpgrades", id=fw_id)["firmwareID"])
+            firmlets = package["firmlets"]
+            report("otaprogress", progress=0)
+            for i, firmlet in enumerate(firmlets):
+                if hashlib.sha256(download(self.url, firmlet["url"])).hexdigest() != firmlet["sha256"]:
+                    raise ValueError(f"{firmlet['name']}: sha256 differs")
+                report("otaprogress", progress=round((i + 1) * 100 / len(firmlets)))
+        except (OSError, ValueError, LookupError) as e:
+            log(f"firmware update failed: {e!r}")
+            report("otaresult", code=1)
+            return
+        report("otaresult", code=0)
+        self.pending = {CHIPS[f["name"]]: f["version"] for f in firmlets if f["name"] in CHIPS}
+
     def tick(self):
-        """Reports the state folder again when something else changed it."""
+        """Installs a fetched package when it may; reports the state folder again when something else changed it."""
+        if self.pending and (not self.silent or read_dock()["status"]["dock"]["link"] != 0):
+            dock = read_dock()
+            dock["versions"].update(self.pending)
+            save_dock(dock)
+            self.pending = None
+            log(f"firmware installed: {dock['versions']}")
+            self.report_versions()
         if self.client.is_connected() and read_dock()["status"] != self.sent:
             self.report_status()
 

@@ -1,10 +1,20 @@
 using System.IO.Compression;
+using System.Windows.Input;
+using CommunityToolkit.Maui.Views;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using MQTTnet;
+using MQTTnet.Samples.Server;
 using Newtonsoft.Json.Linq;
+using RestfulAPI_Server.Web.Services;
 using RestfulAPI_SimDatabase;
+using SmartDockDeploymentApp;
 using SmartDockDeploymentApp.Pages.Firmwareupgrade;
 using SmartDockDeploymentApp.ViewModels.Firmwareupgrade;
+using SmartDockShared.Models;
+using SmartDockShared.Snmp;
+using UraniumUI.Material.Controls;
+using ZallaTia.Services;
 
 namespace SmartDock.Tests;
 
@@ -27,11 +37,93 @@ internal static class Firmware
         dir.Delete(true);
         return zip;
     }
+
+    private static int made;
+
+    /// <summary>A version newer than every package made before in this run, so that the docks are not on the latest.</summary>
+    public static string Next() => $"5.{Interlocked.Increment(ref made)}.0";
 }
 
-public class FirmwarePageTests
+/// <summary>Two dock stand-ins at 127.0.0.61-62, bound through the SDK and online, for the firmware page.</summary>
+public sealed class FirmwareDocks : IAsyncLifetime
+{
+    internal readonly DockAgent[] Agents = [.. Enumerable.Range(61, 2).Select(n => new DockAgent("127.0.0." + n, Sdk.Community))];
+    internal Dock[] Docks = [];
+
+    public async Task InitializeAsync()
+    {
+        await TestApp.Broker;
+        Docks = await BindAsync(61, 62);
+    }
+
+    /// <summary>Binds the stand-ins at 127.0.0.FIRST-LAST as the app binds them, once they have come online.</summary>
+    internal static async Task<Dock[]> BindAsync(int first, int last)
+    {
+        var found = new List<DiscoveredDevice>();
+        Assert.Equal(last - first + 1, (await Sdk.ScanAsync(new SnmpManager(), first, last, found: found)).Length);
+        var selected = found.Select(_ => true).ToList();
+        await TestApp.Site.SetClearFlagCmd([.. found], selected);
+        Dock[] docks;
+        await Server_Simple_Samples.LockMQTTInterceptingAsync();
+        try
+        {
+            docks = (await TestApp.Site.StartAddDevicesAsync([.. found], selected, "")).Item1.ToArray();
+        }
+        finally
+        {
+            await Server_Simple_Samples.UnLockMQTTInterceptingAsync();
+        }
+        await Sdk.UntilAsync(() => docks.All(d => d.MQTTStatus == false), "the docks coming online");
+        return docks;
+    }
+
+    public async Task DisposeAsync()
+    {
+        await TestApp.Site.StartRemoveDevicesAsync([.. TestApp.Site.Docks]);
+        foreach (var agent in Agents)
+        {
+            agent.Dispose();
+        }
+    }
+}
+
+public class FirmwarePageTests(FirmwareDocks docks) : IClassFixture<FirmwareDocks>
 {
     private static IEnumerable<T> Views<T>(Element root) => ((IVisualTreeElement)root).GetVisualTreeDescendants().OfType<T>();
+
+    private static FWUpgradeViewModel Vm(FWUpgradePage page) => (FWUpgradeViewModel)page.BindingContext;
+
+    /// <summary>The popup of this type once shown (a popup is shown as a modal page).</summary>
+    private static Task<T> PopupAsync<T>() where T : Popup => AppUi.UntilAsync(() => Application.Current!.Windows[0].Navigation.ModalStack
+        .SelectMany(p => ((IVisualTreeElement)p).GetVisualTreeDescendants()).OfType<T>().FirstOrDefault(), typeof(T).Name);
+
+    /// <summary>The page's row of the newest task of this package, once its summary reads as given.</summary>
+    private static Task<Grid> TaskRowAsync(FWUpgradePage page, string fwVersion, string status) => AppUi.UntilAsync(() =>
+        Views<Grid>(page.FindByName<CollectionView>("TaskList")).FirstOrDefault(g => g.BindingContext is Task_of_FWUG t && t.FW_Version == fwVersion
+            && g.Children.OfType<Label>().Any(l => l.Text == status)), $"the task of {fwVersion} to read {status}");
+
+    /// <summary>The page, with a newer package added through it; returns the package's "MODEL_VERSION".</summary>
+    private static async Task<(FWUpgradePage, string)> PageWithNewPackageAsync()
+    {
+        var page = await AppUi.GoToAsync<FWUpgradePage>("//FWUpgradePage");
+        string version = Firmware.Next();
+        AppUi.Answers.Enqueue(Firmware.Zip(version));
+        await AppUi.ClickAsync(page.FindByName<Button>("btn_AddPackage"));
+        await PacketRowAsync(page, version);
+        return (page, "DUD8385_" + version);
+    }
+
+    /// <summary>One-click upgrade, silent mode off, of the docks, which are not on the newest package; done when both succeeded.</summary>
+    private static async Task<(FWUpgradePage, string)> OneClickUpgradedAsync()
+    {
+        var (page, fwVersion) = await PageWithNewPackageAsync();
+        await AppUi.ClickAsync(page.FindByName<Button>("btn_OneClickUpgrade"));
+        var silent = await PopupAsync<SilentModeSelect>();
+        await AppUi.Run(() => silent.FindByName<CheckBox>("Ckb_SilentModeOff").IsChecked = true);
+        await AppUi.ClickAsync(silent.FindByName<Button>("btn_SilentOK"));
+        await TaskRowAsync(page, fwVersion, "Succeeded(2)");
+        return (page, fwVersion);
+    }
 
     /// <summary>The row of a package on the page's package list, once shown.</summary>
     private static Task<Grid> PacketRowAsync(FWUpgradePage page, string version) => AppUi.UntilAsync(() =>
@@ -70,5 +162,150 @@ public class FirmwarePageTests
         await AppUi.UntilAsync(() => Views<Grid>(page.FindByName<CollectionView>("PackageList")).Any(g => g.BindingContext is FW_Manage_UI_Packet p && p.Version == "4.9.0") ? null : "", "the row gone");
         Assert.Contains("Alert:  | Delete DUD8385_4.9.0?", AppUi.Output[from..]);
         Assert.False(Directory.Exists(folder));
+    }
+
+    /// <summary>
+    /// One-click upgrade with silent mode off: both docks download the package, install it and report
+    /// it; both rows end with the success word, the docks' stored versions change, and a view model
+    /// made anew (as on the next start) reads the task back from the history.
+    /// </summary>
+    [Fact]
+    public async Task OneClickUpgradesBothDocksAndTheHistoryComesBack()
+    {
+        var (page, fwVersion) = await OneClickUpgradedAsync();
+        string version = fwVersion.Split('_')[1];
+        var task = Vm(page).Task_FW_UpdatesShowOnUI.First(t => t.FW_Version == fwVersion);
+        Assert.Equal([FW_Upgeade_UI.SuccessWord, FW_Upgeade_UI.SuccessWord], task.FW_Upgeade_UI_List.Select(r => r.Status));
+        Assert.All(docks.Docks, d => Assert.Equal((version, version), (d.FirmwareMainVer, d.MCU_FWVersion)));
+
+        var restarted = await AppUi.Run(() => new FWUpgradeViewModel());
+        try
+        {
+            var saved = restarted.Task_FW_UpdatesShowOnUI.First(t => t.FW_Version == fwVersion);
+            Assert.True(saved.isHistoryData);
+            Assert.Equal("Succeeded(2)", saved.Status);
+            Assert.Equal(docks.Docks.Select(d => d.Name).Order(), saved.FW_Upgeade_UI_List.Select(r => r.DeviceName).Order());
+        }
+        finally
+        {
+            await AppUi.Run(restarted.Dispose);
+        }
+    }
+
+    /// <summary>A finished task's View opens its detail popup with one row per dock; Export CSV writes the history.</summary>
+    [Fact]
+    public async Task TaskDetailPopupAndHistoryCsv()
+    {
+        var (page, fwVersion) = await OneClickUpgradedAsync();
+        var row = await TaskRowAsync(page, fwVersion, "Succeeded(2)");
+        await AppUi.ClickAsync(row.Children.OfType<Button>().Single(b => b.Text == "View"));
+        var detail = await PopupAsync<FWUDDetailPage>();
+        var shown = await AppUi.UntilAsync(() => ((FWUDDetailViewModel)detail.BindingContext).FW_Upgeade_List_ShowOnUI is { Count: 2 } rows ? rows.ToList() : null, "the detail rows");
+        Assert.All(shown, r => Assert.Equal((FW_Upgeade_UI.SuccessWord, fwVersion.Split('_')[1]), (r.Status, r.UpgradeVersion)));
+        await detail.CloseAsync();
+
+        string folder = Directory.CreateTempSubdirectory("fw-csv-").FullName;
+        AppUi.Answers.Enqueue(folder);
+        AppUi.Answers.Enqueue("history");
+        await AppUi.ClickAsync(page.FindByName<Button>("btn_ExportHistory"));
+        string csv = Path.Combine(folder, "history.csv");
+        await AppUi.UntilAsync(() => File.Exists(csv) ? "" : null, "the CSV");
+        string[] lines = File.ReadAllLines(csv);
+        Assert.Equal("\"Time\",\"FW Version\",\"Device Number\",\"Task Status\",\"Device Name\",\"Device Status\"", lines[0]);
+        int at = Array.FindIndex(lines, l => l.Contains($"\"{fwVersion}\",\"2\",\"Succeeded(2)\""));
+        Assert.True(at > 0, string.Join(Environment.NewLine, lines));
+        Assert.All(lines[(at + 1)..(at + 3)], l => Assert.EndsWith($",\"{FW_Upgeade_UI.SuccessWord}\"", l));
+    }
+
+    /// <summary>
+    /// Custom upgrade of one dock of the model to one version, silent mode on (as the popup starts):
+    /// the dock fetches the package and waits while its host is linked; unplugged, it installs.
+    /// </summary>
+    [Fact]
+    public async Task CustomUpgradeOfOneDockWaitsForItsHostToGo()
+    {
+        var (page, fwVersion) = await PageWithNewPackageAsync();
+        var dock = docks.Docks[0];
+        var other = docks.Docks[1].FirmwareMainVer;
+        await AppUi.ClickAsync(page.FindByName<Button>("btn_CustomUpgrade"));
+        await ChooseInCustomUpgradeAsync(fwVersion, dock);
+
+        var task = await AppUi.UntilAsync(() => Vm(page).Task_FW_UpdatesShowOnUI.FirstOrDefault(t => t.FW_Version == fwVersion), "the task");
+        var row = Assert.Single(task.FW_Upgeade_UI_List);
+        Assert.Equal((dock.Name, true), (row.DeviceName, row.SilentMode));
+        await AppUi.UntilAsync(() => row.Status == FW_Upgeade_UI.P2Word2 ? "" : null, "the dock waiting for its host to go");
+
+        docks.Agents[0].Change(d => d["status"]!["dock"]!["link"] = 1);
+        await TaskRowAsync(page, fwVersion, "Succeeded(1)");
+        Assert.Equal(fwVersion.Split('_')[1], dock.FirmwareMainVer);
+        Assert.Equal(other, docks.Docks[1].FirmwareMainVer);
+        docks.Agents[0].Change(d => d["status"]!["dock"]!["link"] = 0);
+    }
+
+    /// <summary>In the custom upgrade popup: the package's version (the model is the one listed), the dock's box, Upgrade.</summary>
+    private static async Task ChooseInCustomUpgradeAsync(string fwVersion, Dock dock)
+    {
+        var popup = await PopupAsync<CustomUpgrade>();
+        var vm = (CustomUpgradeViewModel)popup.BindingContext;
+        await AppUi.UntilAsync(() => vm.SelectModel == "DUD8385" ? "" : null, "the model preselected");
+        AppUi.Answers.Enqueue(fwVersion.Replace("_", "\r\n"));
+        await AppUi.Run(() => ((ICommand)Views<ButtonView>(popup).Select(b => b.GetValue(ButtonView.PressedCommandProperty))
+            .Single(c => c == vm.SelectFirmwarePacketCommand)).Execute(null));
+        await AppUi.UntilAsync(() => vm.SelectFirmwarePacket == fwVersion ? "" : null, "the version chosen");
+        var box = await AppUi.UntilAsync(() => Views<CheckBox>(popup).FirstOrDefault(c => c.BindingContext == dock), "the dock's row");
+        await AppUi.Run(() => box.IsChecked = true);
+        await AppUi.ClickAsync(Views<Button>(popup).Single(b => b.Command == vm.CustomUpgradeCommand));
+    }
+
+    /// <summary>POST /FirmwareUptoDate (Expo API) upgrades the docks as one-click does; /FirmwareUpdateStatus gives each dock's row.</summary>
+    [Fact]
+    public async Task ExpoApiUpgradesAndReportsTheStatus()
+    {
+        var (page, fwVersion) = await PageWithNewPackageAsync();
+        using var client = TestApp.Client();
+        var answer = await client.PostAsync("/FirmwareUptoDate?silentMode=false", null);
+        Assert.Equal("{\"result\":\"ok\"}", await answer.Content.ReadAsStringAsync());
+        await TaskRowAsync(page, fwVersion, "Succeeded(2)");
+
+        var status = JObject.Parse(await client.GetStringAsync("/FirmwareUpdateStatus"))["content"]!;
+        foreach (var dock in docks.Docks)
+        {
+            var entry = status.Single(s => (string)s["id"]! == dock.Id);
+            Assert.Equal((FW_Upgeade_UI.SuccessWord, 1f), ((string)entry["status"]!, (float)entry["progress"]!));
+        }
+    }
+
+    /// <summary>
+    /// A dock that takes the upgrade command and never reports (its own side is off; the test keeps it
+    /// online): after the code's 40 s before a first report its row ends with the download timeout.
+    /// </summary>
+    [Fact]
+    public async Task DockThatNeverReportsTimesOut()
+    {
+        using var silent = new DockAgent("127.0.0.63", Sdk.Community);
+        var dock = Assert.Single(await FirmwareDocks.BindAsync(63, 63));
+        try
+        {
+            silent.Set(13, "string");
+            await Sdk.UntilAsync(() => dock.MQTTStatus == true, "the stand-in going off");
+            var cert = SitemqttcertsService.Sitemqttcertses.content.Single(c => c.entityID == DocksService.Docks1.content.Single(d => d.bleMeshProfile.uuid == dock.UUID).id);
+            string dt = MqttinfoService.Mqttinfo1.content.Single(m => m.cmdEndpoint.Contains(dock.UplinkGroupID)).dtEndpoint;
+            using var client = await Sdk.ConnectAsync("dock-63", cert.certificatePem, cert.privateKey);
+            await client.PublishStringAsync(dt + "/dockstatuses", "{\"Data\":[{\"Addr\":\"1\",\"MeshAddr\":101,\"Dock\":{\"Link\":0}}]}");
+            await Sdk.UntilAsync(() => dock.MQTTStatus == false, "the dock online again");
+
+            var (page, fwVersion) = await PageWithNewPackageAsync();
+            await AppUi.ClickAsync(page.FindByName<Button>("btn_CustomUpgrade"));
+            await ChooseInCustomUpgradeAsync(fwVersion, dock);
+            await TaskRowAsync(page, fwVersion, "Processing");
+            await Task.Delay(TimeSpan.FromSeconds(40));
+            await TaskRowAsync(page, fwVersion, "Timeout(1)");
+            var row = Assert.Single(Vm(page).Task_FW_UpdatesShowOnUI.First(t => t.FW_Version == fwVersion).FW_Upgeade_UI_List);
+            Assert.Equal(FW_Upgeade_UI.BeforeP1Timeout, row.Status);
+        }
+        finally
+        {
+            await TestApp.Site.StartRemoveDevicesAsync([dock]);
+        }
     }
 }
