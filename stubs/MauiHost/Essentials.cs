@@ -73,22 +73,6 @@ sealed class HostDeviceInfo : IDeviceInfo
 }
 
 /// <summary>
-/// A file pick is answered as a prompt is: the next supplied answer is the file's path (none, or no
-/// such file, is a cancel). Printed as "File pick: TITLE -> PATH".
-/// </summary>
-sealed class HostFilePicker(Queue<string> answers) : IFilePicker
-{
-    public Task<FileResult?> PickAsync(PickOptions? options = null)
-    {
-        var path = answers.TryDequeue(out var answer) ? answer : null;
-        Console.WriteLine($"File pick: {options?.PickerTitle} -> {path}");
-        return Task.FromResult(File.Exists(path) ? new FileResult(path) : null);
-    }
-
-    public async Task<IEnumerable<FileResult?>> PickMultipleAsync(PickOptions? options = null) => [await PickAsync(options)];
-}
-
-/// <summary>
 /// App data in the given folder (made if missing); package files next to the host.
 /// </summary>
 sealed class HostFileSystem : IFileSystem
@@ -131,4 +115,20 @@ sealed class HostPreferences : IPreferences
 
     public T Get<T>(string key, T defaultValue, string? sharedName) =>
         values.TryGetValue((sharedName, key), out var value) && value is T found ? found : defaultValue;
+}
+
+/// <summary>
+/// No file dialog here: the next supplied answer is the picked file's path, printed like the alerts; none is a cancel.
+/// </summary>
+sealed class HostFilePicker(Queue<string> answers) : IFilePicker
+{
+    public Task<FileResult?> PickAsync(PickOptions? options)
+    {
+        var path = answers.TryDequeue(out var answer) ? answer : null;
+        Console.WriteLine($"File picker: {options?.PickerTitle} -> {path}");
+        return Task.FromResult(path is null ? null : new FileResult(path));
+    }
+
+    public async Task<IEnumerable<FileResult?>> PickMultipleAsync(PickOptions? options) =>
+        await PickAsync(options) is { } file ? [file] : [];
 }
