@@ -10,7 +10,8 @@
 #   dt/otaprogress {sessID, meshAddr, fwUpgradeID, progress}  (OTAProgressReport; progress in percent)
 #   dt/otaresult   {sessID, meshAddr, fwUpgradeID, code}      (OTAProgressResult; 0: package in place, 1: failed)
 # then installs it (in silent mode only once no host is linked: status.dock.link != 0): its chips take the
-# firmlets' versions, reported as versions are (dt/chipversion).
+# firmlets' versions, reported as versions are (dt/chipversion). "none" in STATE/firmware-update: it takes
+# the command and never answers.
 # Run: dock-online.py ADDRESS STATE  (every request and connection goes out from ADDRESS)
 import hashlib
 import http.client
@@ -215,6 +216,9 @@ class Online:
         self.silent = command["silentMode"]
 
     def firmware_update(self, command):
+        path = os.path.join(STATE, "firmware-update")
+        if os.path.exists(path) and open(path).read().strip() == "none":
+            return
         # The download runs beside the broker connection, which goes on meanwhile.
         threading.Thread(target=self.upgrade, args=(command["fwUpgradeID"],), daemon=True).start()
 

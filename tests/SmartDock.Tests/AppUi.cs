@@ -23,11 +23,14 @@ internal static class AppUi
 
     private static readonly StringWriter output = new();
 
+    /// <summary>The console's writer: each write holds its lock, so reading the text takes it too.</summary>
+    private static readonly TextWriter console = TextWriter.Synchronized(output);
+
     private static readonly Lazy<IDispatcher> _ui = new(() =>
     {
         // The run's own network comes first, so that the certificate the app makes names its address.
         TestNet.Create();
-        Console.SetOut(TextWriter.Synchronized(output));
+        Console.SetOut(console);
         var ui = MauiHost.Program.StartInProcess(Directory.CreateTempSubdirectory("smartdock-tests-").FullName, Answers, window =>
         {
             // The Welcome page's licence check ends the process here: the app's Shell goes on without it.
@@ -52,7 +55,16 @@ internal static class AppUi
     }
 
     /// <summary>What the host printed: pages shown, alerts with their answers, toasts.</summary>
-    public static string Output => output.ToString();
+    public static string Output
+    {
+        get
+        {
+            lock (console)
+            {
+                return output.ToString();
+            }
+        }
+    }
 
     /// <summary>
     /// The app, started once a run as a user starts it behind a valid licence: its own AppShell less

@@ -3,18 +3,19 @@ using System.Windows.Input;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using MQTTnet;
 using MQTTnet.Samples.Server;
 using Newtonsoft.Json.Linq;
-using RestfulAPI_Server.Web.Services;
 using RestfulAPI_SimDatabase;
 using SmartDockDeploymentApp;
+using SmartDockDeploymentApp.Pages.Dashboard;
+using SmartDockDeploymentApp.Pages.Device;
 using SmartDockDeploymentApp.Pages.Firmwareupgrade;
+using SmartDockDeploymentApp.Pages.OSD;
+using SmartDockDeploymentApp.Pages.SettingPage;
 using SmartDockDeploymentApp.ViewModels.Firmwareupgrade;
 using SmartDockShared.Models;
 using SmartDockShared.Snmp;
 using UraniumUI.Material.Controls;
-using ZallaTia.Services;
 
 namespace SmartDock.Tests;
 
@@ -129,6 +130,24 @@ public class FirmwarePageTests(FirmwareDocks docks) : IClassFixture<FirmwareDock
     private static Task<Grid> PacketRowAsync(FWUpgradePage page, string version) => AppUi.UntilAsync(() =>
         Views<Grid>(page.FindByName<CollectionView>("PackageList")).FirstOrDefault(g => g.BindingContext is FW_Manage_UI_Packet p && p.Version == version),
         "the row of package " + version);
+
+    /// <summary>Each tab of the firmware page lands on its Shell route (the page takes its view model's messages).</summary>
+    [Fact]
+    public async Task TabsLandOnTheirRoutes()
+    {
+        var tabs = new (string Button, Type Page)[]
+        {
+            ("btn_TabDevice", typeof(DevicesPage)), ("btn_TabDashboard", typeof(DashboardPage)),
+            ("btn_TabSetting", typeof(SettingPage)), ("btn_TabOSD", typeof(OSDPage)),
+        };
+        foreach (var (button, type) in tabs)
+        {
+            var page = await AppUi.GoToAsync<FWUpgradePage>("//FWUpgradePage");
+            await Task.Delay(200);
+            await AppUi.ClickAsync(page.FindByName<Button>(button));
+            await AppUi.UntilAsync(() => Shell.Current.CurrentPage?.GetType() == type ? "" : null, type.Name);
+        }
+    }
 
     /// <summary>
     /// A package .zip picked through Add lands in FW_File and on the list; its memo is written into
@@ -263,37 +282,39 @@ public class FirmwarePageTests(FirmwareDocks docks) : IClassFixture<FirmwareDock
     {
         var (page, fwVersion) = await PageWithNewPackageAsync();
         using var client = TestApp.Client();
-        var answer = await client.PostAsync("/FirmwareUptoDate?silentMode=false", null);
-        Assert.Equal("{\"result\":\"ok\"}", await answer.Content.ReadAsStringAsync());
-        await TaskRowAsync(page, fwVersion, "Succeeded(2)");
-
-        var status = JObject.Parse(await client.GetStringAsync("/FirmwareUpdateStatus"))["content"]!;
-        foreach (var dock in docks.Docks)
+        bool expo = SimulationDatabase.ExpoAPIEnable;
+        SimulationDatabase.ExpoAPIEnable = true;
+        try
         {
-            var entry = status.Single(s => (string)s["id"]! == dock.Id);
-            Assert.Equal((FW_Upgeade_UI.SuccessWord, 1f), ((string)entry["status"]!, (float)entry["progress"]!));
+            var answer = await client.PostAsync("/FirmwareUptoDate?silentMode=false", null);
+            Assert.Equal("{\"result\":\"ok\"}", await answer.Content.ReadAsStringAsync());
+            await TaskRowAsync(page, fwVersion, "Succeeded(2)");
+
+            var status = JObject.Parse(await client.GetStringAsync("/FirmwareUpdateStatus"))["content"]!;
+            foreach (var dock in docks.Docks)
+            {
+                var entry = status.Single(s => (string)s["id"]! == dock.Id);
+                Assert.Equal((FW_Upgeade_UI.SuccessWord, 1f), ((string)entry["status"]!, (float)entry["progress"]!));
+            }
+        }
+        finally
+        {
+            SimulationDatabase.ExpoAPIEnable = expo;
         }
     }
 
     /// <summary>
-    /// A dock that takes the upgrade command and never reports (its own side is off; the test keeps it
-    /// online): after the code's 40 s before a first report its row ends with the download timeout.
+    /// A dock that takes the upgrade command and never reports: after the code's 40 s before a first
+    /// report its row ends with the download timeout.
     /// </summary>
     [Fact]
     public async Task DockThatNeverReportsTimesOut()
     {
-        using var silent = new DockAgent("127.0.0.63", Sdk.Community);
+        using var agent = new DockAgent("127.0.0.63", Sdk.Community);
         var dock = Assert.Single(await FirmwareDocks.BindAsync(63, 63));
         try
         {
-            silent.Set(13, "string");
-            await Sdk.UntilAsync(() => dock.MQTTStatus == true, "the stand-in going off");
-            var cert = SitemqttcertsService.Sitemqttcertses.content.Single(c => c.entityID == DocksService.Docks1.content.Single(d => d.bleMeshProfile.uuid == dock.UUID).id);
-            string dt = MqttinfoService.Mqttinfo1.content.Single(m => m.cmdEndpoint.Contains(dock.UplinkGroupID)).dtEndpoint;
-            using var client = await Sdk.ConnectAsync("dock-63", cert.certificatePem, cert.privateKey);
-            await client.PublishStringAsync(dt + "/dockstatuses", "{\"Data\":[{\"Addr\":\"1\",\"MeshAddr\":101,\"Dock\":{\"Link\":0}}]}");
-            await Sdk.UntilAsync(() => dock.MQTTStatus == false, "the dock online again");
-
+            File.WriteAllText(Path.Combine(agent.State, "firmware-update"), "none");
             var (page, fwVersion) = await PageWithNewPackageAsync();
             await AppUi.ClickAsync(page.FindByName<Button>("btn_CustomUpgrade"));
             await ChooseInCustomUpgradeAsync(fwVersion, dock);
@@ -301,7 +322,7 @@ public class FirmwarePageTests(FirmwareDocks docks) : IClassFixture<FirmwareDock
             await Task.Delay(TimeSpan.FromSeconds(40));
             await TaskRowAsync(page, fwVersion, "Timeout(1)");
             var row = Assert.Single(Vm(page).Task_FW_UpdatesShowOnUI.First(t => t.FW_Version == fwVersion).FW_Upgeade_UI_List);
-            Assert.Equal(FW_Upgeade_UI.BeforeP1Timeout, row.Status);
+            Assert.Equal((dock.Name, FW_Upgeade_UI.BeforeP1Timeout), (row.DeviceName, row.Status));
         }
         finally
         {

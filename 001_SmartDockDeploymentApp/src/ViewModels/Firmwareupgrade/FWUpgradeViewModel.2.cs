@@ -78,8 +78,13 @@ public partial class FWUpgradeViewModel
         FirmwareUpdateStatusController.OnGetFirmwareUpdateStatus += FirmwareUpdateStatusController_OnGetFirmwareUpdateStatus;
     }
 
+    /// <summary>
+    /// The page disposes its view model when unloaded (MauiProgram.AddPage); the shared instance
+    /// lives on, as the other view models read it and upgrades run on while other pages show.
+    /// </summary>
     public override void Dispose()
     {
+        if (this == App.FWUpgradeViewModel1) return;
         Server_Simple_Samples.RecieveEventSDKHandler -= Server_Simple_Samples_RecieveEventSDKHandler;
         Server_Simple_Samples.RecieveVersionEventHandler1 -= Server_Simple_Samples_RecieveVersionEventHandler1;
         FirmwareUptoDateController.OnFirmwareUpgrade -= FirmwareUptoDateController_OnFirmwareUpgrade;
