@@ -91,9 +91,20 @@ public sealed class DashboardDocks : IAsyncLifetime
     }
 }
 
-public class DashboardPageTests : IClassFixture<DashboardDocks>
+public class DashboardPageTests : IClassFixture<DashboardDocks>, IDisposable
 {
     private static readonly DateTime March1 = new(2025, 3, 1), March31 = new(2025, 3, 31);
+
+    // The firmware page's own history, put back after a statistics test.
+    private string? savedHistory;
+
+    public void Dispose()
+    {
+        if (savedHistory != null)
+        {
+            File.WriteAllText(SimulationDatabase.DB_FWHistory_Path, savedHistory);
+        }
+    }
 
     /// <summary>The dashboard, reached through the device page's tab as a user goes there.</summary>
     private static async Task<DashboardPage> OpenAsync()
@@ -194,7 +205,7 @@ public class DashboardPageTests : IClassFixture<DashboardDocks>
     /// The statistics as a user opens them: the firmware history (as the firmware page saves it:
     /// Base64 of the AES-encrypted JSON task list) and Statistics.ini gone, then both dates picked.
     /// </summary>
-    private static async Task<DashboardPage> StatisticsAsync()
+    private async Task<DashboardPage> StatisticsAsync()
     {
         static object Upgrade(string time, string model, params string[] statuses) => new
         {
@@ -210,6 +221,7 @@ public class DashboardPageTests : IClassFixture<DashboardDocks>
             Upgrade("2025-05-02 10:00:00", "DUD8390R1", FW_Upgeade_UI.SuccessWord),
         };
         await AppUi.Started;
+        savedHistory = File.ReadAllText(SimulationDatabase.DB_FWHistory_Path);
         File.WriteAllText(SimulationDatabase.DB_FWHistory_Path, Convert.ToBase64String(AES_ECB_Manager.Encrypt(JsonConvert.SerializeObject(history), AES_ECB_Manager.TheKey)));
         File.Delete(SimulationDatabase.DB_Statistics_Path);
 
