@@ -1,5 +1,5 @@
 // Stand-in for MAUI's WinUI platform (the Linux start): the Essentials services that only the platform
-// builds implement (AppInfo, FileSystem, Preferences, MainThread, FilePicker), written from what the app calls; not MAUI's code.
+// builds implement (AppInfo, FileSystem, Preferences, MainThread, DeviceInfo, FilePicker), written from what the app calls; not MAUI's code.
 using System.Collections.Concurrent;
 using System.Reflection;
 
@@ -16,6 +16,7 @@ static class Essentials
         Call(typeof(FileSystem), "SetCurrent", new HostFileSystem(appData));
         Call(typeof(Preferences), "SetDefault", new HostPreferences());
         Call(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => !ui.IsDispatchRequired), (Action<Action>)(a => ui.Dispatch(a)));
+        Call(typeof(DeviceInfo), "SetCurrent", new HostDeviceInfo());
         Call(typeof(FilePicker), "SetDefault", new HostFilePicker(answers));
     }
 
@@ -47,6 +48,28 @@ sealed class HostAppInfo(Assembly app) : IAppInfo
     public AppPackagingModel PackagingModel => AppPackagingModel.Unpackaged;
 
     public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
+}
+
+/// <summary>
+/// The host stands in for the WinUI platform, so it reports that platform (file type filters are read for it).
+/// </summary>
+sealed class HostDeviceInfo : IDeviceInfo
+{
+    public string Model => "";
+
+    public string Manufacturer => "";
+
+    public string Name => Environment.MachineName;
+
+    public string VersionString => Environment.OSVersion.VersionString;
+
+    public Version Version => Environment.OSVersion.Version;
+
+    public DevicePlatform Platform => DevicePlatform.WinUI;
+
+    public DeviceIdiom Idiom => DeviceIdiom.Desktop;
+
+    public DeviceType DeviceType => DeviceType.Physical;
 }
 
 /// <summary>
