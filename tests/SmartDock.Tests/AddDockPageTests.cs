@@ -36,9 +36,6 @@ public sealed class ScannedDocks : IAsyncLifetime
         }
         Ip(true, "link", "set", Link + "p", "up");
         Ip(true, "link", "set", Link, "up");
-        // Removed as the run ends, as TestNet's: an address change while the later tests move the
-        // server's address would reach the app's network monitor.
-        AppDomain.CurrentDomain.ProcessExit += (s, e) => Ip(false, "link", "del", Link);
         Agents = [.. new[] { 101, 102, 103 }.Select(n => new DockAgent("10.213.13." + n, Sdk.Community))];
     }
 
@@ -49,6 +46,7 @@ public sealed class ScannedDocks : IAsyncLifetime
         {
             agent.Dispose();
         }
+        Ip(false, "link", "del", Link);
     }
 
     private static void Ip(bool check, params string[] args)
