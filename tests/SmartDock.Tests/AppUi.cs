@@ -72,6 +72,8 @@ internal static class AppUi
     private static async Task StartAsync()
     {
         await Run(() => Server_Simple_Samples._mainThreadContext = SynchronizationContext.Current);
+        // The Welcome page's Start checks the PIN first: none is kept, and this brand asks for none.
+        await Run(() => PinCheck.PinCheckProcess());
         var start = await GoToAsync<StartPage>("//StartPage");
         await ClickAsync(start.FindByName<Button>("GotoMainButton"));
         await UntilAsync(() => Output.Contains("Alert:  | Please select a network interface.") ? start : null, "the alert of Continue with no interface");

@@ -1492,7 +1492,7 @@ public partial class SettingViewModel : AuthorizedBaseViewModel, IQueryAttributa
             }
 
             string decString = RestfulAPI_Server.Utils.AES_ECB_Manager.Decrypt(Convert.FromBase64String(File.ReadAllText(fileResult.FullPath)), RestfulAPI_SimDatabase.SimulationDatabase.Public_Key_Pem_For_License);
-            Utils.ExportDocksData exportDocksData = Newtonsoft.Json.JsonConvert.DeserializeObject<Utils.ExportDocksData>(decString);
+            Utils.ExportDocksData exportDocksData = Newtonsoft.Json.JsonConvert.DeserializeObject<Utils.ExportDocksData>(decString, new Newtonsoft.Json.JsonSerializerSettings() { ContractResolver = new BackupContractResolver() });
 
             if (RestfulAPI_Server.Web.Services.DocksService.Docks1.content == null)
             {
@@ -1562,6 +1562,7 @@ public partial class SettingViewModel : AuthorizedBaseViewModel, IQueryAttributa
                     await SmartDockShared.SmartDockSDK.Instance.DockNaviSite.AddDocksFromBackupData(exportDocksData.Docks_Realm);
                 }
             });
+            RestfulAPI_SimDatabase.SimulationDatabase.Save_RestfulAPI_Endpoint();
         }
         catch (Exception e)
         {
@@ -1575,6 +1576,19 @@ public partial class SettingViewModel : AuthorizedBaseViewModel, IQueryAttributa
     }
 
     private bool BackupDeviceRunning = false;
+
+    /// <summary>
+    /// Restores the members a backup holds whose setters are not public (a dock's Id, Name, UUID, SerialNo...).
+    /// </summary>
+    private class BackupContractResolver : Newtonsoft.Json.Serialization.DefaultContractResolver
+    {
+        protected override Newtonsoft.Json.Serialization.JsonProperty CreateProperty(System.Reflection.MemberInfo member, Newtonsoft.Json.MemberSerialization memberSerialization)
+        {
+            Newtonsoft.Json.Serialization.JsonProperty property = base.CreateProperty(member, memberSerialization);
+            property.Writable |= member is System.Reflection.PropertyInfo { SetMethod: not null };
+            return property;
+        }
+    }
     private async void RefreshDockCerIDInDatabase()
     {
         if (SmartDockShared.SmartDockSDK.Instance.DockNaviSite != null)
