@@ -1,18 +1,9 @@
-using System.Net.Http.Json;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using MQTTnet;
 using MQTTnet.Samples.Server;
-using RestfulAPI_Server.Web;
-using RestfulAPI_SimDatabase;
-using SmartDockDeploymentApp.Pages.Dashboard;
 using SmartDockDeploymentApp.Pages.Device;
-using SmartDockDeploymentApp.Pages.Firmwareupgrade;
-using SmartDockDeploymentApp.Pages.OSD;
-using SmartDockDeploymentApp.Pages.SettingPage;
 using SmartDockShared.Models;
 using SmartDockShared.Snmp;
-using ZallaTia.Services;
 
 namespace SmartDock.Tests;
 
@@ -38,6 +29,8 @@ public sealed class ListedDocks : IAsyncLifetime
             await Server_Simple_Samples.UnLockMQTTInterceptingAsync();
         }
         TestApp.Site.Check_Restful_and_Realm_Data_Correct();
+        // The stand-ins come online by themselves, in use.
+        await Sdk.UntilAsync(() => TestApp.Site.Docks.Count(d => d.MQTTStatus == false) == 6, "the docks coming online");
     }
 
     public async Task DisposeAsync()
@@ -50,7 +43,7 @@ public sealed class ListedDocks : IAsyncLifetime
     }
 }
 
-public class DevicePageTests : IClassFixture<ListedDocks>
+public class DevicePageTests(ListedDocks docks) : IClassFixture<ListedDocks>
 {
     private static string[] Rows(DevicesPage page) =>
         [.. ((IVisualTreeElement)page.FindByName<CollectionView>("DeviceList")).GetVisualChildren().OfType<Grid>()
@@ -90,19 +83,18 @@ public class DevicePageTests : IClassFixture<ListedDocks>
         await AppUi.ClickAsync(page.FindByName<Button>("btn_Search"));
         await RowsAsync(page, 5);
 
-        var dock = TestApp.Site.Docks.Single(d => d.IPAddress == "127.0.0.44");
-        using var client = await Sdk.ConnectAsync("dock-44", Cert(dock).certificatePem, Cert(dock).privateKey);
-        await client.PublishStringAsync(Dt(dock) + "/dockstatuses", DockStatuses);
-        AppUi.Answers.Enqueue("Online");
-        await AppUi.ClickAsync(page.FindByName<Button>("btn_FilterOnline"));
+        docks.Agents[3].Change(dock => dock["status"]["dock"]["pwrSt"] = 4);
+        AppUi.Answers.Enqueue("Power off");
+        await AppUi.ClickAsync(page.FindByName<Button>("btn_FilterPower"));
         Assert.Contains("127.0.0.44", Assert.Single(await RowsAsync(page, 1)));
 
         AppUi.Answers.Enqueue("All");
-        await AppUi.ClickAsync(page.FindByName<Button>("btn_FilterOnline"));
+        await AppUi.ClickAsync(page.FindByName<Button>("btn_FilterPower"));
         await RowsAsync(page, 5);
+        docks.Agents[3].Change(dock => dock["status"]["dock"]["pwrSt"] = 0);
     }
 
-    /// <summary>A dock's dt/dockstatuses refreshes its row on the page, with no reload.</summary>
+    /// <summary>A dock stand-in's dt/dockstatuses refreshes its row on the page, with no reload.</summary>
     [Fact]
     public async Task DockStatusesRefreshTheRow()
     {
@@ -110,21 +102,13 @@ public class DevicePageTests : IClassFixture<ListedDocks>
         var dock = TestApp.Site.Docks.Single(d => d.IPAddress == "127.0.0.41");
         await AppUi.Run(() => page.FindByName<Entry>("ent_Search").Text = dock.SerialNo);
         await AppUi.ClickAsync(page.FindByName<Button>("btn_Search"));
-        Assert.EndsWith("Offline", Assert.Single(await RowsAsync(page, 1)));
+        Assert.EndsWith("InUse", Assert.Single(await RowsAsync(page, 1)));
 
-        using var client = await Sdk.ConnectAsync("dock-41", Cert(dock).certificatePem, Cert(dock).privateKey);
-        await client.PublishStringAsync(Dt(dock) + "/dockstatuses", DockStatuses);
+        docks.Agents[0].Change(state => state["status"]["dock"]["pwrSt"] = 4);
 
-        await AppUi.UntilAsync(() => Rows(page).SingleOrDefault(row => row.EndsWith("InUse")), "the row in use");
+        await AppUi.UntilAsync(() => Rows(page).SingleOrDefault(row => row.EndsWith("PowerOff")), "the row powered off");
+        docks.Agents[0].Change(state => state["status"]["dock"]["pwrSt"] = 0);
         await AppUi.Run(() => page.FindByName<Entry>("ent_Search").Text = "");
         await AppUi.ClickAsync(page.FindByName<Button>("btn_Search"));
     }
-
-    private const string DockStatuses = "{\"Sender\":1,\"SessID\":\"1\",\"Ver\":1,\"Data\":[{\"Addr\":\"1\",\"MeshAddr\":101," +
-        "\"Dock\":{\"Link\":0,\"PwrSt\":0,\"PwrButEn\":0},\"Usbas\":[1,4],\"Usbcs\":[{\"St\":5}],\"Eths\":[4],\"EthsStatus\":[2],\"Hdmis\":[{\"St\":1}]}]}";
-
-    private static ZallaTia.Models.MQTT_Certs Cert(Dock dock) => SitemqttcertsService.Sitemqttcertses.content
-        .Single(c => c.entityID == RestfulAPI_Server.Web.Services.DocksService.Docks1.content.Single(d => d.bleMeshProfile.uuid == dock.UUID).id);
-
-    private static string Dt(Dock dock) => RestfulAPI_Server.Web.Services.MqttinfoService.Mqttinfo1.content.Single(m => m.cmdEndpoint.Contains(dock.UplinkGroupID)).dtEndpoint;
 }

@@ -20,6 +20,9 @@ internal sealed class DockAgent : IDisposable
 
     public IPAddress Address { get; }
 
+    /// <summary>The stand-in's state folder.</summary>
+    public string State => state;
+
     /// <summary>The value of scalar 1.3.6.1.4.1.26381.1.3.N.0 as the dock holds it now.</summary>
     public string this[int n] => Lines().Select(line => line.Split(' ', 3)).Single(p => p[0] == n.ToString()).ElementAtOrDefault(2) ?? "";
 
@@ -28,6 +31,16 @@ internal sealed class DockAgent : IDisposable
     {
         var lines = Lines().Where(line => line.Split(' ')[0] != n.ToString());
         File.WriteAllLines(Path.Combine(state, "values"), typeAndValue == null ? lines : lines.Append($"{n} {typeAndValue}"));
+    }
+
+    /// <summary>Changes the state the dock reports (STATE/dock.json, written once it is bound); it reports it again.</summary>
+    public void Change(Action<Newtonsoft.Json.Linq.JObject> change)
+    {
+        string path = Path.Combine(state, "dock.json");
+        var dock = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path));
+        change(dock);
+        File.WriteAllText(path + ".tmp", dock.ToString());
+        File.Move(path + ".tmp", path, true);
     }
 
     public void Dispose()
