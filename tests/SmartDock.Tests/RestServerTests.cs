@@ -117,8 +117,8 @@ public class RestServerTests
     [Fact]
     public async Task RestartMovesTheServerToTheNewAddress()
     {
-        var home = TestApp.ServerAddress;
         using var before = TestApp.Client();
+        var home = TestApp.ServerAddress;
         RestfulAPI_ServerIP.ServerIP = IPAddress.Parse("127.0.0.3");
         await TestApp.Server.ReStartAsync(TestApp.Certificate);
         Assert.False(WebAppHost.RestfulAPI_Fail_Flag, WebAppHost.RestfulAPI_Fail_Message);

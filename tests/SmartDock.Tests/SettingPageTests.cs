@@ -14,7 +14,7 @@ using SmartDockShared.Snmp;
 
 namespace SmartDock.Tests;
 
-/// <summary>Two docks at 127.0.0.81-82, bound through the SDK and stored, for the settings page.</summary>
+/// <summary>Two docks at 127.0.0.81-82, bound through the SDK, stored and online, for the settings page.</summary>
 public sealed class SettingDocks : IAsyncLifetime
 {
     internal readonly DockAgent[] Agents = [.. Enumerable.Range(81, 2).Select(n => new DockAgent("127.0.0." + n, Sdk.Community))];
@@ -36,6 +36,7 @@ public sealed class SettingDocks : IAsyncLifetime
             await Server_Simple_Samples.UnLockMQTTInterceptingAsync();
         }
         TestApp.Site.Check_Restful_and_Realm_Data_Correct();
+        await Sdk.UntilAsync(() => TestApp.Site.Docks.All(d => d.MQTTStatus == false), "the docks coming online");
     }
 
     public async Task DisposeAsync()
@@ -62,14 +63,23 @@ public class SettingPageTests(SettingDocks docks) : IClassFixture<SettingDocks>
         return page;
     }
 
+    /// <summary>What the Welcome page's PIN check leaves when no PIN is kept and the brand asks for none.</summary>
+    private static async Task NoPinAsync()
+    {
+        await AppUi.Started;
+        File.Delete(SimulationDatabase.PinCheckPath);
+        PinCheck.ForcePinCheck = false;
+        await AppUi.Run(() => PinCheck.PinCheckProcess());
+    }
+
     private static Task Click(SettingPage page, string button) => AppUi.ClickAsync(page.FindByName<Button>(button));
 
     private static Task<string> Shown(int from, string text) =>
         AppUi.UntilAsync(() => AppUi.Output[from..].Contains(text) ? text : null, text);
 
     /// <summary>
-    /// French is chosen from the page: Language.ini is written (its folder made first), the page, the
-    /// device page's filter words and the firmware words follow; English comes back the same way.
+    /// French is chosen from the page: Language.ini is written (its folder made first), the device
+    /// page's filter words and the firmware words follow; English comes back the same way.
     /// </summary>
     [Fact]
     public async Task FrenchIsChosenAndTheDeviceAndFirmwareWordsFollow()
@@ -101,14 +111,81 @@ public class SettingPageTests(SettingDocks docks) : IClassFixture<SettingDocks>
         Assert.Equal("Succeeded", FW_Upgeade_UI.SuccessWord);
     }
 
+    /// <summary>
+    /// A power-saving button keeps the idle time in ServerData.json and tells the docks (syncConfig): each
+    /// fetches its dockconfs and keeps the new idle time.
+    /// </summary>
+    [Fact]
+    public async Task IdleTimeIsKeptAndTheDocksFetchIt()
+    {
+        var page = await OpenAsync("btn_Power");
+        try
+        {
+            await Click(page, "btn_Idle20Min");
+            Assert.Contains("\"IdlingTime\": 1200", File.ReadAllText(SimulationDatabase.Server_Data_Path));
+            foreach (var agent in docks.Agents)
+            {
+                await AppUi.UntilAsync(() => File.ReadAllText(Path.Combine(agent.State, "dock.json")).Contains("\"idleTimeInSec\": 1200") ? "" : null, "the idle time on " + agent.Address);
+            }
+        }
+        finally
+        {
+            await Click(page, "btn_IdleNever");
+        }
+    }
+
+    /// <summary>
+    /// The PIN brand's app PIN: enabled with a valid PIN, it is saved, pushed over SNMP to each online dock,
+    /// read back and stored on the dock; disabled through the PIN popup.
+    /// </summary>
+    [Fact]
+    public async Task PinIsPushedToTheOnlineDocksAndDisabledThroughThePopup()
+    {
+        await NoPinAsync();
+        PinCheck.PindToConnectCheck = true;
+        try
+        {
+            var page = await OpenAsync("btn_Pin");
+            int from = AppUi.Output.Length;
+            await AppUi.Run(() =>
+            {
+                page.FindByName<CheckBox>("ckb_PinEnable").IsChecked = true;
+                page.FindByName<Entry>("ent_NewPin").Text = "Abc123";
+                page.FindByName<Entry>("ent_NewPinAgain").Text = "Abc123";
+            });
+            await Click(page, "btn_SavePin");
+            await Shown(from, "Alert:  | Successful [OK]");
+            Assert.Equal((true, "Abc123"), Stored());
+            foreach (var agent in docks.Agents)
+            {
+                Assert.Equal("Abc123", AESCBCDecryptor.Decrypt2(agent[17]));
+            }
+            Assert.All(TestApp.Site.Docks, d => Assert.Equal("Abc123", d.CertId));
+
+            from = AppUi.Output.Length;
+            await AppUi.Run(() => page.FindByName<CheckBox>("ckb_PinEnable").IsChecked = false);
+            await Click(page, "btn_SavePin");
+            await AppUi.EnterPinAsync("Enter your PIN", "Abc123");
+            await Shown(from, "Alert:  | Successful [OK]");
+            Assert.Equal((false, ""), Stored());
+        }
+        finally
+        {
+            PinCheck.PindToConnectCheck = false;
+        }
+    }
+
+    private static (bool, string) Stored()
+    {
+        var pin = Newtonsoft.Json.JsonConvert.DeserializeObject<PinCheck>(AES_ECB_Manager.Decrypt(Convert.FromBase64String(File.ReadAllText(SimulationDatabase.PinCheckPath)), AES_ECB_Manager.TheKey))!;
+        return (pin.Enable, pin.PinCode);
+    }
+
     /// <summary>A new PIN of five characters gets the code's alert and nothing is stored.</summary>
     [Fact]
     public async Task PinOfTheWrongLengthIsRefused()
     {
-        await AppUi.Started;
-        File.Delete(SimulationDatabase.PinCheckPath);
-        PinCheck.ForcePinCheck = false;
-        await AppUi.Run(() => PinCheck.PinCheckProcess());
+        await NoPinAsync();
         var page = await OpenAsync("btn_Pin");
         int from = AppUi.Output.Length;
         await AppUi.Run(() =>
