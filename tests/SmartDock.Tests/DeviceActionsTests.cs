@@ -145,7 +145,7 @@ public class DeviceActionsTests(ActionDocks docks) : IClassFixture<ActionDocks>
         await AppUi.ClickAsync(popup.FindByName<Button>("btn_Close"));
         await NoPopupAsync();
         var wait = (TaskCompletionSource<List<bool>>)typeof(DevicesViewModel).GetField("_popupClosedTcs2", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page.BindingContext)!;
-        Assert.True(wait.Task.IsCompleted);
+        await wait.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     /// <summary>

@@ -631,15 +631,25 @@ namespace SmartDockDeploymentApp.ViewModels.Device
         public DevicesViewModel()
         {
             // Shell makes the device page, and so this view model, again when it comes back to it: the
-            // newest one follows the network monitor, or each would run its own change and recovery.
+            // newest one follows the network monitor, the REST server, the broker and the Expo API, or
+            // each would run its own change, recovery and port control.
             if (App.DeviceViewModel1 is DevicesViewModel previous)
             {
                 NetworkMonitor.NetworkMonitorEvent -= previous.NetworkMonitor_NetworkMonitorEvent;
                 NetworkMonitor.ServerIPChangedEvent -= previous.NetworkMonitor_ServerIPChangedEvent;
                 NetworkMonitor.NetworkLostEvent -= previous.NetworkMonitor_NetworkLostEvent;
                 NetworkMonitor.NetworkLostCheckingEvent -= previous.NetworkMonitor_NetworkLostCheckingEvent;
+                ZallaTia.Controllers.DocksController.RestDockEventHandler1 -= previous.DocksController_RestDockEventHandler1;
+                ZallaTia.Controllers.DockconfsController.RestDockconfsEventHandler1 -= previous.DockconfsController_RestDockconfsEventHandler1;
+                ZallaTia.Controllers.SitemqttcertsController.RestMQTTCertsEventHandler1 -= previous.SitemqttcertsController_RestMQTTCertsEventHandler1;
+                ZallaTia.Controllers.SitemqttcertsController.SaveToDatabase -= previous.SitemqttcertsController_SaveToDatabase;
+                MQTTnet.Samples.Server.Server_Simple_Samples.DevicePageEventHandler1 -= previous.Server_Simple_Samples_DevicePageEventHandler1;
+                ZallaTia.Controllers.ConnectedDocksController.OnGetConnectedDocks -= previous.ConnectedDocksController_OnGetConnectedDocks;
+                ZallaTia.Controllers.PortControlController.OnGetDockStatusControl -= previous.PortControlController_OnGetDockStatusControl;
+                ZallaTia.Controllers.PortControlController.RestPortControlEventHandler1 -= previous.PortControlController_RestPortControlEventHandler1;
+                ZallaTia.Controllers.PortControlController.OnRestPortControlById -= previous.PortControlController_OnRestPortControlById;
             }
-            // The device page and the dashboard share this one view model for the whole run.
+            // The device page and the dashboard share the newest view model.
             App.DeviceViewModel1 = this;
             _mainThreadContext = SynchronizationContext.Current;
             Devices = new List<Dock>();
