@@ -28,37 +28,21 @@ public sealed class ScannedDocks : IAsyncLifetime
         {
             await AppUi.Run(() => PinCheck.PinCheckProcess());
         }
-        Ip(false, "link", "del", Link);
-        Ip(true, "link", "add", Link, "type", "veth", "peer", "name", Link + "p");
+        TestNet.Ip(false, "link", "del", Link);
+        TestNet.Ip(true, "link", "add", Link, "type", "veth", "peer", "name", Link + "p");
         foreach (var n in new[] { 101, 102, 103 })
         {
-            Ip(true, "addr", "add", $"10.213.13.{n}/24", "dev", Link);
+            TestNet.Ip(true, "addr", "add", $"10.213.13.{n}/24", "dev", Link);
         }
-        Ip(true, "link", "set", Link + "p", "up");
-        Ip(true, "link", "set", Link, "up");
+        TestNet.Ip(true, "link", "set", Link + "p", "up");
+        TestNet.Ip(true, "link", "set", Link, "up");
         Agents = [.. new[] { 101, 102, 103 }.Select(n => new DockAgent("10.213.13." + n, Sdk.Community))];
     }
 
     public async Task DisposeAsync()
     {
-        await TestApp.Site.StartRemoveDevicesAsync([.. TestApp.Site.Docks]);
-        foreach (var agent in Agents)
-        {
-            agent.Dispose();
-        }
-        Ip(false, "link", "del", Link);
-    }
-
-    private static void Ip(bool check, params string[] args)
-    {
-        var start = new System.Diagnostics.ProcessStartInfo("ip") { RedirectStandardError = true };
-        foreach (var arg in args)
-        {
-            start.ArgumentList.Add(arg);
-        }
-        using var process = System.Diagnostics.Process.Start(start)!;
-        process.WaitForExit();
-        Assert.True(!check || process.ExitCode == 0, "ip " + string.Join(' ', args) + ": " + process.StandardError.ReadToEnd());
+        await Sdk.UnbindAsync(Agents);
+        TestNet.Ip(false, "link", "del", Link);
     }
 }
 

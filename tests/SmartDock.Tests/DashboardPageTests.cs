@@ -36,22 +36,7 @@ public sealed class DashboardDocks : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await TestApp.Broker;
-        var found = new List<DiscoveredDevice>();
-        Assert.Equal(5, (await Sdk.ScanAsync(new SnmpManager(), 71, 75, found: found)).Length);
-        var selected = found.Select(_ => true).ToList();
-        await TestApp.Site.SetClearFlagCmd([.. found], selected);
-        await Server_Simple_Samples.LockMQTTInterceptingAsync();
-        try
-        {
-            await TestApp.Site.StartAddDevicesAsync([.. found], selected, "");
-        }
-        finally
-        {
-            await Server_Simple_Samples.UnLockMQTTInterceptingAsync();
-        }
-        TestApp.Site.Check_Restful_and_Realm_Data_Correct();
-        await Sdk.UntilAsync(() => TestApp.Site.Docks.Count(d => d.MQTTStatus == false) == 5, "the docks coming online");
+        await Sdk.BindAsync(71, 75);
 
         // Port bit 0: connected, bit 2: enabled; dock link 1: no host, pwrSt bit 2: powered off.
         agents[1].Change(dock =>

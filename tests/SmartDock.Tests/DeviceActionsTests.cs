@@ -30,33 +30,14 @@ public sealed class ActionDocks : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await TestApp.Broker;
-        var found = new List<DiscoveredDevice>();
-        Assert.Equal(5, (await Sdk.ScanAsync(new SnmpManager(), 111, 115, found: found)).Length);
-        var selected = found.Select(_ => true).ToList();
-        await TestApp.Site.SetClearFlagCmd([.. found], selected);
-        await Server_Simple_Samples.LockMQTTInterceptingAsync();
-        try
-        {
-            await TestApp.Site.StartAddDevicesAsync([.. found], selected, "");
-        }
-        finally
-        {
-            await Server_Simple_Samples.UnLockMQTTInterceptingAsync();
-        }
-        TestApp.Site.Check_Restful_and_Realm_Data_Correct();
-        await Sdk.UntilAsync(() => TestApp.Site.Docks.Count(d => d.MQTTStatus == false && d.Status.Ports.Count > 0) == 5, "the docks coming online");
+        await Sdk.BindAsync(111, 115);
         await SmartDockSDK.Instance.Set_One_Device_Reset(Dock(114));
         await Sdk.UntilAsync(() => Dock(114).MQTTStatus == true, "dock 114 offline");
     }
 
     public async Task DisposeAsync()
     {
-        await TestApp.Site.StartRemoveDevicesAsync([.. TestApp.Site.Docks]);
-        foreach (var agent in Agents)
-        {
-            agent.Dispose();
-        }
+        await Sdk.UnbindAsync(Agents);
     }
 }
 

@@ -14,32 +14,12 @@ public sealed class ListedDocks : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await TestApp.Broker;
-        var found = new List<DiscoveredDevice>();
-        Assert.Equal(6, (await Sdk.ScanAsync(new SnmpManager(), 41, 46, found: found)).Length);
-        var selected = found.Select(_ => true).ToList();
-        await TestApp.Site.SetClearFlagCmd([.. found], selected);
-        await Server_Simple_Samples.LockMQTTInterceptingAsync();
-        try
-        {
-            await TestApp.Site.StartAddDevicesAsync([.. found], selected, "");
-        }
-        finally
-        {
-            await Server_Simple_Samples.UnLockMQTTInterceptingAsync();
-        }
-        TestApp.Site.Check_Restful_and_Realm_Data_Correct();
-        // The stand-ins come online by themselves, in use.
-        await Sdk.UntilAsync(() => TestApp.Site.Docks.Count(d => d.MQTTStatus == false) == 6, "the docks coming online");
+        await Sdk.BindAsync(41, 46);
     }
 
     public async Task DisposeAsync()
     {
-        await TestApp.Site.StartRemoveDevicesAsync([.. TestApp.Site.Docks]);
-        foreach (var agent in Agents)
-        {
-            agent.Dispose();
-        }
+        await Sdk.UnbindAsync(Agents);
     }
 }
 

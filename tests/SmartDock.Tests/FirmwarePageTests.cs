@@ -53,38 +53,12 @@ public sealed class FirmwareDocks : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await TestApp.Broker;
-        Docks = await BindAsync(61, 62);
-    }
-
-    /// <summary>Binds the stand-ins at 127.0.0.FIRST-LAST as the app binds them, once they have come online.</summary>
-    internal static async Task<Dock[]> BindAsync(int first, int last)
-    {
-        var found = new List<DiscoveredDevice>();
-        Assert.Equal(last - first + 1, (await Sdk.ScanAsync(new SnmpManager(), first, last, found: found)).Length);
-        var selected = found.Select(_ => true).ToList();
-        await TestApp.Site.SetClearFlagCmd([.. found], selected);
-        Dock[] docks;
-        await Server_Simple_Samples.LockMQTTInterceptingAsync();
-        try
-        {
-            docks = (await TestApp.Site.StartAddDevicesAsync([.. found], selected, "")).Item1.ToArray();
-        }
-        finally
-        {
-            await Server_Simple_Samples.UnLockMQTTInterceptingAsync();
-        }
-        await Sdk.UntilAsync(() => docks.All(d => d.MQTTStatus == false), "the docks coming online");
-        return docks;
+        Docks = await Sdk.BindAsync(61, 62);
     }
 
     public async Task DisposeAsync()
     {
-        await TestApp.Site.StartRemoveDevicesAsync([.. TestApp.Site.Docks]);
-        foreach (var agent in Agents)
-        {
-            agent.Dispose();
-        }
+        await Sdk.UnbindAsync(Agents);
     }
 }
 
@@ -311,7 +285,7 @@ public class FirmwarePageTests(FirmwareDocks docks) : IClassFixture<FirmwareDock
     public async Task DockThatNeverReportsTimesOut()
     {
         using var agent = new DockAgent("127.0.0.63", Sdk.Community);
-        var dock = Assert.Single(await FirmwareDocks.BindAsync(63, 63));
+        var dock = Assert.Single(await Sdk.BindAsync(63, 63));
         try
         {
             File.WriteAllText(Path.Combine(agent.State, "firmware-update"), "none");

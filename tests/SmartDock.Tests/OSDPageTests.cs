@@ -24,22 +24,8 @@ public sealed class OSDDocks : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await TestApp.Broker;
         SimulationDatabase.OSDEnable = true;
-        var found = new List<DiscoveredDevice>();
-        Assert.Equal(2, (await Sdk.ScanAsync(new SnmpManager(), 91, 92, found: found)).Length);
-        var selected = found.Select(_ => true).ToList();
-        await TestApp.Site.SetClearFlagCmd([.. found], selected);
-        await Server_Simple_Samples.LockMQTTInterceptingAsync();
-        try
-        {
-            Docks = [.. (await TestApp.Site.StartAddDevicesAsync([.. found], selected, "")).Item1.OrderBy(d => d.IPAddress)];
-        }
-        finally
-        {
-            await Server_Simple_Samples.UnLockMQTTInterceptingAsync();
-        }
-        await Sdk.UntilAsync(() => Docks.All(d => d.MQTTStatus == false), "the docks online");
+        Docks = await Sdk.BindAsync(91, 92);
     }
 
     public async Task DisposeAsync()

@@ -82,6 +82,42 @@ internal static class Sdk
         }
     }
 
+    /// <summary>
+    /// Binds the dock stand-ins at 127.0.0.first-last as the app binds them (scan, clear flag, bind with
+    /// MQTT intercepting locked, the REST records checked) and waits until they have come online by themselves.
+    /// </summary>
+    public static async Task<Dock[]> BindAsync(int first, int last)
+    {
+        await TestApp.Broker;
+        var found = new List<DiscoveredDevice>();
+        Assert.Equal(last - first + 1, (await ScanAsync(new SnmpManager(), first, last, found: found)).Length);
+        var selected = found.Select(_ => true).ToList();
+        await TestApp.Site.SetClearFlagCmd([.. found], selected);
+        Dock[] docks;
+        await Server_Simple_Samples.LockMQTTInterceptingAsync();
+        try
+        {
+            docks = (await TestApp.Site.StartAddDevicesAsync([.. found], selected, "")).Item1;
+        }
+        finally
+        {
+            await Server_Simple_Samples.UnLockMQTTInterceptingAsync();
+        }
+        TestApp.Site.Check_Restful_and_Realm_Data_Correct();
+        await UntilAsync(() => docks.All(d => d.MQTTStatus == false && d.Status.Ports.Count > 0), "the docks coming online");
+        return [.. docks.OrderBy(d => d.IPAddress)];
+    }
+
+    /// <summary>Removes every stored dock, as the device page's Delete does, and stops the stand-ins.</summary>
+    public static async Task UnbindAsync(IEnumerable<DockAgent> agents)
+    {
+        await TestApp.Site.StartRemoveDevicesAsync([.. TestApp.Site.Docks]);
+        foreach (var agent in agents)
+        {
+            agent.Dispose();
+        }
+    }
+
     public static async Task UntilAsync(Func<bool> condition, string what)
     {
         for (var waited = 0; !condition(); waited += 100)

@@ -21,31 +21,12 @@ public sealed class SettingDocks : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await TestApp.Broker;
-        var found = new List<DiscoveredDevice>();
-        Assert.Equal(2, (await Sdk.ScanAsync(new SnmpManager(), 81, 82, found: found)).Length);
-        var selected = found.Select(_ => true).ToList();
-        await TestApp.Site.SetClearFlagCmd([.. found], selected);
-        await Server_Simple_Samples.LockMQTTInterceptingAsync();
-        try
-        {
-            await TestApp.Site.StartAddDevicesAsync([.. found], selected, "");
-        }
-        finally
-        {
-            await Server_Simple_Samples.UnLockMQTTInterceptingAsync();
-        }
-        TestApp.Site.Check_Restful_and_Realm_Data_Correct();
-        await Sdk.UntilAsync(() => TestApp.Site.Docks.All(d => d.MQTTStatus == false), "the docks coming online");
+        await Sdk.BindAsync(81, 82);
     }
 
     public async Task DisposeAsync()
     {
-        await TestApp.Site.StartRemoveDevicesAsync([.. TestApp.Site.Docks]);
-        foreach (var agent in Agents)
-        {
-            agent.Dispose();
-        }
+        await Sdk.UnbindAsync(Agents);
     }
 }
 
