@@ -22,22 +22,15 @@ namespace SmartDock.Tests;
 /// Five docks at 127.0.0.111-115, bound through the SDK and stored; they come online by themselves,
 /// then 114 is reset, so it stays stored but offline.
 /// </summary>
-public sealed class ActionDocks : IAsyncLifetime
+public sealed class ActionDocks() : StandInDocks(111, 5)
 {
-    internal readonly DockAgent[] Agents = [.. Enumerable.Range(111, 5).Select(n => new DockAgent("127.0.0." + n, Sdk.Community))];
-
     internal static Dock Dock(int n) => TestApp.Site.Docks.Single(d => d.IPAddress == "127.0.0." + n);
 
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
-        await Sdk.BindAsync(111, 115);
+        await base.InitializeAsync();
         await SmartDockSDK.Instance.Set_One_Device_Reset(Dock(114));
         await Sdk.UntilAsync(() => Dock(114).MQTTStatus == true, "dock 114 offline");
-    }
-
-    public async Task DisposeAsync()
-    {
-        await Sdk.UnbindAsync(Agents);
     }
 }
 

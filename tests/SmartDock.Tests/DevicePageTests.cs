@@ -1,27 +1,12 @@
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using MQTTnet.Samples.Server;
 using SmartDockDeploymentApp.Pages.Device;
 using SmartDockShared.Models;
-using SmartDockShared.Snmp;
 
 namespace SmartDock.Tests;
 
 /// <summary>Six docks at 127.0.0.41-46, bound through the SDK and stored, for the device list.</summary>
-public sealed class ListedDocks : IAsyncLifetime
-{
-    internal readonly DockAgent[] Agents = [.. Enumerable.Range(41, 6).Select(n => new DockAgent("127.0.0." + n, Sdk.Community))];
-
-    public async Task InitializeAsync()
-    {
-        await Sdk.BindAsync(41, 46);
-    }
-
-    public async Task DisposeAsync()
-    {
-        await Sdk.UnbindAsync(Agents);
-    }
-}
+public sealed class ListedDocks() : StandInDocks(41, 6);
 
 public class DevicePageTests(ListedDocks docks) : IClassFixture<ListedDocks>
 {

@@ -46,21 +46,7 @@ internal static class Firmware
 }
 
 /// <summary>Two dock stand-ins at 127.0.0.61-62, bound through the SDK and online, for the firmware page.</summary>
-public sealed class FirmwareDocks : IAsyncLifetime
-{
-    internal readonly DockAgent[] Agents = [.. Enumerable.Range(61, 2).Select(n => new DockAgent("127.0.0." + n, Sdk.Community))];
-    internal Dock[] Docks = [];
-
-    public async Task InitializeAsync()
-    {
-        Docks = await Sdk.BindAsync(61, 62);
-    }
-
-    public async Task DisposeAsync()
-    {
-        await Sdk.UnbindAsync(Agents);
-    }
-}
+public sealed class FirmwareDocks() : StandInDocks(61, 2);
 
 public class FirmwarePageTests(FirmwareDocks docks) : IClassFixture<FirmwareDocks>
 {

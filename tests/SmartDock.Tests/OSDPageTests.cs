@@ -16,25 +16,12 @@ namespace SmartDock.Tests;
 /// Two dock stand-ins at 127.0.0.91-92, bound through the SDK and online on the broker, with OSD on
 /// (as the licence's brand gives it). Each votes the option in its state folder's osd-vote.
 /// </summary>
-public sealed class OSDDocks : IAsyncLifetime
+public sealed class OSDDocks() : StandInDocks(91, 2)
 {
-    internal readonly DockAgent[] Agents = [new("127.0.0.91", Sdk.Community), new("127.0.0.92", Sdk.Community)];
-
-    internal Dock[] Docks = [];
-
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
         SimulationDatabase.OSDEnable = true;
-        Docks = await Sdk.BindAsync(91, 92);
-    }
-
-    public async Task DisposeAsync()
-    {
-        await TestApp.Site.StartRemoveDevicesAsync(Docks);
-        foreach (var agent in Agents)
-        {
-            agent.Dispose();
-        }
+        await base.InitializeAsync();
     }
 }
 

@@ -128,6 +128,25 @@ internal static class Sdk
     }
 }
 
+/// <summary>
+/// Dock stand-ins at 127.0.0.first and on, bound through the SDK and online for one test class; all
+/// stored docks are removed and the stand-ins stopped after it.
+/// </summary>
+public abstract class StandInDocks(int first, int count) : IAsyncLifetime
+{
+    internal readonly DockAgent[] Agents = [.. Enumerable.Range(first, count).Select(n => new DockAgent("127.0.0." + n, Sdk.Community))];
+
+    /// <summary>The bound docks, in address order.</summary>
+    internal Dock[] Docks = [];
+
+    public virtual async Task InitializeAsync()
+    {
+        Docks = await Sdk.BindAsync(first, first + count - 1);
+    }
+
+    public Task DisposeAsync() => Sdk.UnbindAsync(Agents);
+}
+
 /// <summary>Docks at 127.0.0.11-15 for the three scans; each dock is one reason to list it or not.</summary>
 public sealed class DockSweep : IDisposable
 {

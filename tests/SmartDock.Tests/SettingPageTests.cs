@@ -15,20 +15,7 @@ using SmartDockShared.Snmp;
 namespace SmartDock.Tests;
 
 /// <summary>Two docks at 127.0.0.81-82, bound through the SDK, stored and online, for the settings page.</summary>
-public sealed class SettingDocks : IAsyncLifetime
-{
-    internal readonly DockAgent[] Agents = [.. Enumerable.Range(81, 2).Select(n => new DockAgent("127.0.0." + n, Sdk.Community))];
-
-    public async Task InitializeAsync()
-    {
-        await Sdk.BindAsync(81, 82);
-    }
-
-    public async Task DisposeAsync()
-    {
-        await Sdk.UnbindAsync(Agents);
-    }
-}
+public sealed class SettingDocks() : StandInDocks(81, 2);
 
 public class SettingPageTests(SettingDocks docks) : IClassFixture<SettingDocks>
 {
