@@ -124,8 +124,9 @@ public class DeviceActionsTests(ActionDocks docks) : IClassFixture<ActionDocks>
 
     /// <summary>
     /// Batch control with nothing selected gives the code's alert. With two online docks and an
-    /// offline one selected, the popup counts two; USB off reaches both, and the command ends
-    /// (its button back) so it runs again, USB on.
+    /// offline one selected, the popup counts two; left at "Power on", USB off reaches both and they
+    /// stay powered on; "Power off", after the in-use question, powers them off with USB on; the
+    /// command ends (its button back) each time, so it runs again, powering them back on.
     /// </summary>
     [Fact]
     public async Task BatchControlSwitchesTheSelectedOnlineDocksAndRunsAgain()
@@ -137,7 +138,7 @@ public class DeviceActionsTests(ActionDocks docks) : IClassFixture<ActionDocks>
         await AppUi.UntilAsync(() => AppUi.Output[from..].Contains("Alert:  | Please select at least one device.") ? "" : null, "the no-selection alert");
 
         await HomeAsync(112, 113, 114);
-        foreach (var usbOn in new[] { false, true })
+        foreach (var (usbOn, powerOn) in new[] { (false, true), (true, false), (true, true) })
         {
             await AppUi.UntilAsync(() => batch.IsEnabled ? "" : null, "the batch button enabled");
             await AppUi.ClickAsync(batch);
@@ -147,9 +148,17 @@ public class DeviceActionsTests(ActionDocks docks) : IClassFixture<ActionDocks>
             {
                 await AppUi.Run(() => ((IButton)popup.FindByName<ImageButton>("USB_Ctl")).Clicked());
             }
+            if (!powerOn)
+            {
+                await AppUi.Run(() => ((IButton)popup.FindByName<ImageButton>("Power_Ctl")).Clicked());
+                AppUi.Answers.Enqueue("OK");
+            }
+            from = AppUi.Output.Length;
             await AppUi.ClickAsync(popup.FindByName<Button>("btn_BatchConfirm"));
             await NoPopupAsync();
-            await Sdk.UntilAsync(() => new[] { 112, 113 }.All(n => Dock(n).Status.Ports.Where(p => p.PortType == PortType.Usb).All(p => p.IsEnabled == usbOn)), "USB switched");
+            await Sdk.UntilAsync(() => new[] { 112, 113 }.All(n => Dock(n).Status.Ports.Where(p => p.PortType == PortType.Usb).All(p => p.IsEnabled == usbOn)
+                && (Dock(n).Status.State != StatusState.PowerOff) == powerOn), $"USB {(usbOn ? "on" : "off")}, power {(powerOn ? "on" : "off")}");
+            Assert.Equal(!powerOn, AppUi.Output[from..].Contains("Alert: In Use Device PowerOff Alert"));
         }
         await AppUi.UntilAsync(() => batch.IsEnabled ? "" : null, "the batch command ended");
         await HomeAsync();

@@ -418,12 +418,12 @@ public partial class BatchControlPage : Popup
             if (power_Enable)
             {
                 // This replaces the pwrSt the converter derived from the current state, so its
-                // value of 5 is never sent; only 4 or 0 goes out.
-                dockStatusControl.data[0].dock.pwrSt = 4;
+                // value of 5 is never sent; only 0 (bit 4 clear: powered on) or 4 (powered off) goes out.
+                dockStatusControl.data[0].dock.pwrSt = 0;
             }
             else
             {
-                dockStatusControl.data[0].dock.pwrSt = 0;
+                dockStatusControl.data[0].dock.pwrSt = 4;
             }
 
             // Every reported port of a type gets the one batch setting, so the dock's current
