@@ -9,6 +9,7 @@ using SkiaSharp;
 using SkiaSharp.Views.Maui.Controls;
 using SmartDockDeploymentApp.Pages.Dashboard;
 using SmartDockDeploymentApp.Pages.Device;
+using SmartDockDeploymentApp.Pages.Firmwareupgrade;
 using SmartDockDeploymentApp.ViewModels.Device;
 using SmartDockDeploymentApp.ViewModels.Firmwareupgrade;
 using SmartDockShared.Models;
@@ -20,11 +21,15 @@ namespace SmartDock.Tests;
 /// <summary>
 /// Five docks at 127.0.0.71-75, bound through the SDK; the stand-ins come online and report: two in
 /// use (71 as it starts, with USB devices sensed on its ports; 72 with other ports connected), one
-/// not in use, one powered off, and one gone from the network.
+/// not in use, one powered off, and one gone from the network. 71 runs a package loaded on the
+/// firmware page, newer than every package before it; the others run the stand-in's own chips.
 /// </summary>
 public sealed class DashboardDocks : IAsyncLifetime
 {
     private readonly DockAgent[] agents = [.. Enumerable.Range(71, 5).Select(n => new DockAgent("127.0.0." + n, Sdk.Community))];
+
+    private readonly string version = Firmware.Next();
+
     private IMqttClient? portSense;
 
     // Three devices on dock 71: USB-A 1 and 3 (2 is empty) and USB-C 1.
@@ -36,6 +41,20 @@ public sealed class DashboardDocks : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // Dock 71's package is loaded on the firmware page before the dock reports its chips.
+        await AppUi.Started;
+        var firmware = await AppUi.GoToAsync<FWUpgradePage>("//FWUpgradePage");
+        AppUi.Answers.Enqueue(Firmware.Zip(version));
+        await AppUi.ClickAsync(firmware.FindByName<Button>("btn_AddPackage"));
+        await AppUi.UntilAsync(() => RestfulAPI_Server.Web.Services.FirmwareurlsService.Firmwareurls1.content.Any(p => p.version == version) ? "" : null, "the package loaded");
+        await Sdk.UntilAsync(() => File.Exists(Path.Combine(agents[0].State, "dock.json")), "dock 71's state");
+        agents[0].Change(dock =>
+        {
+            foreach (var chip in ((Newtonsoft.Json.Linq.JObject)dock["versions"]!).Properties())
+            {
+                chip.Value = version;
+            }
+        });
         await Sdk.BindAsync(71, 75);
 
         // Port bit 0: connected, bit 2: enabled; dock link 1: no host, pwrSt bit 2: powered off.
@@ -153,6 +172,24 @@ public class DashboardPageTests : IClassFixture<DashboardDocks>, IDisposable
         string left = await AppUi.Run(() => refresh.Text);
         await Task.Delay(1500);
         Assert.Equal(left, await AppUi.Run(() => refresh.Text));
+    }
+
+    /// <summary>
+    /// The first firmware chart the dashboard draws as it opens splits the docks by the loaded
+    /// package already, before its refresh.
+    /// </summary>
+    [Fact]
+    public async Task FirmwareChartSplitsTheDocksAsThePageOpens()
+    {
+        var home = await AppUi.GoToAsync<DevicesPage>("//Home");
+        await Task.Delay(200);
+        var vm = (DevicesViewModel)home.BindingContext;
+        var drawn = new TaskCompletionSource<float[]>();
+        vm.PropertyChanged_FirmwareInfor += (_, _) => drawn.TrySetResult(vm.Values_FirmwareInfor);
+        await AppUi.ClickAsync(home.FindByName<Button>("btn_TabDashboard"));
+        float[] values = await drawn.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        // {up to date, needs update, no package}: 71, then 72-75, whose chips match no package.
+        Assert.Equal([1f, 4f, 0f], values);
     }
 
     /// <summary>

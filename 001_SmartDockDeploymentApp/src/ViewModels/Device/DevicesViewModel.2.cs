@@ -586,23 +586,6 @@ namespace SmartDockDeploymentApp.ViewModels.Device
             DontRefreshPages = true;
             PageButtonVisble = true;
             DashboardRefreshCount = 0;
-            // Runs the tick handler once right away with null sender and args, while the count is
-            // 0, before the one-second timer takes over.
-            DashboardProccess_Elapsed1(null, null);
-
-            DashboardRefreshCount = DashboardRefreshFreq;
-            DashboardRefreshString = $"The chart updates every {DashboardRefreshCount} seconds.";
-            if (DashboardProccess == null)
-            {
-                // Created once and kept until Dispose_DashboardPage nulls it; ticks every second.
-                DashboardProccess = new System.Timers.Timer(1000);
-                DashboardProccess.Elapsed += DashboardProccess_Elapsed1;
-                DashboardProccess.AutoReset = true;
-            }
-            if (DashboardProccess.Enabled == false)
-            {
-                DashboardProccess.Enabled = true;
-            }
             if (FirmwareurlsService.Firmwareurls1 != null && FirmwareurlsService.Firmwareurls1.content != null && FirmwareurlsService.Firmwareurls1.content.Count > 0)
             {
                 foreach (var firmware in FirmwareurlsService.Firmwareurls1?.content)
@@ -625,6 +608,23 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                         }
                     }
                 }
+            }
+            // Runs the tick handler once right away with null sender and args, while the count is
+            // 0, before the one-second timer takes over.
+            DashboardProccess_Elapsed1(null, null);
+
+            DashboardRefreshCount = DashboardRefreshFreq;
+            DashboardRefreshString = $"The chart updates every {DashboardRefreshCount} seconds.";
+            if (DashboardProccess == null)
+            {
+                // Created once and kept until Dispose_DashboardPage nulls it; ticks every second.
+                DashboardProccess = new System.Timers.Timer(1000);
+                DashboardProccess.Elapsed += DashboardProccess_Elapsed1;
+                DashboardProccess.AutoReset = true;
+            }
+            if (DashboardProccess.Enabled == false)
+            {
+                DashboardProccess.Enabled = true;
             }
         }
 
