@@ -1,7 +1,7 @@
 # Stand-in for a dock's vendor MIB, for dock-agent.sh: an snmpd pass_persist helper serving the scalars
 # 1.3.6.1.4.1.26381.1.3.N.0 from STATE/values and storing the values written to them. Not the device's firmware.
 # Scalar 18 (log count) is the number of records in STATE/errorlog; 19 stores the index written to it and
-# reads as the record at that index.
+# reads as the record at that index. Scalar 5 (MQTT status) reads STATE/mqtt-status, which dock-online.py keeps.
 import os
 import sys
 
@@ -23,6 +23,9 @@ def save(values):
 
 
 def served(values, n):
+    if n == 5:
+        path = os.path.join(STATE, "mqtt-status")
+        return values[5][0], open(path).read().strip() if os.path.exists(path) else "0"
     if n in (18, 19):
         with open(os.path.join(STATE, "errorlog")) as f:
             logs = f.read().split()

@@ -12,6 +12,9 @@
 # then installs it (in silent mode only once no host is linked: status.dock.link != 0): its chips take the
 # firmlets' versions, reported as versions are (dt/chipversion). "none" in STATE/firmware-update: it takes
 # the command and never answers.
+# Port sense (dt/dockportsense): each USB-A and USB-C port's state and the device that "portsense" in
+# dock.json puts on it ({"usbas": [...], "usbcs": [...]}, one {vid, pid, cls, mfg, prd} or null a port).
+# STATE/mqtt-status reads 1 while it is connected to the broker, 0 when not (served as scalar 5).
 # Run: dock-online.py ADDRESS STATE  (every request and connection goes out from ADDRESS)
 import hashlib
 import http.client
@@ -40,6 +43,7 @@ DEFAULT = {
 # The chip each firmware file is for (file M467_4.2.0.bin: chip M467), under the name the dock reports it by.
 CHIPS = {"M467": "MCU", "VL108": "VL108", "VL822Q8": "VL822-Q8", "VL822Q7": "VL822-Q7", "VL817Q7": "VL817"}
 RANGE = 16384
+NO_DEVICE = {"vid": 0, "pid": 0, "cls": 0, "mfg": "", "prd": ""}
 
 
 def log(text):
@@ -76,6 +80,13 @@ def clear_binding():
     path = os.path.join(STATE, "values")
     with open(path + ".tmp", "w") as f:
         f.writelines(f"{n} {t} {x}\n" for n, (t, x) in sorted(v.items()))
+    os.replace(path + ".tmp", path)
+
+
+def mqtt_status(connected):
+    path = os.path.join(STATE, "mqtt-status")
+    with open(path + ".tmp", "w") as f:
+        f.write("1" if connected else "0")
     os.replace(path + ".tmp", path)
 
 
@@ -151,7 +162,7 @@ class Online:
         self.handlers = {"dockstatuses": self.control, "reset": self.reset, "syncConfig": self.sync_config,
                          "getversion": self.report_versions, "silentupdatemode": self.silent_mode,
                          "firmwareupdate": self.firmware_update}
-        self.sent = None
+        self.sent = self.sensed = None
         self.silent, self.pending = True, None
         self.client = mqtt.Client(client_id=cert["thingName"])
         self.client.tls_set_context(ctx)
@@ -160,6 +171,7 @@ class Online:
         self.client.reconnect_delay_set(1, 2)
         self.client.on_connect = self.on_connect
         self.client.on_message = self.on_message
+        self.client.on_disconnect = lambda client, userdata, rc: mqtt_status(False)
         log(f"dock {self.id}: connecting to {info['uri']}:8883 as {cert['thingName']}")
         self.client.connect(info["uri"], 8883, keepalive=5, bind_address=ADDRESS)
         self.client.loop_start()
@@ -167,10 +179,12 @@ class Online:
     def on_connect(self, client, userdata, flags, rc):
         log(f"connected: rc={rc}")
         if rc == 0:
+            mqtt_status(True)
             client.subscribe(self.cmd + "/#")
             client.subscribe(self.root + "/cmd/OSDTask")
             self.report_versions()
             self.report_status()
+            self.report_port_sense()
 
     def on_message(self, client, userdata, message):
         osd = message.topic == self.root + "/cmd/OSDTask"
@@ -193,6 +207,17 @@ class Online:
         status = read_dock()["status"]
         self.sent = status
         self.publish("dockstatuses", {"data": [dict(status, addr="1", meshAddr=101)]})
+
+    def port_sense(self):
+        dock = read_dock()
+        devices = dock.get("portsense", {})
+        return {key: [{"st": port["st"] if isinstance(port, dict) else port,
+                       "portsense": (devices.get(key, [])[i:i + 1] or [None])[0] or NO_DEVICE}
+                      for i, port in enumerate(dock["status"][key])] for key in ("usbas", "usbcs")}
+
+    def report_port_sense(self):
+        self.sensed = self.port_sense()
+        self.publish("dockportsense", {"data": [dict(self.sensed, addr="1", meshAddr=101)]})
 
     def control(self, command):
         """A dockstatuses command (DockStatusControl): power (pwrSt bit 4: off) and each port's enabled bit."""
@@ -272,6 +297,8 @@ class Online:
             self.report_versions()
         if self.client.is_connected() and read_dock()["status"] != self.sent:
             self.report_status()
+        if self.client.is_connected() and self.port_sense() != self.sensed:
+            self.report_port_sense()
 
     def stop(self):
         self.client.disconnect()
@@ -281,6 +308,7 @@ class Online:
 def main():
     if not os.path.exists(DOCK):
         save_dock(DEFAULT)
+    mqtt_status(False)
     bound, online = None, None
     while True:
         now = binding()

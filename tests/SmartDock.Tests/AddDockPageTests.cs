@@ -104,7 +104,8 @@ public class AddDockPageTests(ScannedDocks docks) : IClassFixture<ScannedDocks>
     /// <summary>
     /// Add, a custom range holding two stand-ins, Next: both are found; Next, all ticked, Done: both
     /// are bound over SNMP, the Shell is back at //Home, whose top bar counts them as they connect,
-    /// and the list shows both online.
+    /// and the list shows both online. A scan of all three then finds the third only: the two say
+    /// over SNMP that they are connected to this broker.
     /// </summary>
     [Fact]
     public async Task ScanFindsAndBindsTheDocksInACustomRange()
@@ -127,6 +128,8 @@ public class AddDockPageTests(ScannedDocks docks) : IClassFixture<ScannedDocks>
         var rows = await AppUi.UntilAsync(() => Rows(home) is { Length: 2 } r && r.All(row => row.EndsWith("InUse")) ? r : null, "two docks online");
         Assert.Contains(rows, row => row.Contains("10.213.13.101"));
         Assert.Contains(rows, row => row.Contains("10.213.13.102"));
+
+        await ScanAsync("101", "103", 1);
     }
 
     /// <summary>

@@ -1,6 +1,5 @@
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using MQTTnet;
 using MQTTnet.Samples.Server;
 using Newtonsoft.Json;
 using RestfulAPI_Server.Utils;
@@ -14,7 +13,6 @@ using SmartDockDeploymentApp.ViewModels.Device;
 using SmartDockDeploymentApp.ViewModels.Firmwareupgrade;
 using SmartDockShared.Models;
 using SmartDockShared.Snmp;
-using ZallaTia.Services;
 
 namespace SmartDock.Tests;
 
@@ -30,18 +28,14 @@ public sealed class DashboardDocks : IAsyncLifetime
 
     private readonly string version = Firmware.Next();
 
-    private IMqttClient? portSense;
-
-    // Three devices on dock 71: USB-A 1 and 3 (2 is empty) and USB-C 1.
-    private const string PortSense = "{\"Sender\":1,\"sessID\":\"1\",\"ver\":1,\"data\":[{\"addr\":\"1\",\"meshAddr\":101,\"usbas\":[" +
-        "{\"st\":5,\"portsense\":{\"vid\":1133,\"pid\":50475,\"cls\":3,\"mfg\":\"Logitech\",\"prd\":\"USB Receiver\"}}," +
-        "{\"st\":4,\"portsense\":{\"vid\":0,\"pid\":0,\"cls\":0,\"mfg\":\"\",\"prd\":\"\"}}," +
-        "{\"st\":5,\"portsense\":{\"vid\":1921,\"pid\":21891,\"cls\":8,\"mfg\":\"SanDisk\",\"prd\":\"Ultra Fit\"}}],\"usbcs\":[" +
-        "{\"st\":5,\"portsense\":{\"vid\":1921,\"pid\":21892,\"cls\":8,\"mfg\":\"SanDisk\",\"prd\":\"Extreme, \\\"Pro\\\"\"}}]}]}";
+    // Three devices on dock 71: USB-A 1 and 3 (2 is empty) and USB-C 1, as its port sense carries them.
+    private const string PortSense = "{\"usbas\":[{\"vid\":1133,\"pid\":50475,\"cls\":3,\"mfg\":\"Logitech\",\"prd\":\"USB Receiver\"},null," +
+        "{\"vid\":1921,\"pid\":21891,\"cls\":8,\"mfg\":\"SanDisk\",\"prd\":\"Ultra Fit\"}]," +
+        "\"usbcs\":[{\"vid\":1921,\"pid\":21892,\"cls\":8,\"mfg\":\"SanDisk\",\"prd\":\"Extreme, \\\"Pro\\\"\"}]}";
 
     public async Task InitializeAsync()
     {
-        // Dock 71's package is loaded on the firmware page before the dock reports its chips.
+        // Dock 71's package is loaded on the firmware page before the dock reports its chips and USB devices.
         await AppUi.Started;
         var firmware = await AppUi.GoToAsync<FWUpgradePage>("//FWUpgradePage");
         AppUi.Answers.Enqueue(Firmware.Zip(version));
@@ -54,6 +48,8 @@ public sealed class DashboardDocks : IAsyncLifetime
             {
                 chip.Value = version;
             }
+            dock["status"]!["usbas"]![2] = 5;
+            dock["portsense"] = Newtonsoft.Json.Linq.JObject.Parse(PortSense);
         });
         await Sdk.BindAsync(71, 75);
 
@@ -69,24 +65,18 @@ public sealed class DashboardDocks : IAsyncLifetime
         agents[3].Change(dock => dock["status"]!["dock"]!["pwrSt"] = 4);
         agents[4].Dispose();
 
-        // The brand (HasPortsense) has the broker take a dock's port sense; dock 71 sends it.
+        // The brand (HasPortsense) has the broker take a dock's port sense.
         Assert.True(SimulationDatabase.PortSenseEnable);
         var dock71 = TestApp.Site.Docks.Single(d => d.IPAddress == "127.0.0.71");
-        var cert = SitemqttcertsService.Sitemqttcertses.content
-            .Single(c => c.entityID == RestfulAPI_Server.Web.Services.DocksService.Docks1.content.Single(d => d.bleMeshProfile.uuid == dock71.UUID).id);
-        string dt = RestfulAPI_Server.Web.Services.MqttinfoService.Mqttinfo1.content.Single(m => m.cmdEndpoint.Contains(dock71.UplinkGroupID)).dtEndpoint;
-        portSense = await Sdk.ConnectAsync("dock-71", cert.certificatePem, cert.privateKey);
-        await portSense.PublishStringAsync(dt + "/dockportsense", PortSense);
 
         string States() => string.Join(" ", TestApp.Site.Docks.OrderBy(d => d.IPAddress).Select(d => d.Status.GetStatusState()));
         await Sdk.UntilAsync(() => States() == "InUse InUse NotInUse PowerOff Offline" &&
-            dock71.WifiAP?.Contains("portsense") == true &&
+            dock71.WifiAP?.Contains("SanDisk") == true &&
             TestApp.Site.Docks.Single(d => d.IPAddress == "127.0.0.72").Status.Ports.Any(p => p.PortType == PortType.Audio && p.IsConnected), "the docks' reports");
     }
 
     public async Task DisposeAsync()
     {
-        portSense?.Dispose();
         await TestApp.Site.StartRemoveDevicesAsync([.. TestApp.Site.Docks]);
         foreach (var agent in agents[..4])
         {

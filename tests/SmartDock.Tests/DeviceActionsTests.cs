@@ -79,13 +79,17 @@ public class DeviceActionsTests(ActionDocks docks) : IClassFixture<ActionDocks>
         AppUi.UntilAsync(() => (button.Source as FileImageSource)?.File == file ? "" : null, $"{button.StyleId} to show {file}");
 
     /// <summary>
-    /// A tapped row opens the detail popup: the dock's component versions; a port and the power
-    /// switched from their icons, the stand-in changes and the icons follow; rename; Close ends the
-    /// view model's wait.
+    /// A tapped row opens the detail popup: the dock's component versions and the USB device its
+    /// stand-in sensed; a port and the power switched from their icons, the stand-in changes and the
+    /// icons follow; rename; Close ends the view model's wait.
     /// </summary>
     [Fact]
     public async Task DetailPopupShowsVersionsSwitchesPortsAndPowerAndRenames()
     {
+        // A device put on 111's second USB-C port: the stand-in reports its port sense again.
+        docks.Agents[0].Change(dock => dock["portsense"] = Newtonsoft.Json.Linq.JObject.Parse(
+            "{\"usbcs\":[null,{\"vid\":1133,\"pid\":2093,\"cls\":14,\"mfg\":\"Logitech\",\"prd\":\"Webcam\"}]}"));
+        await Sdk.UntilAsync(() => Dock(111).WifiAP?.Contains("Webcam") == true, "111's port sense");
         var page = await HomeAsync();
         await AppUi.Run(() =>
         {
@@ -95,6 +99,10 @@ public class DeviceActionsTests(ActionDocks docks) : IClassFixture<ActionDocks>
         var popup = await PopupAsync<DeviceDetailPopPage>();
         var versions = await AppUi.Run(() => new[] { "lab_MCUVersion", "lab_PDVersion", "lab_USBHub1Version", "lab_USBHub3Version" }.Select(name => popup.FindByName<Label>(name).Text).ToArray());
         Assert.Equal(["4.1.2", Dock(111).PD_FWVersion, Dock(111).USBHub1_FWVersion, Dock(111).USBHub3_FWVersion], versions);
+        var sensed = popup.FindByName<CollectionView>("PortSenseList");
+        Assert.True(await AppUi.Run(() => sensed.IsVisible));
+        Assert.Equal(["USB-C 2 046D 082D Video Logitech; Webcam"], await AppUi.Run(() => ((IVisualTreeElement)sensed).GetVisualChildren().OfType<Grid>()
+            .Select(row => string.Join(" ", row.Children.OfType<Label>().Select(label => label.Text))).ToArray()));
 
         var usbA1 = popup.FindByName<ImageButton>("btn_USBA1");
         await IconAsync(usbA1, "img_usb_actived.png");
