@@ -210,10 +210,13 @@ class Online:
 
     def port_sense(self):
         dock = read_dock()
-        devices = dock.get("portsense", {})
-        return {key: [{"st": port["st"] if isinstance(port, dict) else port,
-                       "portsense": (devices.get(key, [])[i:i + 1] or [None])[0] or NO_DEVICE}
-                      for i, port in enumerate(dock["status"][key])] for key in ("usbas", "usbcs")}
+        ports = {}
+        for key in ("usbas", "usbcs"):
+            devices = dock.get("portsense", {}).get(key, [])
+            ports[key] = [{"st": port["st"] if isinstance(port, dict) else port,
+                           "portsense": (devices[i] if i < len(devices) else None) or NO_DEVICE}
+                          for i, port in enumerate(dock["status"][key])]
+        return ports
 
     def report_port_sense(self):
         self.sensed = self.port_sense()
