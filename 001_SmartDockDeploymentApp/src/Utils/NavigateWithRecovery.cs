@@ -7,6 +7,17 @@ namespace SmartDockDeploymentApp.Utils
 {
     public static class NavigateWithRecovery
     {
+        /// <summary>
+        /// A page's tab buttons: when its view model sends <paramref name="message"/>, Shell goes to the route.
+        /// </summary>
+        public static void Subscribe<TViewModel>(object page, string message, string route, string shellRoute) where TViewModel : class
+        {
+            MessagingCenter.Subscribe<TViewModel>(page, message, async (sender) =>
+            {
+                await MainThread.InvokeOnMainThreadAsync(() => NavigateWithRecoveryAsync(route, shellRoute));
+            });
+        }
+
         public static async Task NavigateWithRecoveryAsync(string route, string shellRoute)
         {
             await Task.Delay(30);

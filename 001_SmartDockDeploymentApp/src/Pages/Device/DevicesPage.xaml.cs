@@ -34,12 +34,12 @@ public partial class DevicesPage : ContentPage
             }
         });
 
-        Subscribe("NavigateToBind", "//IPRangePage", "IPRangePage");
-        Subscribe("NavigateToFWUpgradePage", "//FWUpgradePage", "FWUpgradePage");
-        Subscribe("NavigateToDashboard", "//DashboardPage", "DashboardPage");
-        Subscribe("NavigateToSettingPage", "//SettingPage", "SettingPage");
-        Subscribe("NavigateToHome", "//Home", "Home");
-        Subscribe("NavigateToOSDPage", "//OSDPage", "OSDPage");
+        NavigateWithRecovery.Subscribe<DevicesViewModel>(this, "NavigateToBind", "//IPRangePage", "IPRangePage");
+        NavigateWithRecovery.Subscribe<DevicesViewModel>(this, "NavigateToFWUpgradePage", "//FWUpgradePage", "FWUpgradePage");
+        NavigateWithRecovery.Subscribe<DevicesViewModel>(this, "NavigateToDashboard", "//DashboardPage", "DashboardPage");
+        NavigateWithRecovery.Subscribe<DevicesViewModel>(this, "NavigateToSettingPage", "//SettingPage", "SettingPage");
+        NavigateWithRecovery.Subscribe<DevicesViewModel>(this, "NavigateToHome", "//Home", "Home");
+        NavigateWithRecovery.Subscribe<DevicesViewModel>(this, "NavigateToOSDPage", "//OSDPage", "OSDPage");
         MessagingCenter.Subscribe<DevicesViewModel>(this, "Run_RestAPI_and_MQTT", async (sender) =>
         {
             await sender.Run_RestAPI_and_MQTT();
@@ -51,14 +51,6 @@ public partial class DevicesPage : ContentPage
         MessagingCenter.Subscribe<DevicesViewModel>(this, "ShowDeviceDetailPage", async (sender) =>
         {
             sender.DeviceDetailClosed(await MainThread.InvokeOnMainThreadAsync(() => this.ShowPopupAsync(new DeviceDetailPopPage(sender.SelectedDevice))));
-        });
-    }
-
-    private void Subscribe(string message, string route, string shellRoute)
-    {
-        MessagingCenter.Subscribe<DevicesViewModel>(this, message, async (sender) =>
-        {
-            await MainThread.InvokeOnMainThreadAsync(() => NavigateWithRecovery.NavigateWithRecoveryAsync(route, shellRoute));
         });
     }
 

@@ -17,17 +17,9 @@ public partial class FWUpgradePage : ContentPage
         BindingContext = viewModel;
         Loaded += (sender, e) => viewModel.Loaded();
 
-        Subscribe("NavigateToHome", "//Home", "Home");
-        Subscribe("NavigateToDashboard", "//DashboardPage", "DashboardPage");
-        Subscribe("NavigateToSettingPage", "//SettingPage", "SettingPage");
-        Subscribe("NavigateToOSDPage", "//OSDPage", "OSDPage");
-    }
-
-    private void Subscribe(string message, string route, string shellRoute)
-    {
-        MessagingCenter.Subscribe<FWUpgradeViewModel>(this, message, async (sender) =>
-        {
-            await MainThread.InvokeOnMainThreadAsync(() => NavigateWithRecovery.NavigateWithRecoveryAsync(route, shellRoute));
-        });
+        NavigateWithRecovery.Subscribe<FWUpgradeViewModel>(this, "NavigateToHome", "//Home", "Home");
+        NavigateWithRecovery.Subscribe<FWUpgradeViewModel>(this, "NavigateToDashboard", "//DashboardPage", "DashboardPage");
+        NavigateWithRecovery.Subscribe<FWUpgradeViewModel>(this, "NavigateToSettingPage", "//SettingPage", "SettingPage");
+        NavigateWithRecovery.Subscribe<FWUpgradeViewModel>(this, "NavigateToOSDPage", "//OSDPage", "OSDPage");
     }
 }

@@ -16,17 +16,9 @@ public partial class OSDPage : ContentPage
         BindingContext = viewModel;
         Loaded += (sender, e) => viewModel.Loadede();
 
-        Subscribe("NavigateToHome", "//Home", "Home");
-        Subscribe("NavigateToDashboard", "//DashboardPage", "DashboardPage");
-        Subscribe("NavigateToFWUpgradePage", "//FWUpgradePage", "FWUpgradePage");
-        Subscribe("NavigateToSettingPage", "//SettingPage", "SettingPage");
-    }
-
-    private void Subscribe(string message, string route, string shellRoute)
-    {
-        MessagingCenter.Subscribe<OSDViewModel>(this, message, async (sender) =>
-        {
-            await MainThread.InvokeOnMainThreadAsync(() => NavigateWithRecovery.NavigateWithRecoveryAsync(route, shellRoute));
-        });
+        NavigateWithRecovery.Subscribe<OSDViewModel>(this, "NavigateToHome", "//Home", "Home");
+        NavigateWithRecovery.Subscribe<OSDViewModel>(this, "NavigateToDashboard", "//DashboardPage", "DashboardPage");
+        NavigateWithRecovery.Subscribe<OSDViewModel>(this, "NavigateToFWUpgradePage", "//FWUpgradePage", "FWUpgradePage");
+        NavigateWithRecovery.Subscribe<OSDViewModel>(this, "NavigateToSettingPage", "//SettingPage", "SettingPage");
     }
 }

@@ -15,17 +15,9 @@ public partial class SettingPage : ContentPage
         BindingContext = viewModel;
         Loaded += (sender, e) => viewModel.Loaded();
 
-        Subscribe("NavigateToHome", "//Home", "Home");
-        Subscribe("NavigateToDashboard", "//DashboardPage", "DashboardPage");
-        Subscribe("NavigateToFWUpgradePage", "//FWUpgradePage", "FWUpgradePage");
-        Subscribe("NavigateToOSDPage", "//OSDPage", "OSDPage");
-    }
-
-    private void Subscribe(string message, string route, string shellRoute)
-    {
-        MessagingCenter.Subscribe<SettingViewModel>(this, message, async (sender) =>
-        {
-            await MainThread.InvokeOnMainThreadAsync(() => NavigateWithRecovery.NavigateWithRecoveryAsync(route, shellRoute));
-        });
+        NavigateWithRecovery.Subscribe<SettingViewModel>(this, "NavigateToHome", "//Home", "Home");
+        NavigateWithRecovery.Subscribe<SettingViewModel>(this, "NavigateToDashboard", "//DashboardPage", "DashboardPage");
+        NavigateWithRecovery.Subscribe<SettingViewModel>(this, "NavigateToFWUpgradePage", "//FWUpgradePage", "FWUpgradePage");
+        NavigateWithRecovery.Subscribe<SettingViewModel>(this, "NavigateToOSDPage", "//OSDPage", "OSDPage");
     }
 }
