@@ -42,6 +42,18 @@ public class SettingPageTests(SettingDocks docks) : IClassFixture<SettingDocks>
 
     private static Task Click(SettingPage page, string button) => AppUi.ClickAsync(page.FindByName<Button>(button));
 
+    /// <summary>Asks for the app PIN with a new PIN, typed twice, and saves.</summary>
+    private static async Task SaveNewPinAsync(SettingPage page, string pin)
+    {
+        await AppUi.Run(() =>
+        {
+            page.FindByName<CheckBox>("ckb_PinEnable").IsChecked = true;
+            page.FindByName<Entry>("ent_NewPin").Text = pin;
+            page.FindByName<Entry>("ent_NewPinAgain").Text = pin;
+        });
+        await Click(page, "btn_SavePin");
+    }
+
     private static Task<string> Shown(int from, string text) =>
         AppUi.UntilAsync(() => AppUi.Output[from..].Contains(text) ? text : null, text);
 
@@ -115,13 +127,7 @@ public class SettingPageTests(SettingDocks docks) : IClassFixture<SettingDocks>
         {
             var page = await OpenAsync("btn_Pin");
             int from = AppUi.Output.Length;
-            await AppUi.Run(() =>
-            {
-                page.FindByName<CheckBox>("ckb_PinEnable").IsChecked = true;
-                page.FindByName<Entry>("ent_NewPin").Text = "Abc123";
-                page.FindByName<Entry>("ent_NewPinAgain").Text = "Abc123";
-            });
-            await Click(page, "btn_SavePin");
+            await SaveNewPinAsync(page, "Abc123");
             await Shown(from, "Alert:  | Successful [OK]");
             Assert.Equal((true, "Abc123"), Stored());
             foreach (var agent in docks.Agents)
@@ -156,13 +162,7 @@ public class SettingPageTests(SettingDocks docks) : IClassFixture<SettingDocks>
         await NoPinAsync();
         var page = await OpenAsync("btn_Pin");
         int from = AppUi.Output.Length;
-        await AppUi.Run(() =>
-        {
-            page.FindByName<CheckBox>("ckb_PinEnable").IsChecked = true;
-            page.FindByName<Entry>("ent_NewPin").Text = "Abc12";
-            page.FindByName<Entry>("ent_NewPinAgain").Text = "Abc12";
-        });
-        await Click(page, "btn_SavePin");
+        await SaveNewPinAsync(page, "Abc12");
         await Shown(from, "Alert:  | The new PIN must have 6 to 12 characters. [OK]");
         Assert.False(File.Exists(SimulationDatabase.PinCheckPath));
     }
