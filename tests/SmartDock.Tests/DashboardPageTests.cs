@@ -75,14 +75,7 @@ public sealed class DashboardDocks : IAsyncLifetime
             TestApp.Site.Docks.Single(d => d.IPAddress == "127.0.0.72").Status.Ports.Any(p => p.PortType == PortType.Audio && p.IsConnected), "the docks' reports");
     }
 
-    public async Task DisposeAsync()
-    {
-        await TestApp.Site.StartRemoveDevicesAsync([.. TestApp.Site.Docks]);
-        foreach (var agent in agents[..4])
-        {
-            agent.Dispose();
-        }
-    }
+    public Task DisposeAsync() => Sdk.UnbindAsync(agents[..4]);
 }
 
 public class DashboardPageTests : IClassFixture<DashboardDocks>, IDisposable

@@ -252,13 +252,7 @@ public sealed class BoundDocks : IAsyncLifetime
         await Sdk.UntilAsync(() => DockA.MQTTStatus == false && DockB.MQTTStatus == false, "the bound docks coming online");
     }
 
-    public async Task DisposeAsync()
-    {
-        await TestApp.Site.StartRemoveDevicesAsync([.. TestApp.Site.Docks]);
-        A.Dispose();
-        B.Dispose();
-        Refusing.Dispose();
-    }
+    public Task DisposeAsync() => Sdk.UnbindAsync([A, B, Refusing]);
 }
 
 public class BoundDockTests(BoundDocks bound) : IClassFixture<BoundDocks>
