@@ -556,6 +556,10 @@ public partial class DashboardPage : ContentPage
 
             if (barAreaWidth <= 0) return;
 
+            int labelCount_2 = 5;
+            // Tick labels step by ceil(maxValue / 5) across barAreaWidth.
+            float maxLabelDivision_2 = (float)Math.Ceiling(maxValue / labelCount_2);
+
             // 绘制堆叠横向柱
             for (int i = 0; i < rowCount; i++)
             {
@@ -564,9 +568,9 @@ public partial class DashboardPage : ContentPage
 
                 for (int j = 0; j < colCount; j++)
                 {
-                    // These bars scale to maxValue itself, not to the rounded tick step, so the
-                    // longest row always spans the full barAreaWidth.
-                    float segmentWidth = results[i, j] / maxValue * barAreaWidth;
+                    // These bars scale to the rounded tick range, so bar lengths match the axis
+                    // labels.
+                    float segmentWidth = results[i, j] / (maxLabelDivision_2 * labelCount_2) * barAreaWidth;
 
                     if (segmentWidth > 0)
                     {
@@ -680,9 +684,6 @@ public partial class DashboardPage : ContentPage
             }
 
             // 绘制底部标签（横轴刻度）
-            int labelCount_2 = 5;
-            // Tick labels step by ceil(maxValue / 5) across barAreaWidth.
-            float maxLabelDivision_2 = (float)Math.Ceiling(maxValue / labelCount_2);
             if (maxLabelDivision_2 <= 0) return;
 
             float labelSpacing_2 = barAreaWidth / labelCount_2; // 均分宽度
