@@ -1,5 +1,6 @@
 using CommunityToolkit.Maui.Views;
 using SmartDockDeploymentApp.ViewModels;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace SmartDockDeploymentApp.Pages.Dashboard;
@@ -50,7 +51,7 @@ public partial class EnergySavedInfoPopPage : Popup
         if (test)
         {
             double new_Value;
-            if (double.TryParse(text, out new_Value))
+            if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out new_Value))
             {
                 // Setting Text re-raises TextChanged; the capped value then matches and is not
                 // above max, so the next pass changes nothing.
