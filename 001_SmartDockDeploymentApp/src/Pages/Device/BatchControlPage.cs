@@ -392,7 +392,7 @@ public partial class BatchControlPage : Popup
     {
         foreach (Dock dock in Docks) 
         {
-            if (dock.Status.IsConnected) 
+            if (dock.Status?.IsConnected == true) 
             {
                 if (power_Enable) 
                 {
@@ -414,6 +414,10 @@ public partial class BatchControlPage : Popup
         foreach (Dock dock in Docks) 
         {
             DockStatusControl dockStatusControl = DockstatusConverttoControl(dock.Status);
+            if (dockStatusControl is null)
+            {
+                continue;
+            }
 
             if (power_Enable)
             {
