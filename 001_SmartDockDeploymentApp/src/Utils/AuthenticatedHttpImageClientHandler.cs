@@ -30,7 +30,7 @@ namespace SmartDockDeploymentApp.Utils
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             request.Headers.Add("X-API-KEY", "<API_KEY>");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _getToken().Result);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await _getToken());
             return await base.SendAsync(request, cancellationToken);
         }
     }
