@@ -39,6 +39,7 @@ namespace SmartDockDeploymentApp.ViewModels.Dashboard
 
         public override void Dispose()
         {
+            base.Dispose();
         }
 
         [ObservableProperty]
