@@ -629,6 +629,7 @@ public partial class AutoScanningViewModel : AuthorizedBaseViewModel
                         {
                             File.AppendAllText(filePath, logResult + Environment.NewLine);
                             await Task.Delay(20);
+                            continue;
                         }
 
                         // Log Parser - Convert logIndex Result to CSV line
