@@ -67,6 +67,10 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
         }
         else
         {
+            foreach (var index in e.DeletedIndices.OrderByDescending(i => i))
+            {
+                Devices.RemoveAt(index);
+            }
             foreach (var index in e.InsertedIndices)
             {
                 Devices.Insert(index, sender[index]);
@@ -80,10 +84,6 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
                     return;
                 Devices.RemoveAt(index);
                 Devices.Insert(index, device);
-            }
-            foreach (var index in e.DeletedIndices)
-            {
-                Devices.RemoveAt(index);
             }
         }
         // Reapply the filter after every change.
