@@ -101,7 +101,7 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
             IsConnectWaiting = false;
             IsRebinding = true;
             var items = SmartDockSDK.Instance.DockNaviSite.Docks;
-            MQTTOfflineDeviceArray = items.Where(_item => _item.MQTTStatus.Value).ToList(); // 如果是MQTT離線會被歸類在這裡
+            MQTTOfflineDeviceArray = items.Where(_item => _item.MQTTStatus != false).ToList(); // 如果是MQTT離線會被歸類在這裡
             var all_offline_ip_list = new List<Dock>();
             foreach (Dock item in MQTTOfflineDeviceArray)
             {
