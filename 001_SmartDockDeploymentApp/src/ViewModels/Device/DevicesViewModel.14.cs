@@ -68,14 +68,14 @@ namespace SmartDockDeploymentApp.ViewModels.Device
 
             if (del == true)
             {
-                // MQTT interception stays locked for the whole deletion. The finally block below
-                // releases it.
-                MQTTnet.Samples.Server.Server_Simple_Samples.LockMQTTInterceptingAsync();
-
                 // This flag stops a second delete from running at the same time and holds off page
                 // refreshes until the finally block clears it.
                 if (DontRefreshPages == true) return;
                 DontRefreshPages = true;
+
+                // MQTT interception stays locked for the whole deletion. The finally block below
+                // releases it.
+                MQTTnet.Samples.Server.Server_Simple_Samples.LockMQTTInterceptingAsync();
 
                 try
                 {
@@ -141,7 +141,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                                 try
                                 {
                                     RestfulAPI_Server.Web.Services.MqttinfoService.Mqttinfo1?.content?.RemoveAll(d =>
-                                        d.cmdEndpoint?.Contains(upgroupID) == true);
+                                        !string.IsNullOrEmpty(upgroupID) && d.cmdEndpoint?.Contains(upgroupID) == true);
                                 }
                                 catch { /* ignore */ }
 
