@@ -65,8 +65,8 @@ namespace SmartDockDeploymentApp.ViewModels.Device
 
             try
             {
-                // Any exception not caught per device is swallowed so the finally block still
-                // closes the popup, zips the folder and shows the collected failures.
+                // Any exception not caught per device is added to the collected failures so the
+                // finally block still closes the popup, zips the folder and shows them.
                 try
                 {
                     if (isAutoRebinding)
@@ -238,8 +238,9 @@ namespace SmartDockDeploymentApp.ViewModels.Device
 
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    str += ex.Message + Environment.NewLine;
                 }
             }
             finally
@@ -250,7 +251,8 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                 // folder is chosen, so folderFullPath can still be "" here.
                 ZipLogFolder(folderFullPath);
 
-                // str holds one "model, serial, message" line per failed device.
+                // str holds one "model, serial, message" line per failed device, and the message of an
+                // error that stopped the export.
                 if (!string.IsNullOrEmpty(str))
                 {
                     await Shell.Current.CurrentPage.DisplayAlert(warningString, str, oKString);
