@@ -214,6 +214,12 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
                 {
 
                     // 情形二：集合內容有變化（insert / modify / delete）
+                    foreach (var index in e.DeletedIndices.OrderByDescending(i => i))
+                    {
+                        Devices.RemoveAt(index);
+                    }
+
+
                     foreach (var index in e.InsertedIndices)
                     {
                         Devices.Insert(index, sender[index]);
@@ -233,12 +239,6 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
                         Devices.RemoveAt(index);
                         Devices.Insert(index, modifiedDock);
 
-                    }
-
-
-                    foreach (var index in e.DeletedIndices)
-                    {
-                        Devices.RemoveAt(index);
                     }
 
 
