@@ -100,7 +100,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
             }
             else if(savingHours < 1)
             {
-                SavingHours = "Time saving " + savingSeconds / NetworkRecoveryTimeoutSeconds + " Minutes";
+                SavingHours = "Time saving " + savingSeconds / 60 + " Minutes";
             }
             else
             {
@@ -163,11 +163,11 @@ namespace SmartDockDeploymentApp.ViewModels.Device
             if (StatisticsData1 == null)
                 StatisticsData1 = new StatisticsData();
             
-            // Parsing happens outside the try, so only the file write is guarded.
-            StatisticsData1.ITHourlyWage = (float)Convert.ToDouble(ITHourlyWage);                
-            StatisticsData1.EnergyCostKH = (float)Convert.ToDouble(EnergyCostPK);
+            // Parsing and the file write are both guarded.
             try
             {
+                StatisticsData1.ITHourlyWage = (float)Convert.ToDouble(ITHourlyWage);                
+                StatisticsData1.EnergyCostKH = (float)Convert.ToDouble(EnergyCostPK);
                 var statisticsJsonText = JsonConvert.SerializeObject(StatisticsData1);
                 // A failed write is ignored. The in-memory values stay applied.
                 System.IO.File.WriteAllText(SimulationDatabase.DB_Statistics_Path, statisticsJsonText);
