@@ -587,7 +587,7 @@ namespace SmartDockDeploymentApp.ViewModels.Firmwareupgrade
                 {
                     // A null page or an empty filtered list resets the pager to page 1 of "1 / 1"
                     // and empties the shown rows.
-                    if (pageValue == null || pageValue <= 0 || Filter_Docks == null || Filter_Docks.Count == 0)
+                    if (pageValue == null || Filter_Docks == null || Filter_Docks.Count == 0)
                     {
                         PageValueOfFWUpgrade = 1;
                         PageLabelOfFWUpgrade = "1 / 1";
