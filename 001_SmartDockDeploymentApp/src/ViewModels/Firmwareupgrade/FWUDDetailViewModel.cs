@@ -81,7 +81,7 @@ public partial class FWUDDetailViewModel:AuthorizedBaseViewModel,IQueryAttributa
                 var skipCount = (PageValueOfFWUpgrade.Value - 1) * PageSize;
                 // The collection is created once and reused after that, so bindings see the Clear
                 // and Add changes.
-                if (FW_Upgeade_List_ShowOnUI == null) FW_Upgeade_List_ShowOnUI = new ObservableCollection<FW_Upgeade_UI>();
+                if (FW_Upgeade_List_ShowOnUI == null) { FW_Upgeade_List_ShowOnUI = new ObservableCollection<FW_Upgeade_UI>(); OnPropertyChanged(nameof(FW_Upgeade_List_ShowOnUI)); }
                 else FW_Upgeade_List_ShowOnUI?.Clear();
                 foreach (var item in task_of_FWUG1.FW_Upgeade_UI_List.Skip(skipCount).Take(PageSize))
                 {
