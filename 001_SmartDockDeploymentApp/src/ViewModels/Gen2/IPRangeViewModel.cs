@@ -243,7 +243,7 @@ public partial class IPRangeViewModel : AuthorizedBaseViewModel
             // parts, one of them the empty gap, so fillCount = 8 - 3 = 5 and the result is 2001,
             // db8, five "0000" groups, then 1. Groups copied around the gap keep the width they
             // were typed with; only the branch without a gap pads to four digits.
-            int fillCount = 8 - (parts.Length - 1);
+            int fillCount = 8 - (parts.Length - 1) + (parts[parts.Length - 1] == "" ? 1 : 0);
             
             for (int i = 0; i < 8; i++)
             {
