@@ -213,9 +213,16 @@ namespace SmartDockDeploymentApp.ViewModels
         [RelayCommand]
         private async Task SelectIPAsync()
         {
-            // Only the displayed text changes; the Selected flags on the items, which Check_IP
-            // reads, are left as they were.
+            // The Selected flags on the items, which Check_IP reads, follow the chosen text;
+            // cancelling leaves them as they were.
             SelectIP = await Shell.Current.CurrentPage.DisplayActionSheet(interfaceString, cancelString, null, All_IPs.ToArray());
+            var picked = InterfaceIPs.FirstOrDefault(ip => ip.IP == SelectIP);
+            if (picked != null)
+            {
+                selectInterfaceIP = picked;
+                foreach (var ip in InterfaceIPs)
+                    ip.Selected = ReferenceEquals(ip, picked);
+            }
         }
 
         [RelayCommand]
