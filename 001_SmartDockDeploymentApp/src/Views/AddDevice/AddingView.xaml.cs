@@ -84,6 +84,8 @@ public partial class AddingView :ContentView
             return;
         }
 
+        ckb_DevicesSelect = null;
+
         // 設備計數
         if (SmartDockSDK.Discovereds == null || SmartDockSDK.Discovereds.Length == 0)
         {
@@ -266,8 +268,8 @@ public partial class AddingView :ContentView
             //<
             data.Add((d.Variable.Model, d.Variable.SerialNo,d.Variable.IPAddress.ToString(), d.Variable.MQTTConnectionStatus.ToString(), SeverIP_Prossing));
         }
-        // The boxes are built only when the list is null, which happens on Loaded, so they stay
-        // sized to the discovery list as it was at that first build.
+        // The boxes are built only when the list is null, which happens on Loaded and each time
+        // the view becomes visible, so they match the discovery list of that showing.
         if (ckb_DevicesSelect == null)
         {
             ckb_DevicesSelect = new List<CheckBox>();
