@@ -464,7 +464,7 @@ namespace MQTTnet.Samples.Server
                                     bool machingUSB2 = false;
                                     bool machingUSB3 = false;
 
-                                    foreach (ZallaTia.Models.FirmZIP firmZIP in RestfulAPI_Server.Web.Services.FirmwareurlsService.Firmwareurls1?.content!)
+                                    foreach (ZallaTia.Models.FirmZIP firmZIP in RestfulAPI_Server.Web.Services.FirmwareurlsService.Firmwareurls1?.content ?? Enumerable.Empty<ZallaTia.Models.FirmZIP>())
                                     {
                                         if(firmZIP.name is not null)
                                         {
