@@ -151,7 +151,7 @@ namespace SmartDockShared.Models
         [Ignored]
         public double Longitude
         {
-            get => 1 - Coordinates[1];
+            get => Coordinates[1];
         }
 
         // Dock的MCU MAC位址(回傳MCU IoT的MAC位址或MAC)
