@@ -703,7 +703,7 @@ namespace SmartDockShared.Models
 
                 foreach (Dock dock in docks)
                 {
-                    StatusState status = dock.Status.GetStatusState();
+                    StatusState status = dock.Status?.GetStatusState() ?? StatusState.Offline;
 
                     // A state other than these four is left out of the power chart.
                     if (status == StatusState.Offline)
@@ -964,7 +964,7 @@ namespace SmartDockShared.Models
             {
                 foreach (Dock dock in docks)
                 {
-                    StatusState status = dock.Status.GetStatusState();
+                    StatusState status = dock.Status?.GetStatusState() ?? StatusState.Offline;
                     if (status == StatusState.InUse)
                     {
                         UsbDeviceStatus deviceStatus = null;
