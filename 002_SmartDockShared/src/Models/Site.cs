@@ -105,7 +105,7 @@ public class Site:RealmObject {
         } else if (DocksService.Docks1?.content == null || DocksService.Docks1.content.Count == 0)
             return;
         //Docks To Remove
-        for (int i = DocksService.Docks1?.content?.Count - 1 ?? -1; i >= 0; i--) {
+        for (int i = DocksService.Docks1?.content?.Count - 1 ?? -1; i >= 0; i = Math.Min(i, DocksService.Docks1?.content?.Count ?? 0) - 1) {
             Dock_Restful_API? restDock = DocksService.Docks1?.content[i];
             var dockExist = Docks.Where(dock => dock.UUID == restDock.bleMeshProfile.uuid).FirstOrDefault();
             if (dockExist == null) {
