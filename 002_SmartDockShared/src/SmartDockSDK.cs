@@ -114,8 +114,8 @@ namespace SmartDockShared
             .CreateLogger();
 
 
-            // InitialRealm swallows its own exceptions, so localRealm and DockNaviSite can still
-            // be null after this returns.
+            // InitialRealm logs and rethrows its exceptions, so a failure leaves the SDK
+            // uninitialized.
             await InitialRealm(appPath);
 
             //Initial DockModel
@@ -175,8 +175,11 @@ namespace SmartDockShared
                 }
                 DockNaviSite = Present_DockNaviSite!;
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Realm initialization failed");
+                throw;
+            }
         }
 
 
@@ -353,8 +356,9 @@ namespace SmartDockShared
         #region MQTT - control device
         /// <summary>
         /// The in-memory account is cleared first, so listeners see the logout even if the database
-        /// write throws. Accounts are kept but flagged logged-out. Every Site is removed, including
-        /// the DockNaviSite record. The finally block always resets CloudRest and drops MQTT.
+        /// write throws. Accounts are kept but flagged logged-out. Every Site is removed, and an empty
+        /// DockNaviSite record takes the old one's place. The finally block always resets CloudRest
+        /// and drops MQTT.
         /// </summary>
         public async Task Logout()
         {
@@ -369,6 +373,7 @@ namespace SmartDockShared
                         account.IsLogged = false;
                     }
                     localRealm.RemoveAll<Site>();
+                    DockNaviSite = localRealm.Add(new Site { Id = "DockNaviSite" });
                     localRealm.RemoveAll<Location>();
                     localRealm.RemoveAll<Models.Group>();
                     localRealm.RemoveAll<Uplink>();
