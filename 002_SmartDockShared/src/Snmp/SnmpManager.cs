@@ -524,7 +524,7 @@ namespace SmartDockShared.Snmp
                 await Messenger.BulkWalkAsync(
                     VersionCode.V1,
                     new IPEndPoint(address, SNMPPort),
-                    CommunityString,
+                    community,
                     OctetString.Empty,
                     DeviceOID.Vendor,
                     result,
