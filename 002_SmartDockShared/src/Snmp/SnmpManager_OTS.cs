@@ -260,7 +260,7 @@ namespace SmartDockShared.Snmp
                                                         discovereds[ipAddress] = new DiscoveredDevice
                                                         {
                                                             IPAddress = result.RemoteEndPoint.Address,
-                                                            ModelName = msg.Pdu().Variables.FirstOrDefault()?.Data?.ToString() ?? "",
+                                                            ModelName = deviceVariable.Value.Model,
                                                             Variable = deviceVariable.Value,
                                                         };
 
