@@ -46,7 +46,13 @@ namespace RestfulAPI_Server.Web.Controllers
             await semaphore.WaitAsync();
             try
             {
-                var path = Path.Combine(DB_OSDImage_Path, fileName);
+                var path = Path.GetFullPath(Path.Combine(DB_OSDImage_Path, fileName));
+                var rootPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(DB_OSDImage_Path)) + Path.DirectorySeparatorChar;
+
+                if (!path.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase))
+                {
+                    return NotFound("No matching image found");
+                }
 
                 if (!System.IO.File.Exists(path))
                 {
@@ -64,6 +70,11 @@ namespace RestfulAPI_Server.Web.Controllers
                     if (!string.IsNullOrEmpty(rangeHeader))
                     {
                         var ranges = rangeHeader.Replace("bytes=", "").Split('-');
+
+                        if (ranges.Length > 1 && string.IsNullOrWhiteSpace(ranges[1]))
+                        {
+                            ranges[1] = (fileLength - 1).ToString();
+                        }
 
                         if (!long.TryParse(ranges[0], out start) || !long.TryParse(ranges[1], out end) || start < 0 || end < start)
                         {
