@@ -76,6 +76,11 @@ namespace RestfulAPI_Server.Web.Controllers
                 {
                     var ranges = rangeHeader.Replace("bytes=", "").Split('-');
 
+                    if (ranges.Length > 1 && string.IsNullOrWhiteSpace(ranges[1]))
+                    {
+                        ranges[1] = fileS.Length.ToString();
+                    }
+
                     if (!long.TryParse(ranges[0], out start) || !long.TryParse(ranges[1], out end) || start < 0 || end < start)
                     {
                         return BadRequest("Invalid range format.");
