@@ -510,6 +510,14 @@ namespace RestfulAPI_SimDatabase
         public static void Initial_FW_URLs()
         {
             FirmwareurlsService.Firmwareurls1.content.Clear();
+            foreach (FileStream oldStream in SimulationDatabase.FSS_Controller_Reader.Keys)
+            {
+                try
+                {
+                    oldStream.Dispose();
+                }
+                catch { }
+            }
             SimulationDatabase.FSS_Controller_Reader.Clear();
 
             var firmwareFolders = Directory.GetDirectories(DB_FWFile_Path).ToList();
