@@ -759,10 +759,10 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                 EndDateEntry = EndDate.ToString("yyyy/MM/dd");
 
                 // ITHourlyWage
-                ITHourlyWage = StatisticsData1.ITHourlyWage.ToString();
+                ITHourlyWage = StatisticsData1.ITHourlyWage.ToString(CultureInfo.InvariantCulture);
 
                 // EnergyCostKH
-                EnergyCostPK = StatisticsData1.EnergyCostKH.ToString();
+                EnergyCostPK = StatisticsData1.EnergyCostKH.ToString(CultureInfo.InvariantCulture);
             }
             catch(Exception)
             {

@@ -10,6 +10,7 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Maui.Alerts;
 using System.Linq;
+using System.Globalization;
 using Microsoft.Maui.ApplicationModel;
 using SmartDockShared;
 using Microsoft.Maui.Graphics;
@@ -114,8 +115,8 @@ namespace SmartDockDeploymentApp.ViewModels.Device
             try
             {
                 // With wage 40 and 0.5 h: 20 + 0.35 × 1000 = 370.
-                float moneySaved = (float)Convert.ToDouble(ITHourlyWage) * savingHours;
-                float energyCost = (float)Convert.ToDouble(EnergyCostPK) * i;
+                float moneySaved = (float)Convert.ToDouble(ITHourlyWage, CultureInfo.InvariantCulture) * savingHours;
+                float energyCost = (float)Convert.ToDouble(EnergyCostPK, CultureInfo.InvariantCulture) * i;
                 float moneySavedTotal = moneySaved + energyCost;
                 MoneySaved = "Money saved " + moneySavedTotal.ToString("0") + " US dollar";
             }
@@ -166,8 +167,8 @@ namespace SmartDockDeploymentApp.ViewModels.Device
             // Parsing and the file write are both guarded.
             try
             {
-                StatisticsData1.ITHourlyWage = (float)Convert.ToDouble(ITHourlyWage);                
-                StatisticsData1.EnergyCostKH = (float)Convert.ToDouble(EnergyCostPK);
+                StatisticsData1.ITHourlyWage = (float)Convert.ToDouble(ITHourlyWage, CultureInfo.InvariantCulture);                
+                StatisticsData1.EnergyCostKH = (float)Convert.ToDouble(EnergyCostPK, CultureInfo.InvariantCulture);
                 var statisticsJsonText = JsonConvert.SerializeObject(StatisticsData1);
                 // A failed write is ignored. The in-memory values stay applied.
                 System.IO.File.WriteAllText(SimulationDatabase.DB_Statistics_Path, statisticsJsonText);
