@@ -231,7 +231,10 @@ public class FirmwarePageTests(FirmwareDocks docks) : IClassFixture<FirmwareDock
         await AppUi.Run(() => ((ICommand)Views<ButtonView>(popup).Select(b => b.GetValue(ButtonView.PressedCommandProperty))
             .Single(c => c == vm.SelectFirmwarePacketCommand)).Execute(null));
         await AppUi.UntilAsync(() => vm.SelectFirmwarePacket == fwVersion ? "" : null, "the version chosen");
-        var box = await AppUi.UntilAsync(() => Views<CheckBox>(popup).FirstOrDefault(c => c.BindingContext == dock), "the dock's row");
+        await AppUi.UntilAsync(() => Views<CheckBox>(popup).FirstOrDefault(c => c.BindingContext == dock), "the dock's row");
+        // Previous on the first page stays there, rows and all.
+        await AppUi.Run(() => ((IButton)Views<ImageButton>(popup).Single(b => b.Command == vm.PreviousPageCommand)).Clicked());
+        var box = await AppUi.UntilAsync(() => Views<CheckBox>(popup).FirstOrDefault(c => c.BindingContext == dock), "the dock's row after Previous");
         await AppUi.Run(() => box.IsChecked = true);
         await AppUi.ClickAsync(Views<Button>(popup).Single(b => b.Command == vm.CustomUpgradeCommand));
     }

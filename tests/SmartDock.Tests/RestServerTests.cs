@@ -70,6 +70,12 @@ public class RestServerTests
         Assert.Equal(firmware[10..20], await response.Content.ReadAsByteArrayAsync());
         Assert.Equal("bytes 10-19/64", response.Content.Headers.GetValues("Content-Range").Single());
 
+        // A range with no end, as media players send, runs to the end of the file.
+        request = new HttpRequestMessage(HttpMethod.Get, url);
+        request.Headers.Range = new RangeHeaderValue(60, null);
+        response = await client.SendAsync(request);
+        Assert.Equal(firmware[60..], await response.Content.ReadAsByteArrayAsync());
+
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(url.Replace("MCU_4.1.2", "MCU_9.9.9"))).StatusCode);
     }
 
@@ -84,6 +90,11 @@ public class RestServerTests
         var response = await client.GetAsync("/OSDImages/logo.png");
         Assert.Equal(image, await response.Content.ReadAsByteArrayAsync());
         Assert.Equal("image/png", response.Content.Headers.ContentType?.MediaType);
+
+        var request = new HttpRequestMessage(HttpMethod.Get, "/OSDImages/logo.png");
+        request.Headers.Range = new RangeHeaderValue(16, null);
+        response = await client.SendAsync(request);
+        Assert.Equal(image[16..], await response.Content.ReadAsByteArrayAsync());
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/OSDImages/missing.png")).StatusCode);
     }
 
