@@ -282,7 +282,7 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
     string rebindNoDockString;
     string rebindBusyDockString;
     string allDevicesConnectedString;
-    // Strings of the log-pull and server-change notices (DevicesViewModel.5.cs).
+    // Strings of the log-pull and server-change notices (DevicesViewModel.DeviceActions.cs).
     string selectedLogInfoAlertString;
     string waitingLogInfo;
     string debugPlusCommitString;
