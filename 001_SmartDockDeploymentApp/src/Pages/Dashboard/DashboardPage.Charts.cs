@@ -133,7 +133,7 @@ public partial class DashboardPage : ContentPage
                 {
                     // This uses the same scale as each segment below, so the segments add up to
                     // totalHeight exactly and the stack ends on the baseline.
-                    totalHeight += (results[i, j] / ((float)(maxLabelDivision * labelCount))) * maxBarAreaHeight;
+                    totalHeight += (results[i, j] / (maxLabelDivision * labelCount)) * maxBarAreaHeight;
                 }
 
                 float barLeft = leftmargin + (i * 2 + 0.5f) * barWidth;
@@ -144,7 +144,7 @@ public partial class DashboardPage : ContentPage
                 float yPos = barTop;
                 for (int j = 0; j < colCount; j++)
                 {
-                    float segmentHeight = (results[i, j] / ((float)(maxLabelDivision * labelCount))) * maxBarAreaHeight;
+                    float segmentHeight = (results[i, j] / (maxLabelDivision * labelCount)) * maxBarAreaHeight;
 
                     using (var paint = new SKPaint())
                     {
@@ -369,7 +369,7 @@ public partial class DashboardPage : ContentPage
                 float totalHeight = 0;
                 for (int j = 0; j < colCount; j++)
                 {
-                    totalHeight += (results[i, j] / ((float)(maxLabelDivision * labelCount))) * maxBarAreaHeight;
+                    totalHeight += (results[i, j] / (maxLabelDivision * labelCount)) * maxBarAreaHeight;
                 }
 
                 float barLeft = leftmargin + (i * 2 + 0.5f) * barWidth;
@@ -380,7 +380,7 @@ public partial class DashboardPage : ContentPage
                 float yPos = barTop;
                 for (int j = 0; j < colCount; j++)
                 {
-                    float segmentHeight = (results[i, j] / ((float)(maxLabelDivision * labelCount))) * maxBarAreaHeight;
+                    float segmentHeight = (results[i, j] / (maxLabelDivision * labelCount)) * maxBarAreaHeight;
 
                     // Only positive segments are drawn and advance yPos. This differs from the
                     // class chart, which draws every segment.

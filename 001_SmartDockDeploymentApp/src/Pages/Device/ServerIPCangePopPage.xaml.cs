@@ -66,13 +66,13 @@ public partial class ServerIPCangePopPage : Popup
             return;
         }
         datetime = DateTime.Now;
-        var items = BindingContext as ServerIPCangePopViewModel;
-        if ( items != null )
+        var viewModel = BindingContext as ServerIPCangePopViewModel;
+        if ( viewModel != null )
         {
             Custom_IP2 temp = null;
             // The last entry whose IP equals the label text wins. With no match, nothing changes,
             // and this only ever sets Selected to true.
-            foreach ( Custom_IP2 interfaceIP in items.InterfaceIPs )
+            foreach ( Custom_IP2 interfaceIP in viewModel.InterfaceIPs )
             {
                 if ( (sender as Label).Text == interfaceIP.IP )
                 {
@@ -107,7 +107,6 @@ public partial class ServerIPCangePopPage : Popup
     private async void OnCancleClicked (object sender, EventArgs e)
     {
         // Cancel reports success as true with an empty message.
-        var dd = ((true, ""));
-        Close (dd);
+        Close ((true, ""));
     }
 }

@@ -58,7 +58,7 @@ public partial class SilentModeSelect : Popup
     {
         _result = new List<bool>();
         _result.Add(false); // Is OK excuted
-        _result.Add((bool)Ckb_SilentModeOn.IsChecked);
+        _result.Add(Ckb_SilentModeOn.IsChecked);
         await CloseAsync(_result);
     }
 
@@ -66,7 +66,7 @@ public partial class SilentModeSelect : Popup
     {
         _result = new List<bool>();
         _result.Add(true); // Is OK excuted
-        _result.Add((bool)Ckb_SilentModeOn.IsChecked);
+        _result.Add(Ckb_SilentModeOn.IsChecked);
         await CloseAsync(_result);
     }
 
@@ -82,11 +82,11 @@ public partial class SilentModeSelect : Popup
         }
 
         checkBoxClicked = true;
-        if ((bool)Ckb_SilentModeOn.IsChecked)
+        if (Ckb_SilentModeOn.IsChecked)
         {
             Ckb_SilentModeOn.IsChecked = false;
         }
-        if (!(bool)Ckb_SilentModeOff.IsChecked)
+        if (!Ckb_SilentModeOff.IsChecked)
         {
             Ckb_SilentModeOff.IsChecked = true;
         }
@@ -101,11 +101,11 @@ public partial class SilentModeSelect : Popup
         }
 
         checkBoxClicked = true;
-        if (!(bool)Ckb_SilentModeOn.IsChecked)
+        if (!Ckb_SilentModeOn.IsChecked)
         {
             Ckb_SilentModeOn.IsChecked = true;
         }
-        if ((bool)Ckb_SilentModeOff.IsChecked)
+        if (Ckb_SilentModeOff.IsChecked)
         {
             Ckb_SilentModeOff.IsChecked = false;
         }
@@ -123,11 +123,11 @@ public partial class SilentModeSelect : Popup
         }
 
         checkBoxClicked = true;
-        if (!(bool)Ckb_SilentModeOn.IsChecked)
+        if (!Ckb_SilentModeOn.IsChecked)
         {
             Ckb_SilentModeOn.IsChecked = true;
         }
-        if ((bool)Ckb_SilentModeOff.IsChecked)
+        if (Ckb_SilentModeOff.IsChecked)
         {
             Ckb_SilentModeOff.IsChecked = false;
         }
@@ -142,11 +142,11 @@ public partial class SilentModeSelect : Popup
         }
 
         checkBoxClicked = true;
-        if ((bool)Ckb_SilentModeOn.IsChecked)
+        if (Ckb_SilentModeOn.IsChecked)
         {
             Ckb_SilentModeOn.IsChecked = false;
         }
-        if (!(bool)Ckb_SilentModeOff.IsChecked)
+        if (!Ckb_SilentModeOff.IsChecked)
         {
             Ckb_SilentModeOff.IsChecked = true;
         }
