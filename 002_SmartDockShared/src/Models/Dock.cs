@@ -299,14 +299,14 @@ namespace SmartDockShared.Models
         /// The flag has the same meaning as MQTTStatus: true marks the dock offline and passes
         /// false to Online_Set.
         /// </summary>
-        public async Task UpdateData_MQTTOnlyStatusAsync(bool mQTTFooline)
+        public async Task UpdateData_MQTTOnlyStatusAsync(bool mQTTOffline)
         {
             await Realm.WriteAsync(() =>
             {
-                MQTTStatus = mQTTFooline;
-                this.Status?.Online_Set(!mQTTFooline);
+                MQTTStatus = mQTTOffline;
+                this.Status?.Online_Set(!mQTTOffline);
                 // HasBeenConnect is only ever set here, never cleared. False leaves it unchanged.
-                this.HasBeenConnect |= mQTTFooline;
+                this.HasBeenConnect |= mQTTOffline;
             });
         }
 
@@ -670,34 +670,34 @@ namespace SmartDockShared.Models
             {
                 // These counters feed the arrays assembled after the loop; their slot order is
                 // given there.
-                int values_d = 0;
-                int values_e = 0;
-                int values_g = 0;
-                int values_m = 0;
+                int offlineDocks = 0;
+                int powerOffDocks = 0;
+                int notInUseDocks = 0;
+                int inUseDocks = 0;
 
-                int values_n = 0;
-                int values_o = 0;
-                int values_s = 0;
-                int values_x = 0;
+                int usbConnected = 0;
+                int usbNotConnected = 0;
+                int usbOffline = 0;
+                int usbUncontrollable = 0;
 
-                int values_y = 0;
-                int values_as = 0;
-                int values_by = 0;
-                int values_do = 0;
+                int displayConnected = 0;
+                int displayNotConnected = 0;
+                int displayOffline = 0;
+                int displayUncontrollable = 0;
 
-                int values_id = 0;
-                int values_if = 0;
-                int values_in = 0;
-                int values_ip = 0;
+                int audioConnected = 0;
+                int audioNotConnected = 0;
+                int audioOffline = 0;
+                int audioUncontrollable = 0;
 
-                int values_is = 0;
-                int values_on = 0;
-                int values_op = 0;
-                int values_or = 0;
+                int ethernetConnected = 0;
+                int ethernetNotConnected = 0;
+                int ethernetOffline = 0;
+                int ethernetUncontrollable = 0;
 
-                int values_ua = 0;
-                int values_add = 0;
-                int values_and = 0;
+                int firmwareCurrent = 0;
+                int firmwareOutdated = 0;
+                int firmwareLatestUnknown = 0;
 
                 List<Portsense_UI> listPortsense = new List<Portsense_UI>();
 
@@ -708,19 +708,19 @@ namespace SmartDockShared.Models
                     // A state other than these four is left out of the power chart.
                     if (status == StatusState.Offline)
                     {
-                        values_d++;
+                        offlineDocks++;
                     }
                     else if (status == StatusState.PowerOff)
                     {
-                        values_e++;
+                        powerOffDocks++;
                     }
                     else if (status == StatusState.NotInUse)
                     {
-                        values_g++;
+                        notInUseDocks++;
                     }
                     else if (status == StatusState.InUse)
                     {
-                        values_m++;
+                        inUseDocks++;
                     }
 
                     #region Count Usb
@@ -732,23 +732,23 @@ namespace SmartDockShared.Models
                     // device give Values_USBStatus {1, 0, 1, 1}.
                     if (DeviceModelHelper.Is_Model_Can_Be_Control(dock.Model) == false)
                     {
-                        values_x++;
+                        usbUncontrollable++;
                     }
                     else if (status == StatusState.Offline)
                     {
-                        values_s++;
+                        usbOffline++;
                     }
                     else if (status == StatusState.PowerOff || status == StatusState.NotInUse)
                     {
-                        values_o++;
+                        usbNotConnected++;
                     }
                     else if (dock.Status != null && dock.Status.Ports.Where(p => p.PortType == PortType.Usb).Any(p => p.IsConnected))
                     {
-                        values_n++;
+                        usbConnected++;
                     }
                     else
                     {
-                        values_o++;
+                        usbNotConnected++;
                     }
                     #endregion
 
@@ -756,23 +756,23 @@ namespace SmartDockShared.Models
                     // Same rule as the USB count, applied to display ports.
                     if (DeviceModelHelper.Is_Model_Can_Be_Control(dock.Model) == false)
                     {
-                        values_do++;
+                        displayUncontrollable++;
                     }
                     else if (status == StatusState.Offline)
                     {
-                        values_by++;
+                        displayOffline++;
                     }
                     else if (status == StatusState.PowerOff || status == StatusState.NotInUse)
                     {
-                        values_as++;
+                        displayNotConnected++;
                     }
                     else if (dock.Status != null && dock.Status.Ports.Where(p => p.PortType == PortType.Display).Any(p => p.IsConnected))
                     {
-                        values_y++;
+                        displayConnected++;
                     }
                     else
                     {
-                        values_as++;
+                        displayNotConnected++;
                     }
                     #endregion
 
@@ -780,23 +780,23 @@ namespace SmartDockShared.Models
                     // Same rule as the USB count, applied to audio ports.
                     if (DeviceModelHelper.Is_Model_Can_Be_Control(dock.Model) == false)
                     {
-                        values_ip++;
+                        audioUncontrollable++;
                     }
                     else if (status == StatusState.Offline)
                     {
-                        values_in++;
+                        audioOffline++;
                     }
                     else if (status == StatusState.PowerOff || status == StatusState.NotInUse)
                     {
-                        values_if++;
+                        audioNotConnected++;
                     }
                     else if (dock.Status != null && dock.Status.Ports.Where(p => p.PortType == PortType.Audio).Any(p => p.IsConnected))
                     {
-                        values_id++;
+                        audioConnected++;
                     }
                     else
                     {
-                        values_if++;
+                        audioNotConnected++;
                     }
                     #endregion
 
@@ -804,23 +804,23 @@ namespace SmartDockShared.Models
                     // Same rule as the USB count, applied to Ethernet ports.
                     if (DeviceModelHelper.Is_Model_Can_Be_Control(dock.Model) == false)
                     {
-                        values_or++;
+                        ethernetUncontrollable++;
                     }
                     else if (status == StatusState.Offline)
                     {
-                        values_op++;
+                        ethernetOffline++;
                     }
                     else if (status == StatusState.PowerOff || status == StatusState.NotInUse)
                     {
-                        values_on++;
+                        ethernetNotConnected++;
                     }
                     else if (dock.Status != null && dock.Status.Ports.Where(p => p.PortType == PortType.Ethernet).Any(p => p.IsConnected))
                     {
-                        values_is++;
+                        ethernetConnected++;
                     }
                     else
                     {
-                        values_on++;
+                        ethernetNotConnected++;
                     }
                     #endregion
 
@@ -848,19 +848,19 @@ namespace SmartDockShared.Models
                     // 120, a dock at 118 is outdated and a dock at 120 or above is current.
                     if (latestVersion < 0)
                     {
-                        values_and++;
+                        firmwareLatestUnknown++;
                     }
                     else if (dockVersion < 0)
                     {
-                        values_add++;
+                        firmwareOutdated++;
                     }
                     else if (dockVersion >= latestVersion)
                     {
-                        values_ua++;
+                        firmwareCurrent++;
                     }
                     else
                     {
-                        values_add++;
+                        firmwareOutdated++;
                     }
                     #endregion
 
@@ -929,12 +929,12 @@ namespace SmartDockShared.Models
                 // Slot orders: power is {in use, not in use, power off, offline}; each port chart
                 // is {connected, not connected, offline, not controllable}; firmware is {current,
                 // outdated, unknown latest}.
-                ret_data.Values_PowerUseStatus = new float[] { values_m, values_g, values_e, values_d };
-                ret_data.Values_USBStatus = new float[] { values_n, values_o, values_s, values_x };
-                ret_data.Values_DisplayStatus = new float[] { values_y, values_as, values_by, values_do };
-                ret_data.Values_AudioStatus = new float[] { values_id, values_if, values_in, values_ip };
-                ret_data.Values_EthernetStatus = new float[] { values_is, values_on, values_op, values_or };
-                ret_data.Values_FWInfoStatus = new float[] { values_ua, values_add, values_and };
+                ret_data.Values_PowerUseStatus = new float[] { inUseDocks, notInUseDocks, powerOffDocks, offlineDocks };
+                ret_data.Values_USBStatus = new float[] { usbConnected, usbNotConnected, usbOffline, usbUncontrollable };
+                ret_data.Values_DisplayStatus = new float[] { displayConnected, displayNotConnected, displayOffline, displayUncontrollable };
+                ret_data.Values_AudioStatus = new float[] { audioConnected, audioNotConnected, audioOffline, audioUncontrollable };
+                ret_data.Values_EthernetStatus = new float[] { ethernetConnected, ethernetNotConnected, ethernetOffline, ethernetUncontrollable };
+                ret_data.Values_FWInfoStatus = new float[] { firmwareCurrent, firmwareOutdated, firmwareLatestUnknown };
 
                 // The top lists are taken from USB and USB-C rows together.
                 var ret_1stClass = Portsense_UI_Helper.GetTop5ClsValues(listPortsense);
