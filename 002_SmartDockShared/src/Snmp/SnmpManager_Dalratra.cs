@@ -30,14 +30,14 @@ namespace SmartDockShared.Snmp
             Serilog.Log.Debug($"Start SNMP device discover");
 
             var discovereds = new ConcurrentDictionary<string, DiscoveredDevice>();
-            var start = custom_IP.NetworkIdentifier;
-            var middle = custom_IP.NetworkPrefix;
-            var veryNear = custom_IP.Subnet;
-            var near = custom_IP.HostID_Range_1;
-            var near2 = custom_IP.HostID_Range_2;
-            // For IPv4 the host range is inclusive; for example, near = 10 and near2 = 20 gives 11
-            // addresses. If near2 is below near, count is zero or less and nothing is sent.
-            int count = custom_IP.IsIPv6 ? custom_IP.IPv6Count : near2 - near + 1;
+            var networkIdentifier = custom_IP.NetworkIdentifier;
+            var networkPrefix = custom_IP.NetworkPrefix;
+            var subnet = custom_IP.Subnet;
+            var hostIDStart = custom_IP.HostID_Range_1;
+            var hostIDEnd = custom_IP.HostID_Range_2;
+            // For IPv4 the host range is inclusive; for example, hostIDStart = 10 and hostIDEnd = 20 gives 11
+            // addresses. If hostIDEnd is below hostIDStart, count is zero or less and nothing is sent.
+            int count = custom_IP.IsIPv6 ? custom_IP.IPv6Count : hostIDEnd - hostIDStart + 1;
 
             bool scanFinish1 = false;
             bool scanFinish2 = false;
@@ -127,7 +127,7 @@ namespace SmartDockShared.Snmp
                                 {
                                     // This read runs inside the receive loop. While it waits, no
                                     // other datagrams are read, and they queue in the socket.
-                                    var variables = await SnmpManager.GetDeviceDataV3Async(ip, new OctetString("lwip"), 2000);
+                                    var variables = await SnmpManager.GetDeviceDataV3Async(ip, new OctetString("lwip"), GetDeviceDataV3Delay);
                                     var deviceVariable = TryParseDeviceVariable(variables, result.RemoteEndPoint.Address);
                                     if (deviceVariable != null)
                                     {
@@ -422,7 +422,7 @@ namespace SmartDockShared.Snmp
                 else 
                 {
                     // IPv6 targets are IPv6Count consecutive addresses starting at IPv6Base. IPv4
-                    // targets vary only the last octet, from near upward.
+                    // targets vary only the last octet, from hostIDStart upward.
                     for (int k = 0; k < count; k++)
                     {
                         if (custom_IP.IsIPv6)
@@ -432,7 +432,7 @@ namespace SmartDockShared.Snmp
                         }
                         else
                         {
-                            allIpStrings.Add($"{start}.{middle}.{veryNear}.{near + k}");
+                            allIpStrings.Add($"{networkIdentifier}.{networkPrefix}.{subnet}.{hostIDStart + k}");
                         }
                     }
                 }
@@ -470,7 +470,7 @@ namespace SmartDockShared.Snmp
                                 var data = req.ToBytes();
                                 // Port 161 is the standard SNMP agent port. Parse keeps any zone
                                 // suffix on the address.
-                                var target = new IPEndPoint(IPAddress.Parse(ipAddress), 161);
+                                var target = new IPEndPoint(IPAddress.Parse(ipAddress), SNMPPort);
                                 await udp.SendAsync(data, data.Length, target);
                                 await Task.Delay(10, cancellationToken);
                                 await udp.SendAsync(data, data.Length, target);

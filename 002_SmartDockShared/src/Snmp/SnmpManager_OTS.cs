@@ -173,7 +173,7 @@ namespace SmartDockShared.Snmp
                                                     // Awaited inside the receive loop, so no other
                                                     // datagram is read during this query's 2000 ms
                                                     // timeout.
-                                                    Variable[] vars = await GetDeviceDataV3Async(ipAddress, new OctetString("lwip"), 2000);
+                                                    Variable[] vars = await GetDeviceDataV3Async(ipAddress, new OctetString("lwip"), GetDeviceDataV3Delay);
 
                                                     DeviceVariable? deviceVariable = TryParseDeviceVariable(vars, result.RemoteEndPoint.Address);
                                                     if (deviceVariable.HasValue)
@@ -457,7 +457,7 @@ namespace SmartDockShared.Snmp
                                         {
                                             Discovery discovery = Messenger.GetNextDiscovery(SnmpType.GetRequestPdu);
                                             byte[] data = discovery.ToBytes();
-                                            IPEndPoint target = new IPEndPoint(IPAddress.Parse(ipAddress), 161);
+                                            IPEndPoint target = new IPEndPoint(IPAddress.Parse(ipAddress), SNMPPort);
                                             await udp.SendAsync(data, data.Length, target);
                                             await Task.Delay(10, cancellationToken);
                                             await udp.SendAsync(data, data.Length, target);
