@@ -717,7 +717,7 @@ namespace SmartDockDeploymentApp.Models
                     new int[]{170, 227, 253}
                 };
                 
-                for(int i=0; i<4; i++) {
+                for(int i=0; i<MaxButtons; i++) {
                     OSD_Buttons.Add(new OSD_Button { 
                         IsVisible = true,
                         Text = $"{i+1}",

@@ -316,7 +316,7 @@ namespace SmartDockDeploymentApp.Utils
 
 				var listeners = GetListeners();
 				lines.Add(LocalListenerLine(listeners, 8883));
-				lines.Add(LocalListenerLine(listeners, 8000));
+				lines.Add(LocalListenerLine(listeners, RestfulAPI_Server.WebAppHost.HttpsPort));
 
 				var count = 0;
 				var traceDone = false;

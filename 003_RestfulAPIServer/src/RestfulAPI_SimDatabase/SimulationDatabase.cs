@@ -237,12 +237,12 @@ namespace RestfulAPI_SimDatabase
             {
                 try
                 {
-                    RestfulAPI_Server.Utils.The_Certificate theDevice=JsonConvert.DeserializeObject<RestfulAPI_Server.Utils.The_Certificate>(RestfulAPI_Server.Utils.AES_ECB_Manager.Decrypt(Convert.FromBase64String(File.ReadAllText(MQTTandRestfulCertPath)), RestfulAPI_Server.Utils.AES_ECB_Manager.TheKey));
+                    RestfulAPI_Server.Utils.The_Certificate theCertificate=JsonConvert.DeserializeObject<RestfulAPI_Server.Utils.The_Certificate>(RestfulAPI_Server.Utils.AES_ECB_Manager.Decrypt(Convert.FromBase64String(File.ReadAllText(MQTTandRestfulCertPath)), RestfulAPI_Server.Utils.AES_ECB_Manager.TheKey));
 
 
-                    MQTT_PemCert = theDevice.Pem_CA;
-                    MQTT_PemPrivateKey = theDevice.Pem_PrivateKey;
-                    MQTT_PemPublicKey = theDevice.Pem_PublicKey;
+                    MQTT_PemCert = theCertificate.Pem_CA;
+                    MQTT_PemPrivateKey = theCertificate.Pem_PrivateKey;
+                    MQTT_PemPublicKey = theCertificate.Pem_PublicKey;
                     loadError = false;
                 }
                 catch
@@ -670,17 +670,17 @@ namespace RestfulAPI_SimDatabase
         {
             try
             {
-                List<string> rrr = SimulationDatabase.ZIPFile_APIID_DB
+                List<string> apiIds = SimulationDatabase.ZIPFile_APIID_DB
                     .Where(pair => pair.Value == zIPName)
                     .Select(pair => pair.Key)
                     .ToList();
-                if (rrr == null)
+                if (apiIds == null)
                 {
                     return "";
                 }
-                if (rrr.Count >= 1)
+                if (apiIds.Count >= 1)
                 {
-                    return rrr[0];
+                    return apiIds[0];
                 }
                 else
                 {

@@ -20,7 +20,7 @@ namespace RestfulAPI_Server.Utils
 
             // 创建 RSA 解密引擎
             var rsaEngine = new RsaEngine();
-            var pkcs1Encoding = new Pkcs1Encoding((IAsymmetricBlockCipher)rsaEngine);
+            var pkcs1Encoding = new Pkcs1Encoding(rsaEngine);
             pkcs1Encoding.Init(false, publicKey); // false 表示解密操作
 
             // 解密字节
