@@ -108,7 +108,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
         /// <summary>
         /// Syncs the device connect progress from the Docks' MQTTStatus.
         /// Only READS Dock.MQTTStatus (NeedReinit / MQTT status read-only display,
-        /// no SDK method call, so the Dock dirty-write problem does not apply, SD-1268).
+        /// no SDK method call, so the Dock dirty-write problem does not apply).
         /// MQTTStatus == false means offline = at/past 100%.
         /// MQTTStatus == true (online) stays in-flight, the one-way rule keeps it.
         /// </summary>
@@ -222,7 +222,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
             return connected;
         }
         
-        #region SD-762 item 002 Host server IP auto change
+        #region Host server IP auto change
 
         /// <summary>
         /// The event handler When the server IP has changed.
@@ -432,7 +432,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                 Img_InterfaceStatus = "lasttimeapp.png";
                 ServerIconPulseEvent?.Invoke(this, true);
 
-                // SD-762 item 003 (B2, SD-1068): stop the running services and restart them on the new IP
+                // Stop the running services and restart them on the new IP
                 // (APP NOT restarted).
                 ServerIPSwitchResult switchResult = await ServerIPSwitcher.SwitchAsync(newServerIPAddress, interfaceID, netInterfaceAndIP);
 
@@ -490,7 +490,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
         }
 
         /// <summary>
-        /// The host moved to a network with none of the bound boards on it (SD-762 item 002).
+        /// The host moved to a network with none of the bound boards on it.
         /// 
         /// The services still move to the new address, otherwise the services would be listening on an
         /// address that no longer exists and nothing could talk to them. What is NOT done is the push
@@ -857,7 +857,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
 
                 DiagnosticLog.Write("-", "Network Recovery", $"{oldServerIP} to {newServerIP}", $"{(isFallback ? "No evidence was confirmed in time, the highest scored interface" : "The network")} was {(isFallback ? "taken" : "found")} on {candidate.NICName}. {result.Detail} Rebinding is {(result.IPChanged ? "needed because the address changed" : "not needed because the address did not change")}.");
 
-                // Step 4 - restart the services on the new network.
+                // Restart the services on the new network.
                 StartTopProgress(TopProgressPhase.Restart, topProgressRestartWord);
                 Img_InterfaceStatus = "lasttimeapp.png";
                 ServerIconPulseEvent?.Invoke(this, true);
