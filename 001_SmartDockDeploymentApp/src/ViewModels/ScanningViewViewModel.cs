@@ -73,7 +73,7 @@ public partial class ScanningViewViewModel : AuthorizedBaseViewModel, IQueryAttr
         try
         {
             UpLoad_String = RestfulAPI_SimDatabase.SimulationDatabase.Scanning_Wording + " " + SmartDockShared.SmartDockSDK.Server_Interface;
-            Progrees = (float) (RestfulAPI_SimDatabase.SimulationDatabase.Scanning_Progres/ 100f );
+            Progrees = RestfulAPI_SimDatabase.SimulationDatabase.Scanning_Progres / 100f;
         }
         catch { }
     }

@@ -440,9 +440,9 @@ namespace SmartDockDeploymentApp.ViewModels
                 // 1. 检查 LastScanConfig.json（app 歷史掃描）
                 // 2. 其次检查 IPRangeData.json（p2p 最後一次使用的 IP range）
                 // 3. 若沒有的話就要掃描所有 IP
-                string ssss = System.IO.Path.Combine(RestfulAPI_SimDatabase.SimulationDatabase.DB_BaseFolder_Path, "ServerData");
-                string ip_range_path = System.IO.Path.Combine(ssss, "IPRangeData.json");
-                string config_path = System.IO.Path.Combine(ssss, "LastScanConfig.json");
+                string serverDataDir = System.IO.Path.Combine(RestfulAPI_SimDatabase.SimulationDatabase.DB_BaseFolder_Path, "ServerData");
+                string ip_range_path = System.IO.Path.Combine(serverDataDir, "IPRangeData.json");
+                string config_path = System.IO.Path.Combine(serverDataDir, "LastScanConfig.json");
 
                 // LastScanConfig.json takes priority over IPRangeData.json; if neither exists,
                 // Custom_IPs keeps whatever value it already held.

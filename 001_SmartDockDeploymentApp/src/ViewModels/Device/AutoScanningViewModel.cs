@@ -367,8 +367,7 @@ public partial class AutoScanningViewModel : AuthorizedBaseViewModel
                 // add phase 0.5 to 1.0. Both callbacks divide by the number of discovered devices,
                 // not the number selected. For example, with 4 discovered and num = 2 this gives
                 // 0.15 here and 0.75 in the add phase.
-                var tno = (float)num / (float)SmartDockSDK.Discovereds.Length * 0.3f;
-                DoneProgrees = tno;
+                DoneProgrees = (float)num / (float)SmartDockSDK.Discovereds.Length * 0.3f;
             });
 
             // ------ Start here to simulate device progress ------
@@ -401,8 +400,7 @@ public partial class AutoScanningViewModel : AuthorizedBaseViewModel
                     DoneProgrees = 1f;
                     return;
                 }
-                var tno = (float)num / (float)SmartDockSDK.Discovereds.Length / 2;
-                DoneProgrees = 0.5 + tno;
+                DoneProgrees = 0.5 + (float)num / (float)SmartDockSDK.Discovereds.Length / 2;
             });
 
             DoneProgrees = 1f;

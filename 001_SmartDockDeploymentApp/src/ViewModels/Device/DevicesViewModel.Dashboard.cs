@@ -83,7 +83,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
 
                     int c = 0;
 
-                    c = (PageValueOfDevices.Value - 1) * 5;
+                    c = (PageValueOfDevices.Value - 1) * PageSize;
                     // The existing collection is cleared and refilled rather than replaced
                     // whenever it already exists, so views bound to that instance keep tracking
                     // it.
@@ -91,7 +91,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                         ShowUIDevices = new ObservableCollection<Dock>();
                     else
                         ShowUIDevices?.Clear();
-                    foreach (Dock s in FilteredDevices.Skip(c).Take(5))
+                    foreach (Dock s in FilteredDevices.Skip(c).Take(PageSize))
                     {
                         ShowUIDevices?.Add(s);
                     }

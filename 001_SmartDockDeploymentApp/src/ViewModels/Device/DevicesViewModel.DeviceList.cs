@@ -48,7 +48,7 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
 
         // 如果最近 20 秒內有 API 請求 → 代表正常 → 不做診斷
         var diff = DateTime.Now - LastApiRequestTime;
-        if (diff.TotalSeconds < 20)
+        if (diff.TotalSeconds < NetDiagIdleSeconds)
             return;
 
         // 如果正在 bind / autobind → 也不做診斷（避免誤殺）
@@ -99,7 +99,7 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
             await SmartDockDeploymentApp.Utils.NetworkDiagnosticHelper.RunAsync(
                 serverIP,
                 dockIPs,
-                $"No API request for {20}s after Bind / AutoRebind"
+                $"No API request for {NetDiagIdleSeconds}s after Bind / AutoRebind"
             );
         }
         catch (Exception)
@@ -490,7 +490,7 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
 
         if (TopProgressPoller == null)
         {
-            TopProgressPoller = new System.Timers.Timer(300);
+            TopProgressPoller = new System.Timers.Timer(TopProgressPollMilliseconds);
             TopProgressPoller.Elapsed += TopProgressPoller_Elapsed;
             TopProgressPoller.AutoReset = true;
         }

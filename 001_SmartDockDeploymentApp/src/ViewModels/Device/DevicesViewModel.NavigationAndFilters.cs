@@ -873,10 +873,10 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
 
         // pwrSt switches between 0 and 4 on each call, so successive runs send alternating power
         // states.
-        if (aaa == 4) aaa = 0;
-        else aaa = 4;
+        if (testPowerState == 4) testPowerState = 0;
+        else testPowerState = 4;
 
-        devs.dock.pwrSt = aaa;
+        devs.dock.pwrSt = testPowerState;
 
         devs.dock.pwrButEn = 4;
 

@@ -764,8 +764,8 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                 IsConnectWaiting = true;
                 IsRebinding = false;
 
-                this.AutoRebindCount = 20;
-                AutoRebindCountString = waitConnectInString + (20).ToString() + "s.";
+                this.AutoRebindCount = AutoRebindWaitSeconds;
+                AutoRebindCountString = waitConnectInString + AutoRebindWaitSeconds.ToString() + "s.";
 
                 // Device progress is shown only when bound UUIDs are known; the countdown runs
                 // either way.
@@ -802,8 +802,8 @@ namespace SmartDockDeploymentApp.ViewModels.Device
         {
             await MainThread.InvokeOnMainThreadAsync(async () =>
             {
-                DateTime deadline = DateTime.Now.AddSeconds(20);
-                DateTime hardDeadline = DateTime.Now.AddSeconds(180);
+                DateTime deadline = DateTime.Now.AddSeconds(AutoRebindWaitSeconds);
+                DateTime hardDeadline = DateTime.Now.AddSeconds(AutoRebindWaitMaxSeconds);
                 bool allConnected = false;
                 try
                 {
@@ -826,7 +826,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                         }
 
                         await Task.Delay(10);
-                        DateTime candidate = LastApiRequestTime.AddSeconds(20);
+                        DateTime candidate = LastApiRequestTime.AddSeconds(AutoRebindWaitSeconds);
                         // The deadline only moves later and never reaches the 180 s cap. Starting
                         // at t=0 with an API request at t=15 moves it from 20 to 35; a request at
                         // t=170 would give 190 and is ignored.

@@ -323,7 +323,7 @@ public partial class DevicesViewModel : AuthorizedBaseViewModel, IQueryAttributa
     private System.Threading.Tasks.TaskCompletionSource<List<bool>>? _popupClosedTcs2;
 
     bool gotoAsyncing = false;
-    int aaa = 0;
+    int testPowerState = 0;
     /// <summary>
     /// With five per page, devices 6 to 10 fall on page 2 and 12 devices fill three pages, the last
     /// holding two.

@@ -148,11 +148,11 @@ namespace SmartDockDeploymentApp.ViewModels.Firmwareupgrade
             });
         }
 
-        public CustomUpgradeViewModel(FW_Manage_UI_Packet fW_Manage_UI_Ver2)
+        public CustomUpgradeViewModel(FW_Manage_UI_Packet fW_Manage_UI_Packet)
         {
             Language_Initial();
 
-            this.FW_Manage_UI_Packet = fW_Manage_UI_Ver2;
+            this.FW_Manage_UI_Packet = fW_Manage_UI_Packet;
             Btn_Color = Microsoft.Maui.Graphics.Color.FromArgb(UserInterfaceFunction.WelcomPageWording1.APP_Color);
             CloseCommand = new Command<object>(obj =>
             {

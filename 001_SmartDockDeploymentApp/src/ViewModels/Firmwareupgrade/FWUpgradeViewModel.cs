@@ -306,7 +306,7 @@ public class Task_of_FWUG : ObservableObject
                 }
             }
             // Only an exact SuccessWord counts as done. 3 of 4 succeeded gives 0.75.
-            Progress = (float)(successCount / totalNumber);
+            Progress = successCount / totalNumber;
             Downloading = downloadingCount;
             Upgrading = upgradingCount;
         }
@@ -386,7 +386,7 @@ public class Task_of_FWUG : ObservableObject
                 successCount++;
             }
         }
-        Progress = totalNumber == 0 ? 0f : (float)(successCount / totalNumber);
+        Progress = totalNumber == 0 ? 0f : successCount / totalNumber;
         if (FW_Upgeade_UI_List.All(ui => ui.DL_Status1 == FW_Upgeade_UI.DL_Status.Phase_0))
         {
             int successCount2 = 0;

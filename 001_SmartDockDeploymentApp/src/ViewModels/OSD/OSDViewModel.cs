@@ -206,7 +206,7 @@ namespace SmartDockDeploymentApp.ViewModels.OSD
                             // VotedOptionIndex unchanged.
                             if (osdTask.OptionNumber >= 1 && osdTask.OptionNumber <= task.OSD_Buttons.Count)
                             {
-                                var voteBtn = task.OSD_Buttons[(int)osdTask.OptionNumber - 1];
+                                var voteBtn = task.OSD_Buttons[osdTask.OptionNumber - 1];
                                 if (voteBtn.IsVisible && !string.IsNullOrEmpty(voteBtn.Text))
                                 {
                                     dockObj.VotedOptionText = voteBtn.Text;
