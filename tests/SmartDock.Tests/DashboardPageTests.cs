@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using MQTTnet.Samples.Server;
@@ -87,6 +88,7 @@ public class DashboardPageTests : IClassFixture<DashboardDocks>, IDisposable
 
     public void Dispose()
     {
+        CultureInfo.DefaultThreadCurrentCulture = null;
         if (savedHistory != null)
         {
             File.WriteAllText(SimulationDatabase.DB_FWHistory_Path, savedHistory);
@@ -267,10 +269,14 @@ public class DashboardPageTests : IClassFixture<DashboardDocks>, IDisposable
         await AppUi.UntilAsync(() => Application.Current!.Windows[0].Navigation.ModalStack.Count == 0 ? "" : null, "the popup closed");
     }
 
-    /// <summary>OK in the energy popup takes the typed wage and energy cost: money saved again, and both kept in Statistics.ini.</summary>
+    /// <summary>
+    /// OK in the energy popup takes the typed wage and energy cost: money saved again, and both kept in
+    /// Statistics.ini; on a machine whose culture writes decimals with a comma too.
+    /// </summary>
     [Fact]
     public async Task EnergyPopupOkRecomputesTheMoneySaved()
     {
+        CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("fr-FR");
         var page = await StatisticsAsync();
         await Text(page, "lab_MoneySaved", "Money saved 355 US dollar");
 
