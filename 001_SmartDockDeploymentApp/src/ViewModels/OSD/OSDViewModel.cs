@@ -882,6 +882,10 @@ namespace SmartDockDeploymentApp.ViewModels.OSD
                         // Check RESEND timeout (resend it once if pending)
                         else if (task.ResendCount < 1 && now > task.Timetick + ResendTimeout)
                         {
+                            // Counted on this tick, before the resend waits for the semaphore, so
+                            // later ticks queue no second resend; a task that turns out to need no
+                            // resend still uses up its single resend.
+                            task.ResendCount++;
                             _ = Task.Run(async () =>
                             {
                                 // 關鍵鎖：確保同時間只能有一個重發任務
@@ -889,9 +893,6 @@ namespace SmartDockDeploymentApp.ViewModels.OSD
 
                                 try
                                 {
-                                    // Counted before the ACKTimeoutResend check, so a task that
-                                    // turns out to need no resend still uses up its single resend.
-                                    task.ResendCount++;
                                     // 檢查：若此任務已經收到回覆，直接中斷
                                     if (!task.ACKTimeoutResend())
                                     {
