@@ -65,7 +65,10 @@ namespace ZallaTia.Controllers
                 return Ok(new { result = "no_subscriber" });
             }
 
-            PortControlLockManager.IsBusy = true;
+            if (!PortControlLockManager.TryMarkBusy())
+            {
+                return StatusCode(503, "Busy");
+            }
             RestPortControlEventHandler1(body);
             return Ok(new { result = "success" });
         }
@@ -94,7 +97,10 @@ namespace ZallaTia.Controllers
                 return Ok(new { result = "no_subscriber" });
             }
 
-            PortControlLockManager.AcquireDevice(id);
+            if (!PortControlLockManager.AcquireDevice(id))
+            {
+                return StatusCode(503, "Busy");
+            }
             OnRestPortControlById(id, body);
             return Ok(new { result = "success" });
         }

@@ -17,11 +17,24 @@ namespace ZallaTia.Controllers
             return _activeDeviceControls.ContainsKey(id);
         }
 
-        public static void AcquireDevice(string id)
+        public static bool AcquireDevice(string id)
         {
-            // Acquiring an ID that is already held does nothing; it neither blocks nor reports the
-            // conflict.
-            _activeDeviceControls.TryAdd(id, true);
+            // Acquiring an ID that is already held fails and returns false, so two requests for one
+            // device cannot both hold it.
+            return _activeDeviceControls.TryAdd(id, true);
+        }
+
+        /// <summary>
+        /// Sets IsBusy and returns true only when it was clear, so two requests cannot both take
+        /// every dock.
+        /// </summary>
+        public static bool TryMarkBusy()
+        {
+            lock (_activeDeviceControls)
+            {
+                if (IsBusy) return false;
+                return IsBusy = true;
+            }
         }
 
         public static void ReleaseDevice(string id)
