@@ -716,9 +716,12 @@ namespace SmartDockDeploymentApp.ViewModels.Device
             if (_window != null)
             {
                 // The dialog opens only when the window is next activated, not immediately. The
-                // button state is restored inside the handler, not when this method returns.
-                _window.Activated += async (s, e) =>
+                // button state is restored inside the handler, not when this method returns. The
+                // handler removes itself, so it runs once per press.
+                EventHandler onActivated = null;
+                onActivated = async (s, e) =>
                 {
+                    _window.Activated -= onActivated;
                     _mainpage = _mainpage ??= _window.Page;
                     var answer = await _mainpage.DisplayAlert(noticeString, message, oKString, cancelString);
                     if (answer)
@@ -738,6 +741,7 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                     IsDeleteBtn1Visible = true;
                     IsDeleteBtn2Visible = false;
                 };
+                _window.Activated += onActivated;
             }
         }
 
@@ -952,8 +956,11 @@ namespace SmartDockDeploymentApp.ViewModels.Device
             Page _mainpage = null;
             if (_window != null)
             {
-                _window.Activated += async (s, e) =>
+                // The handler removes itself, so it runs once per press.
+                EventHandler onActivated = null;
+                onActivated = async (s, e) =>
                 {
+                    _window.Activated -= onActivated;
                     _mainpage = _mainpage ??= _window.Page;
                     bool _answer = await _mainpage.DisplayAlert(noticeString, selectedLogInfoAlertString, oKString, cancelString);
                     if (_answer)
@@ -1021,9 +1028,11 @@ namespace SmartDockDeploymentApp.ViewModels.Device
                             await _mainpage.DisplayAlert(successfulString, exportSuccessMessageString + zipPath, oKString);
                         }
                     }
+                    Waitingview = false;
                     IsErrorLogBtn1Visible = true;
                     IsErrorLogBtn2Visible = false;
                 };
+                _window.Activated += onActivated;
             }
 
             return;
