@@ -10,6 +10,7 @@ namespace ZallaTia.Controllers
     public static class PortControlLockManager
     {
         private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, bool> _activeDeviceControls = new();
+        private static readonly object _busyLock = new();
 
         public static bool IsBusy { get; set; } = false;
         public static bool IsDeviceBusy(string id)
@@ -30,10 +31,11 @@ namespace ZallaTia.Controllers
         /// </summary>
         public static bool TryMarkBusy()
         {
-            lock (_activeDeviceControls)
+            lock (_busyLock)
             {
                 if (IsBusy) return false;
-                return IsBusy = true;
+                IsBusy = true;
+                return true;
             }
         }
 
